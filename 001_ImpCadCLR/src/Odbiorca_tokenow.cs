@@ -1,0 +1,216 @@
+namespace ImpCad_CLR;
+
+using ImpCadCs;
+using System;
+
+/// <summary>
+/// Receives parsed elements from the native import engine and packs each one into a typed record
+/// through the Fill*Token helpers in Module1.
+/// </summary>
+public class Odbiorca_tokenow : ImpCadCs.OdbiorcaTokenow
+{
+    /// <summary>
+    /// The native pointer is handed unchanged to the base receiver.
+    /// </summary>
+    public Odbiorca_tokenow(IntPtr p) : base(p)
+    {
+    }
+
+    /// <summary>
+    /// Token types with no case below are ignored, so nothing is written for them.
+    /// </summary>
+    public override void OdbierzToken(ImpCadCs.IE_TYPES.IER_TOKEN pToken, ImpCadCs.IE_TYPES.IER_TOKEN_TYPE TypToken)
+    {
+        unsafe
+        {
+            // One record header on the stack per call; each Fill*Token writes the numeric kind
+            // into its first int, so it lives only for the duration of this call.
+            Module1.ho* temp = stackalloc Module1.ho[1];
+
+            switch (TypToken)
+            {
+                case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_POSTEP:
+                {
+                    // Progress and project records need no reference list, so only the parameter
+                    // block is passed.
+                    Module1.i4 nic = new();
+
+                    Module1.FillProgressToken(temp, &nic, pToken);
+                    break;
+                }
+
+                case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_PROJECT:
+                {
+                    Module1.i4 nic = new();
+
+                    Module1.FillProjectToken(temp, &nic, pToken);
+                    break;
+                }
+                case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_LAYER:
+                {
+                    // The reference list starts null for every element kind; the Fill helper
+                    // receives its address so it can set it.
+                    Module1.jg* nic = null;
+
+                    Module1.i4 parametry = new();
+
+                    Module1.FillLayerToken(temp, &parametry, pToken, &nic);
+                    break;
+                }
+                case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_GROUP:
+                {
+                    Module1.jg* nic = null;
+
+                    // The parameter block is a fresh stack value per call, so data from a previous
+                    // token never carries over.
+                    Module1.i4 parametry = new();
+                    Module1.FillGroupToken(temp, &parametry, pToken, &nic);
+                    break;
+                }
+                case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_LINE:
+                {
+                    Module1.jg* nic = null;
+
+                    Module1.i4 parametry = new();
+
+                    Module1.FillLineToken(temp, &parametry, pToken, &nic);
+                    break;
+                }
+                // A dimension line is packed from the same line data as a plain line; only the
+                // kind written into the header differs.
+                case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_DIM_LINE:
+                {
+                    Module1.jg* nic = null;
+
+                    Module1.i4 parametry = new();
+
+                    Module1.FillDimLineToken(temp, &parametry, pToken, &nic);
+                    break;
+                }
+                case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_MLINE:
+                {
+                    Module1.jg* nic = null;
+
+                    Module1.i4 parametry = new();
+
+                    Module1.FillMLineToken(temp, &parametry, pToken, &nic);
+                    break;
+                }
+                case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_ELLIPSE:
+                {
+                    Module1.jg* nic = null;
+
+                    Module1.i4 parametry = new();
+
+                    Module1.FillEllipseToken(temp, &parametry, pToken, &nic);
+                    break;
+                }
+
+                case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_ARC:
+                {
+                    Module1.jg* nic = null;
+
+                    Module1.i4 parametry = new();
+
+                    Module1.FillArcToken(temp, &parametry, pToken, &nic);
+                    break;
+                }
+                
+                case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_SPLINE:
+                {
+                    Module1.jg* nic = null;
+
+                    Module1.i4 parametry = new();
+
+                    Module1.FillSplineToken(temp, &parametry, pToken, &nic);
+                    break;
+                }
+
+                case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_TEXT:
+                {
+                    Module1.jg* nic = null;
+
+                    Module1.i4 parametry = new();
+
+                    Module1.FillTextToken(temp, &parametry, pToken, &nic);
+                    break;
+                }
+                case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_DIM:
+                {
+                    Module1.jg* nic = null;
+
+                    Module1.i4 parametry = new();
+
+                    Module1.FillDimToken(temp, &parametry, pToken, &nic);
+                    break;
+                }
+                case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_FILL:
+                {
+                    Module1.jg* nic = null;
+
+                    Module1.i4 parametry = new();
+
+                    Module1.FillFillToken(temp, &parametry, pToken, &nic);
+                    break;
+                }
+                case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_XLINE:
+                {
+                    Module1.jg* nic = null;
+
+                    Module1.i4 parametry = new();
+
+                    Module1.FillXLineToken(temp, &parametry, pToken, &nic);
+                    break;
+                }
+                case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_XPOINT:
+                {
+                    Module1.jg* nic = null;
+
+                    Module1.i4 parametry = new();
+
+                    Module1.FillXPointToken(temp, &parametry, pToken, &nic);
+                    break;
+                }
+                case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_EDGE_MULTI:
+                {
+                    Module1.jg* nic = null;
+
+                    Module1.i4 parametry = new();
+
+                    Module1.FillMultiEdgeToken(temp, &parametry, pToken, &nic);
+                    break;
+                }
+                case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_IMAGE:
+                {
+                    Module1.jg* nic = null;
+
+                    Module1.i4 parametry = new();
+
+                    Module1.FillImageToken(temp, &parametry, pToken, &nic);
+                    break;
+                }
+                case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_EDGE:
+                {
+                    Module1.jg* nic = null;
+
+                    Module1.i4 parametry = new();
+
+                    Module1.FillEdgeStyleToken(temp, &parametry, pToken, &nic);
+                    break;
+                }
+                // Insert records carry a single reference slot, filled from the insert data in
+                // Module1.
+                case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_INSERT:
+                {
+                    Module1.jg* nic = null;
+
+                    Module1.i4 parametry = new();
+
+
+                    Module1.FillInsertToken(temp, &parametry, pToken, &nic);
+                    break;
+                }
+            }
+        }
+    }
+}
