@@ -14,6 +14,7 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal unsafe static extern int WideToMultiByte(uint codePage, uint flags, char* wideText, int wideLength, sbyte* text, int length, sbyte* defaultChar, int* usedDefaultChar);
 
+    [DllImport("msvcrt.dll", EntryPoint = "malloc", CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe static extern void* AllocateArray(uint size);
@@ -28,6 +29,7 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal unsafe static extern int MultiByteToWide(uint codePage, uint flags, sbyte* text, int length, char* wideText, int wideLength);
 
+    [DllImport("msvcrt.dll", EntryPoint = "free", CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe static extern void DeleteSized(void* memory, uint size);
@@ -46,6 +48,7 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal unsafe static extern void DeleteArraySized(void* memory, uint size);
 
+    [DllImport("msvcrt.dll", EntryPoint = "free", CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe static extern void DeleteArray(void* memory);
@@ -60,6 +63,7 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal unsafe static extern int CopyString(sbyte* target, uint targetSize, sbyte* source, uint count);
 
+    [DllImport("msvcrt.dll", EntryPoint = "malloc", CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe static extern void* Allocate(uint size);
@@ -940,8 +944,8 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// Zeroes the reference slots of a block. Slots 4 and 8 are left untouched, and slot 18 (the
-    /// next-block link read at offset 72 by FreeAllocations) is cleared only when asked.
+    /// Zeroes the reference slots of a block; slot 18 (the next-block link read at offset 72 by
+    /// FreeAllocations) is cleared only when asked.
     /// </summary>
     internal unsafe static void ClearReferences(jg* references, [MarshalAs(UnmanagedType.U1)] bool clearNext)
     {
@@ -950,9 +954,11 @@ internal partial class Module1
         ptr[1] = 0;
         ptr[2] = 0;
         ptr[3] = 0;
+        ptr[4] = 0;
         ptr[5] = 0;
         ptr[6] = 0;
         ptr[7] = 0;
+        ptr[8] = 0;
         ptr[9] = 0;
         ptr[10] = 0;
         ptr[11] = 0;

@@ -1,0 +1,75 @@
+using ImpCad_CLR;
+using System;
+using Xunit;
+using static ImpCadCs.IE_TYPES;
+
+/// <summary>
+/// Reference blocks: cleared when made, linked for every element, all freed at the end.
+/// </summary>
+public unsafe class LifecycleTests
+{
+    [Fact]
+    public void ClearReferencesZeroesEverySlot()
+    {
+        int* block = stackalloc int[19];
+        for (int i = 0; i < 19; i++)
+        {
+            block[i] = -1;
+        }
+        Module1.ClearReferences((Module1.jg*)block, false);
+        for (int i = 0; i < 18; i++)
+        {
+            Assert.Equal(0, block[i]);
+        }
+        Assert.Equal(-1, block[18]);
+    }
+
+    [Fact]
+    public void EveryElementKindIsPackedAndFreedWithItsBlock()
+    {
+        double[] values = { 1, 2, 3 };
+        var tokens = new (IER_TOKEN_TYPE, IER_TOKEN)[]
+        {
+            (IER_TOKEN_TYPE.IE_TT_POSTEP, new IER_TOKEN { elemPostep = new IER_POSTEP { m_postep = 0.5 } }),
+            (IER_TOKEN_TYPE.IE_TT_PROJECT, new IER_TOKEN { elemProject = new IER_PROJECT { m_szName = "Projekt" } }),
+            (IER_TOKEN_TYPE.IE_TT_LAYER, new IER_TOKEN { elemLayer = new IER_LAYER { m_szName = "0" } }),
+            (IER_TOKEN_TYPE.IE_TT_GROUP, new IER_TOKEN { elemGroup = new IER_GROUP() }),
+            (IER_TOKEN_TYPE.IE_TT_LINE, new IER_TOKEN { elemLine = new IER_LINE { m_pNextPt = new[] { new IER_POINT(1, 1) }, m_pBulge = values, m_zAxis = new IER_POINT3D(1, 0, 0) } }),
+            (IER_TOKEN_TYPE.IE_TT_DIM_LINE, new IER_TOKEN { elemLine = new IER_LINE() }),
+            (IER_TOKEN_TYPE.IE_TT_MLINE, new IER_TOKEN { elemMLine = new IER_MLINE { m_pVertices = values, m_pSegments = values, m_pElements = values } }),
+            (IER_TOKEN_TYPE.IE_TT_ELLIPSE, new IER_TOKEN { elemEllipse = new IER_ELLIPSE { m_zAxis = new IER_POINT3D(0, 1, 0) } }),
+            (IER_TOKEN_TYPE.IE_TT_ARC, new IER_TOKEN { elemArc = new IER_ARC() }),
+            (IER_TOKEN_TYPE.IE_TT_SPLINE, new IER_TOKEN { elemSpline = new IER_SPLINE { m_pControlPoints = values, m_pKnots = values, m_zAxis = new IER_POINT3D(0, 0, 2) } }),
+            (IER_TOKEN_TYPE.IE_TT_TEXT, new IER_TOKEN { elemText = new IER_TEXT { m_pText = new[] { new IER_TEXT_L { m_pText = "Tekst" } } } }),
+            (IER_TOKEN_TYPE.IE_TT_DIM, new IER_TOKEN { elemDim = new IER_DIM { m_pPoints = values } }),
+            (IER_TOKEN_TYPE.IE_TT_FILL, new IER_TOKEN { elemFill = new IER_FILL { m_pLines = new[] { new IER_FILL_L() }, m_pObject = new IER_FILL_O() } }),
+            (IER_TOKEN_TYPE.IE_TT_XLINE, new IER_TOKEN { elemXLine = new IER_XLINE() }),
+            (IER_TOKEN_TYPE.IE_TT_XPOINT, new IER_TOKEN { elemXPoint = new IER_XPOINT() }),
+            (IER_TOKEN_TYPE.IE_TT_EDGE_MULTI, new IER_TOKEN { elemMultiEdge = new IER_MULTI_EDGE { m_pEdges = values, m_pPoints = values, m_pWidths = values } }),
+            (IER_TOKEN_TYPE.IE_TT_IMAGE, new IER_TOKEN { elemImage = new IER_IMAGE { m_pData = values } }),
+            (IER_TOKEN_TYPE.IE_TT_EDGE, new IER_TOKEN { elemEdgeStyle = new IER_EDGE_STYLE { m_lSegment = values } }),
+            (IER_TOKEN_TYPE.IE_TT_INSERT, new IER_TOKEN { elemInsert = new IER_INSERT { m_pAttributes = values } }),
+        };
+        using (var receiver = new Odbiorca_tokenow(IntPtr.Zero))
+        {
+            foreach (var (type, token) in tokens)
+            {
+                receiver.OdbierzToken(token, type);
+            }
+        }
+        int blocks = 0;
+        int filledSlots = 0;
+        for (var block = Module1.oy; block != null; block = *(Module1.jg**)((byte*)block + 72))
+        {
+            blocks++;
+            for (int i = 0; i < 18; i++)
+            {
+                filledSlots += ((int*)block)[i] != 0 ? 1 : 0;
+            }
+        }
+        Assert.Equal(17, blocks);
+        Assert.Equal(21, filledSlots);
+        Module1.FreeAllocations();
+        Assert.True(Module1.oy == null);
+    }
+}
