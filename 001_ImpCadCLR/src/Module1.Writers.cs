@@ -25,6 +25,17 @@ internal partial class Module1
     }
 
     /// <summary>
+    /// The start: creates the receiver that hands each packed record to the host's callback (a
+    /// cdecl function taking the header and the data block) and registers it for ReleaseReceiver.
+    /// </summary>
+    internal static Odbiorca_tokenow StartReceiver(System.IntPtr hostCallback)
+    {
+        Odbiorca_tokenow receiver = new Odbiorca_tokenow(hostCallback);
+        hl.a = receiver;
+        return receiver;
+    }
+
+    /// <summary>
     /// ANSI text of the given length to a string, through a wide buffer sized by GetWideLength.
     /// </summary>
     internal unsafe static string a(sbyte* text, uint length)

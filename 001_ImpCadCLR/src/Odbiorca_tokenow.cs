@@ -10,10 +10,19 @@ using System;
 public class Odbiorca_tokenow : ImpCadCs.OdbiorcaTokenow
 {
     /// <summary>
-    /// The native pointer is handed unchanged to the base receiver.
+    /// The native pointer, the host's callback, is handed unchanged to the base receiver.
     /// </summary>
     public Odbiorca_tokenow(IntPtr p) : base(p)
     {
+    }
+
+    /// <summary>
+    /// Hands a packed record to the host's callback, the native function pointer the receiver was
+    /// created with; the record lives only for the call.
+    /// </summary>
+    private unsafe void HandToHost(Module1.ho* token, Module1.i4* parameters)
+    {
+        ((delegate* unmanaged[Cdecl]<Module1.ho*, Module1.i4*, void>)m_pNative)(token, parameters);
     }
 
     /// <summary>
@@ -36,6 +45,7 @@ public class Odbiorca_tokenow : ImpCadCs.OdbiorcaTokenow
                     Module1.i4 nic = new();
 
                     Module1.FillProgressToken(temp, &nic, pToken);
+                    HandToHost(temp, &nic);
                     break;
                 }
 
@@ -44,6 +54,7 @@ public class Odbiorca_tokenow : ImpCadCs.OdbiorcaTokenow
                     Module1.i4 nic = new();
 
                     Module1.FillProjectToken(temp, &nic, pToken);
+                    HandToHost(temp, &nic);
                     break;
                 }
                 case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_LAYER:
@@ -55,6 +66,7 @@ public class Odbiorca_tokenow : ImpCadCs.OdbiorcaTokenow
                     Module1.i4 parametry = new();
 
                     Module1.FillLayerToken(temp, &parametry, pToken, &nic);
+                    HandToHost(temp, &parametry);
                     break;
                 }
                 case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_GROUP:
@@ -65,6 +77,7 @@ public class Odbiorca_tokenow : ImpCadCs.OdbiorcaTokenow
                     // token never carries over.
                     Module1.i4 parametry = new();
                     Module1.FillGroupToken(temp, &parametry, pToken, &nic);
+                    HandToHost(temp, &parametry);
                     break;
                 }
                 case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_LINE:
@@ -74,6 +87,7 @@ public class Odbiorca_tokenow : ImpCadCs.OdbiorcaTokenow
                     Module1.i4 parametry = new();
 
                     Module1.FillLineToken(temp, &parametry, pToken, &nic);
+                    HandToHost(temp, &parametry);
                     break;
                 }
                 // A dimension line is packed from the same line data as a plain line; only the
@@ -85,6 +99,7 @@ public class Odbiorca_tokenow : ImpCadCs.OdbiorcaTokenow
                     Module1.i4 parametry = new();
 
                     Module1.FillDimLineToken(temp, &parametry, pToken, &nic);
+                    HandToHost(temp, &parametry);
                     break;
                 }
                 case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_MLINE:
@@ -94,6 +109,7 @@ public class Odbiorca_tokenow : ImpCadCs.OdbiorcaTokenow
                     Module1.i4 parametry = new();
 
                     Module1.FillMLineToken(temp, &parametry, pToken, &nic);
+                    HandToHost(temp, &parametry);
                     break;
                 }
                 case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_ELLIPSE:
@@ -103,6 +119,7 @@ public class Odbiorca_tokenow : ImpCadCs.OdbiorcaTokenow
                     Module1.i4 parametry = new();
 
                     Module1.FillEllipseToken(temp, &parametry, pToken, &nic);
+                    HandToHost(temp, &parametry);
                     break;
                 }
 
@@ -113,6 +130,7 @@ public class Odbiorca_tokenow : ImpCadCs.OdbiorcaTokenow
                     Module1.i4 parametry = new();
 
                     Module1.FillArcToken(temp, &parametry, pToken, &nic);
+                    HandToHost(temp, &parametry);
                     break;
                 }
                 
@@ -123,6 +141,7 @@ public class Odbiorca_tokenow : ImpCadCs.OdbiorcaTokenow
                     Module1.i4 parametry = new();
 
                     Module1.FillSplineToken(temp, &parametry, pToken, &nic);
+                    HandToHost(temp, &parametry);
                     break;
                 }
 
@@ -133,6 +152,7 @@ public class Odbiorca_tokenow : ImpCadCs.OdbiorcaTokenow
                     Module1.i4 parametry = new();
 
                     Module1.FillTextToken(temp, &parametry, pToken, &nic);
+                    HandToHost(temp, &parametry);
                     break;
                 }
                 case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_DIM:
@@ -142,6 +162,7 @@ public class Odbiorca_tokenow : ImpCadCs.OdbiorcaTokenow
                     Module1.i4 parametry = new();
 
                     Module1.FillDimToken(temp, &parametry, pToken, &nic);
+                    HandToHost(temp, &parametry);
                     break;
                 }
                 case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_FILL:
@@ -151,6 +172,7 @@ public class Odbiorca_tokenow : ImpCadCs.OdbiorcaTokenow
                     Module1.i4 parametry = new();
 
                     Module1.FillFillToken(temp, &parametry, pToken, &nic);
+                    HandToHost(temp, &parametry);
                     break;
                 }
                 case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_XLINE:
@@ -160,6 +182,7 @@ public class Odbiorca_tokenow : ImpCadCs.OdbiorcaTokenow
                     Module1.i4 parametry = new();
 
                     Module1.FillXLineToken(temp, &parametry, pToken, &nic);
+                    HandToHost(temp, &parametry);
                     break;
                 }
                 case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_XPOINT:
@@ -169,6 +192,7 @@ public class Odbiorca_tokenow : ImpCadCs.OdbiorcaTokenow
                     Module1.i4 parametry = new();
 
                     Module1.FillXPointToken(temp, &parametry, pToken, &nic);
+                    HandToHost(temp, &parametry);
                     break;
                 }
                 case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_EDGE_MULTI:
@@ -178,6 +202,7 @@ public class Odbiorca_tokenow : ImpCadCs.OdbiorcaTokenow
                     Module1.i4 parametry = new();
 
                     Module1.FillMultiEdgeToken(temp, &parametry, pToken, &nic);
+                    HandToHost(temp, &parametry);
                     break;
                 }
                 case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_IMAGE:
@@ -187,6 +212,7 @@ public class Odbiorca_tokenow : ImpCadCs.OdbiorcaTokenow
                     Module1.i4 parametry = new();
 
                     Module1.FillImageToken(temp, &parametry, pToken, &nic);
+                    HandToHost(temp, &parametry);
                     break;
                 }
                 case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_EDGE:
@@ -196,6 +222,7 @@ public class Odbiorca_tokenow : ImpCadCs.OdbiorcaTokenow
                     Module1.i4 parametry = new();
 
                     Module1.FillEdgeStyleToken(temp, &parametry, pToken, &nic);
+                    HandToHost(temp, &parametry);
                     break;
                 }
                 // Insert records carry a single reference slot, filled from the insert data in
@@ -208,6 +235,7 @@ public class Odbiorca_tokenow : ImpCadCs.OdbiorcaTokenow
 
 
                     Module1.FillInsertToken(temp, &parametry, pToken, &nic);
+                    HandToHost(temp, &parametry);
                     break;
                 }
             }

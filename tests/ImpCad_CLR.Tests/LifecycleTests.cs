@@ -1,13 +1,42 @@
 using ImpCad_CLR;
 using System;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
 using Xunit;
 using static ImpCadCs.IE_TYPES;
 
 /// <summary>
-/// Reference blocks: cleared when made, linked for every element, all freed at the end.
+/// The receiver's life: started with the host's callback, each record handed over, reference
+/// blocks cleared when made, linked for every element and all freed at the end.
 /// </summary>
 public unsafe class LifecycleTests
 {
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    private delegate void HostCallback(Module1.ho* token, Module1.i4* data);
+
+    private readonly List<string> received = new();
+
+    [Fact]
+    public void ReceiverHandsEachRecordToTheHostUntilReleased()
+    {
+        HostCallback host = (token, data) =>
+        {
+            var layer = new IER_LAYER();
+            Module1.ToManaged(layer, (Module1.kn*)data);
+            received.Add($"{*(int*)token} {layer.m_nIdent} {layer.m_szName}");
+        };
+        var started = Module1.StartReceiver(Marshal.GetFunctionPointerForDelegate(host));
+        Assert.Same(started, Module1.hl.a);
+        started.OdbierzToken(new IER_TOKEN { elemLayer = new IER_LAYER { m_nIdent = 3, m_szName = "Ściany" } }, IER_TOKEN_TYPE.IE_TT_LAYER);
+        started.OdbierzToken(new IER_TOKEN { elemLayer = new IER_LAYER { m_nIdent = 4, m_szName = "Okna" } }, IER_TOKEN_TYPE.IE_TT_LAYER);
+        Assert.Equal(new[] { "4 3 Ściany", "4 4 Okna" }, received);
+        Assert.True(Module1.oy != null);
+        Module1.ReleaseReceiver();
+        GC.KeepAlive(host);
+        Assert.Null(Module1.hl.a);
+        Assert.True(Module1.oy == null);
+    }
+
     [Fact]
     public void ClearReferencesZeroesEverySlot()
     {
@@ -50,13 +79,14 @@ public unsafe class LifecycleTests
             (IER_TOKEN_TYPE.IE_TT_EDGE, new IER_TOKEN { elemEdgeStyle = new IER_EDGE_STYLE { m_lSegment = values } }),
             (IER_TOKEN_TYPE.IE_TT_INSERT, new IER_TOKEN { elemInsert = new IER_INSERT { m_pAttributes = values } }),
         };
-        using (var receiver = new Odbiorca_tokenow(IntPtr.Zero))
+        HostCallback host = (token, data) => received.Add((*(int*)token).ToString());
+        var receiver = Module1.StartReceiver(Marshal.GetFunctionPointerForDelegate(host));
+        foreach (var (type, token) in tokens)
         {
-            foreach (var (type, token) in tokens)
-            {
-                receiver.OdbierzToken(token, type);
-            }
+            receiver.OdbierzToken(token, type);
         }
+        GC.KeepAlive(host);
+        Assert.Equal("2 3 4 5 6 8 7 10 12 13 15 16 17 18 19 21 23 24 25", string.Join(" ", received));
         int blocks = 0;
         int filledSlots = 0;
         for (var block = Module1.oy; block != null; block = *(Module1.jg**)((byte*)block + 72))
@@ -69,7 +99,7 @@ public unsafe class LifecycleTests
         }
         Assert.Equal(17, blocks);
         Assert.Equal(21, filledSlots);
-        Module1.FreeAllocations();
+        Module1.ReleaseReceiver();
         Assert.True(Module1.oy == null);
     }
 }
