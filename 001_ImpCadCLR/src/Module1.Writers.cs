@@ -437,7 +437,7 @@ internal partial class Module1
         return target;
     }
 
-    private unsafe static void* Clear(void* memory, uint size)
+    internal unsafe static void* Clear(void* memory, uint size)
     {
         for (uint i = 0; i < size; i++)
         {

@@ -1,10 +1,48 @@
-using ImpCadCs.IE_TYPES;
+using static ImpCadCs.IE_TYPES;
+using static ImpCad_CLR.Module1;
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security;
 using System.Windows.Forms;
+using kr = ImpCad_CLR.Module1.kj;
+using lf = ImpCad_CLR.Module1.iy;
+using lg = ImpCad_CLR.Module1.iz;
+using ll = ImpCad_CLR.Module1.js;
+using lm = ImpCad_CLR.Module1.jp;
+using lp = ImpCad_CLR.Module1.h4;
+using lq = ImpCad_CLR.Module1.jr;
+using lv = ImpCad_CLR.Module1.i8;
+using l1 = ImpCad_CLR.Module1.j4;
+using l6 = ImpCad_CLR.Module1.ko;
+using kl = ImpCad_CLR.Module1.k6;
+using l7 = ImpCad_CLR.Module1.k7;
+using lk = ImpCad_CLR.Module1.kh;
+using lw = ImpCad_CLR.Module1.kn;
+using l9 = ImpCad_CLR.Module1.kt;
+using l3 = ImpCad_CLR.Module1.jj;
+using lt = ImpCad_CLR.Module1.ka;
+using lu = ImpCad_CLR.Module1.j7;
+using l2 = ImpCad_CLR.Module1.ks;
+using lx = ImpCad_CLR.Module1.ki;
+using kj = ImpCad_CLR.Module1.ho;
+using mb = ImpCad_CLR.Module1.i4;
+using l8 = ImpCad_CLR.Module1.jg;
+using lz = ImpCad_CLR.Module1.kk;
+using l4 = ImpCad_CLR.Module1.j9;
+using l5 = ImpCad_CLR.Module1.kz;
+using l0 = ImpCad_CLR.Module1.kx;
+using ly = ImpCad_CLR.Module1.kl;
+using lr = ImpCad_CLR.Module1.k5;
+using ls = ImpCad_CLR.Module1.kw;
+using lo = ImpCad_CLR.Module1.km;
+using mc = ImpCad_CLR.Module1.i5;
+using md = ImpCad_CLR.Module1.i6;
+using me = ImpCad_CLR.Module1.k8;
+using km = ImpCad_CLR.Module1.h2;
+using mr = ImpCad_CLR.Module1.h5;
+using nj = ImpCad_CLR.Module1.ia;
 
 internal partial class Module1
 {
@@ -17,7 +55,7 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void* AllocateArray(uint size);
 
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("VCRUNTIME140.dll", EntryPoint = "?_log10_special@@YAOOH@Z", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe int CopyString(sbyte* destination, uint destinationSize, sbyte* source, uint sourceLength);
@@ -40,12 +78,12 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void* Allocate(uint size);
 
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("VCRUNTIME140.dll", EntryPoint = "??R@YAXAAVexception@@ABV0@@Z", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void CopyData(void* source, void* target);
 
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("CORE_RL.DLL", EntryPoint = "?operator_delete@@YAXPAX@Z", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void ReleaseData(void* data);
@@ -54,16 +92,17 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void FreeArraySized(void* pointer, uint size);
 
+    [DllImport("msvcrt.dll", EntryPoint = "free", CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void FreeSized(void* pointer, uint size);
 
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("VCRUNTIME140.dll", EntryPoint = "??3@YAXPAX@Z", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void ReleaseNative(nj* value);
 
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("CORE_RL.DLL", EntryPoint = "?operator_delete@@YAXPAX@Z", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void CopyNative(nj* target, nj* source);
@@ -806,9 +845,11 @@ internal partial class Module1
         *(int*)((byte*)info + 4) = 0;
         *(int*)((byte*)info + 8) = 0;
         *(int*)((byte*)info + 12) = 0;
+        *(int*)((byte*)info + 16) = 0;
         *(int*)((byte*)info + 20) = 0;
         *(int*)((byte*)info + 24) = 0;
         *(int*)((byte*)info + 28) = 0;
+        *(int*)((byte*)info + 32) = 0;
         *(int*)((byte*)info + 36) = 0;
         *(int*)((byte*)info + 40) = 0;
         *(int*)((byte*)info + 44) = 0;
@@ -1075,29 +1116,29 @@ internal partial class Module1
 
     internal static void ResetFlag()
     {
-        qy = false;
+        ph = false;
     }
 
     /// <summary>
     /// Walks the list through the link at offset 72, releasing each record's buffers first and then
     /// the 76-byte record. The link is read before the record is freed, because it cannot be read
-    /// afterwards. au is always null on return.
+    /// afterwards. oy is always null on return.
     /// </summary>
     internal static unsafe void FreeAllocationList()
     {
-        if (au != null)
+        if (oy != null)
         {
             l8* next;
             do
             {
-                b(au);
-                next = (l8*)(*(int*)((byte*)au + 72));
-                FreeSized((void*)au, 76u);
-                au = next;
+                b(oy);
+                next = (l8*)(*(int*)((byte*)oy + 72));
+                FreeSized((void*)oy, 76u);
+                oy = next;
             }
             while (next != null);
         }
-        au = null;
+        oy = null;
     }
 
     /// <summary>

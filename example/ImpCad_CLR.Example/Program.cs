@@ -1,10 +1,11 @@
 // An example host: it plays the native CAD host (a callback that reads each record) and the
 // import engine (a handful of tokens handed to the receiver).
-using ImpCad_CLR;
 using System;
 using System.Runtime.InteropServices;
 using System.Text;
 using static ImpCadCs.IE_TYPES;
+
+namespace ImpCad_CLR.Example;
 
 internal static unsafe class Program
 {
@@ -16,16 +17,31 @@ internal static unsafe class Program
         Console.OutputEncoding = new UTF8Encoding(false);
         HostCallback callback = ReadRecord;
         Module1.StartReceiver(Marshal.GetFunctionPointerForDelegate(callback));
-        foreach (var (type, token) in Tokens())
+        Console.WriteLine("pushed by the engine:");
+        foreach (var (token, type) in Tokens())
         {
             Module1.hl.a.OdbierzToken(token, type);
         }
         Module1.ReleaseReceiver();
         Console.WriteLine($"released: receiver {(Module1.hl.a == null ? "gone" : "left")}, blocks {(Module1.oy == null ? "all freed" : "left")}");
         GC.KeepAlive(callback);
+
+        Console.WriteLine("pulled by the host:");
+        foreach (var item in Tokens())
+        {
+            Globals.Tokens.Enqueue(item);
+        }
+        Module1.ho header;
+        Module1.i4* data;
+        while (global::Module1.ConvertToken(&header, &data) == global::Module1.ki.TokenConverted)
+        {
+            ReadRecord(&header, data);
+        }
+        global::Module1.Shutdown();
+        Console.WriteLine($"shut down: {Globals.Tokens.Count} tokens waiting, blocks {(Module1.oy == null ? "all freed" : "left")}");
     }
 
-    private static (IER_TOKEN_TYPE, IER_TOKEN)[] Tokens()
+    private static (IER_TOKEN, IER_TOKEN_TYPE)[] Tokens()
     {
         var line = new IER_LINE { m_nIdent = 2, m_nIdLayer = 1, m_szName = "Ściana", m_pNextPt = new[] { new IER_POINT(5, 0), new IER_POINT(5, 5) } };
         line.m_ptEnd.x = 5;
@@ -37,13 +53,13 @@ internal static unsafe class Program
         var fill = new IER_FILL { m_nIdent = 4, m_nIdLayer = 1, m_szName = "Kreskowanie", m_pLines = new[] { new IER_FILL_L(), new IER_FILL_L() } };
         fill.m_pLines[0].m_ptEnd.x = 5;
         fill.m_pLines[1].m_ptBeg.y = 1;
-        return new (IER_TOKEN_TYPE, IER_TOKEN)[]
+        return new (IER_TOKEN, IER_TOKEN_TYPE)[]
         {
-            (IER_TOKEN_TYPE.IE_TT_LAYER, new IER_TOKEN { elemLayer = new IER_LAYER { m_nIdent = 1, m_szName = "Ściany", colorNumber = 3 } }),
-            (IER_TOKEN_TYPE.IE_TT_EDGE, new IER_TOKEN { elemEdgeStyle = new IER_EDGE_STYLE { m_identStylu = 5, m_lSegment = new[] { 2.0, 1.0 } } }),
-            (IER_TOKEN_TYPE.IE_TT_LINE, new IER_TOKEN { elemLine = line }),
-            (IER_TOKEN_TYPE.IE_TT_TEXT, new IER_TOKEN { elemText = text }),
-            (IER_TOKEN_TYPE.IE_TT_FILL, new IER_TOKEN { elemFill = fill }),
+            (new IER_TOKEN { elemLayer = new IER_LAYER { m_nIdent = 1, m_szName = "Ściany", colorNumber = 3 } }, IER_TOKEN_TYPE.IE_TT_LAYER),
+            (new IER_TOKEN { elemEdgeStyle = new IER_EDGE_STYLE { m_identStylu = 5, m_lSegment = new[] { 2.0, 1.0 } } }, IER_TOKEN_TYPE.IE_TT_EDGE),
+            (new IER_TOKEN { elemLine = line }, IER_TOKEN_TYPE.IE_TT_LINE),
+            (new IER_TOKEN { elemText = text }, IER_TOKEN_TYPE.IE_TT_TEXT),
+            (new IER_TOKEN { elemFill = fill }, IER_TOKEN_TYPE.IE_TT_FILL),
         };
     }
 

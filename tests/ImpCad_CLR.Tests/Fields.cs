@@ -3,6 +3,8 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
+namespace ImpCad_CLR.Tests;
+
 /// <summary>
 /// Compares two engine elements field by field, nested elements and arrays included.
 /// </summary>

@@ -1,9 +1,10 @@
-using ImpCad_CLR;
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using Xunit;
 using static ImpCadCs.IE_TYPES;
+
+namespace ImpCad_CLR.Tests;
 
 /// <summary>
 /// The receiver's life: started with the host's callback, each record handed over, reference

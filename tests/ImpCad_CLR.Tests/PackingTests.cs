@@ -1,6 +1,7 @@
-using ImpCad_CLR;
 using Xunit;
 using static ImpCadCs.IE_TYPES;
+
+namespace ImpCad_CLR.Tests;
 
 /// <summary>
 /// How an edge is packed into its native record: the bit fields, the colour flag and the miter code.

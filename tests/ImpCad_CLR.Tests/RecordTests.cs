@@ -1,9 +1,10 @@
-using ImpCad_CLR;
 using ImpCadCs;
 using System;
 using System.Collections.Generic;
 using Xunit;
 using static ImpCadCs.IE_TYPES;
+
+namespace ImpCad_CLR.Tests;
 
 /// <summary>
 /// Each kind packed by its Fill*Token comes back whole through its ToManaged reader.

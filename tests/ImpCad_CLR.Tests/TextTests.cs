@@ -1,7 +1,8 @@
-using ImpCad_CLR;
 using System;
 using System.Runtime.InteropServices;
 using Xunit;
+
+namespace ImpCad_CLR.Tests;
 
 /// <summary>
 /// ANSI (code page 1250 here) to string and back, and the conversion's error branches.
