@@ -336,6 +336,11 @@ internal partial class Module1
     }
 
     /// <summary>
+    /// The slots of a reference block that hold arrays (see InitReferences).
+    /// </summary>
+    private static readonly int[] ArraySlots = { 0, 1, 2, 3, 4, 5, 6, 9, 10, 12, 13, 14, 15, 17 };
+
+    /// <summary>
     /// Frees what a reference block records: the text lines as ClearSymbols does, the fill object
     /// and the axis as single objects, every other slot as an array. The block itself stays.
     /// </summary>
@@ -353,7 +358,7 @@ internal partial class Module1
         }
         DeleteSized(*(void**)(slot + 11), 288u);
         DeleteSized(*(void**)(slot + 16), 24u);
-        foreach (int index in new[] { 0, 1, 2, 3, 4, 5, 6, 9, 10, 12, 13, 14, 15, 17 })
+        foreach (int index in ArraySlots)
         {
             DeleteArray(*(void**)(slot + index));
         }
