@@ -330,7 +330,7 @@ internal partial class Module1
 
     /// <summary>
     /// Inverse of SetMiterLimit, but the truncation when storing loses precision. Example: stored
-    /// 14 reads back 14 * 20 / 65 + 1 ≈ 5.31, not 5.0.
+    /// 14 reads back (14 - 1) * 20 / 65 + 1 = 5.0, for 5.0 and 5.2 alike.
     /// </summary>
     internal unsafe static double GetMiterLimit(js* edge)
     {
@@ -338,7 +338,7 @@ internal partial class Module1
         ushort num2 = (ushort)((uint)(*(ushort*)edge) >> 10);
         if (num2 != 0)
         {
-            num = (uint)num2 * 20.0 / 65.0 + 1.0;
+            num = (uint)(num2 - 1) * 20.0 / 65.0 + 1.0;
         }
         else
         {

@@ -212,7 +212,8 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// Reverses SetMiterLimit only approximately: code 14 gives 14 * 20 / 65 + 1 = 5.307..., not 5.
+    /// Reverses SetMiterLimit only approximately: code 14 gives (14 - 1) * 20 / 65 + 1 = 5, for 5
+    /// and 5.2 alike.
     /// Code 0 always gives 10.
     /// </summary>
     internal static unsafe double GetMiterLimit(ll* edge)
@@ -220,7 +221,7 @@ internal partial class Module1
         ushort code = (ushort)((uint)(*(ushort*)edge) >> 10);
         if (code != 0)
         {
-            return code * 20d / 65d + 1d;
+            return (code - 1) * 20d / 65d + 1d;
         }
         return 10d;
     }

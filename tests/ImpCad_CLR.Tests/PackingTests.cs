@@ -9,9 +9,9 @@ namespace ImpCad_CLR.Tests;
 public unsafe class PackingTests
 {
     [Theory]
-    [InlineData(0.5, 1, 1.0 + 20.0 / 65.0)]
-    [InlineData(25.0, 62, 62 * 20.0 / 65.0 + 1.0)]
-    [InlineData(5.0, 14, 14 * 20.0 / 65.0 + 1.0)]
+    [InlineData(0.5, 1, 1.0)]
+    [InlineData(25.0, 62, 61 * 20.0 / 65.0 + 1.0)]
+    [InlineData(5.0, 14, 5.0)]
     [InlineData(10.0, 0, 10.0)]
     public void MiterLimitIsClampedAndCoded(double limit, int code, double readBack)
     {
@@ -20,6 +20,7 @@ public unsafe class PackingTests
         Module1.SetMiterLimit(&edge, limit);
         Assert.Equal(code << 10 | 0x3FF, *(ushort*)&edge);
         Assert.Equal(readBack, Module1.GetMiterLimit(&edge), 12);
+        Assert.Equal(readBack, global::Module1.GetMiterLimit(&edge), 12);
     }
 
     [Fact]

@@ -26,7 +26,7 @@ public unsafe class RecordTests : IDisposable
 
     private static IER_EDGE Edge() => new()
     {
-        m_dblWidth = 0.35, m_miterLimit = 10.0, m_edgeStyle = -2, m_typWidth = (IER_EDGE.TypWidth)5,
+        m_dblWidth = 0.35, m_miterLimit = 5.0, m_edgeStyle = -2, m_typWidth = (IER_EDGE.TypWidth)5,
         m_capStyle = (IER_EDGE.CapStyle)3, m_rgbColor = 0xFF00AA, m_edgeStyleEx = Dashed,
     };
 
