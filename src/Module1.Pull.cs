@@ -6,7 +6,7 @@ internal partial class Module1
     /// <summary>
     /// What ConvertToken returns.
     /// </summary>
-    internal enum ki
+    internal enum ConvertResult
     {
         NoTokenWaiting = 0,
         TokenConverted = 1,
@@ -22,7 +22,7 @@ internal static unsafe class Globals
 {
     internal static readonly Queue<(IER_TOKEN token, IER_TOKEN_TYPE type)> Tokens = new();
 
-    internal static ImpCad_CLR.Module1.i4* Data;
+    internal static ImpCad_CLR.Module1.TokenData* Data;
 
     internal static void Destroy()
     {
@@ -40,19 +40,19 @@ namespace ImpCad_CLR
         /// Writes the next waiting token into the data block, which stays valid until the next call,
         /// and points *tokenData at it.
         /// </summary>
-        internal static unsafe global::Module1.ki a(ho* tokenType, i4** tokenData)
+        internal static unsafe global::Module1.ConvertResult a(TokenHeader* tokenType, TokenData** tokenData)
         {
             if (Globals.Tokens.Count == 0)
             {
-                return global::Module1.ki.NoTokenWaiting;
+                return global::Module1.ConvertResult.NoTokenWaiting;
             }
             var (token, type) = Globals.Tokens.Dequeue();
             if (Globals.Data == null)
             {
-                Globals.Data = (i4*)Allocate(1424u);
+                Globals.Data = (TokenData*)Allocate(1424u);
             }
-            i4* data = (i4*)Clear(Globals.Data, 1424u);
-            jg* references = null;
+            TokenData* data = (TokenData*)Clear(Globals.Data, 1424u);
+            ReferenceBlock* references = null;
             switch (type)
             {
                 case IER_TOKEN_TYPE.IE_TT_POSTEP: global::Module1.WriteStepToken(tokenType, data, token); break;
@@ -76,7 +76,7 @@ namespace ImpCad_CLR
                 case IER_TOKEN_TYPE.IE_TT_INSERT: global::Module1.WriteInsertToken(tokenType, data, token, &references); break;
             }
             *tokenData = data;
-            return global::Module1.ki.TokenConverted;
+            return global::Module1.ConvertResult.TokenConverted;
         }
     }
 }

@@ -6,43 +6,6 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security;
 using System.Windows.Forms;
-using kr = ImpCad_CLR.Module1.kj;
-using lf = ImpCad_CLR.Module1.iy;
-using lg = ImpCad_CLR.Module1.iz;
-using ll = ImpCad_CLR.Module1.js;
-using lm = ImpCad_CLR.Module1.jp;
-using lp = ImpCad_CLR.Module1.h4;
-using lq = ImpCad_CLR.Module1.jr;
-using lv = ImpCad_CLR.Module1.i8;
-using l1 = ImpCad_CLR.Module1.j4;
-using l6 = ImpCad_CLR.Module1.ko;
-using kl = ImpCad_CLR.Module1.k6;
-using l7 = ImpCad_CLR.Module1.k7;
-using lk = ImpCad_CLR.Module1.kh;
-using lw = ImpCad_CLR.Module1.kn;
-using l9 = ImpCad_CLR.Module1.kt;
-using l3 = ImpCad_CLR.Module1.jj;
-using lt = ImpCad_CLR.Module1.ka;
-using lu = ImpCad_CLR.Module1.j7;
-using l2 = ImpCad_CLR.Module1.ks;
-using lx = ImpCad_CLR.Module1.ki;
-using kj = ImpCad_CLR.Module1.ho;
-using mb = ImpCad_CLR.Module1.i4;
-using l8 = ImpCad_CLR.Module1.jg;
-using lz = ImpCad_CLR.Module1.kk;
-using l4 = ImpCad_CLR.Module1.j9;
-using l5 = ImpCad_CLR.Module1.kz;
-using l0 = ImpCad_CLR.Module1.kx;
-using ly = ImpCad_CLR.Module1.kl;
-using lr = ImpCad_CLR.Module1.k5;
-using ls = ImpCad_CLR.Module1.kw;
-using lo = ImpCad_CLR.Module1.km;
-using mc = ImpCad_CLR.Module1.i5;
-using md = ImpCad_CLR.Module1.i6;
-using me = ImpCad_CLR.Module1.k8;
-using km = ImpCad_CLR.Module1.h2;
-using mr = ImpCad_CLR.Module1.h5;
-using nj = ImpCad_CLR.Module1.ia;
 
 internal partial class Module1
 {
@@ -100,19 +63,19 @@ internal partial class Module1
     [DllImport("VCRUNTIME140.dll", EntryPoint = "??3@YAXPAX@Z", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe void ReleaseNative(nj* value);
+    internal static extern unsafe void ReleaseNative(NativeObject* value);
 
     [DllImport("CORE_RL.DLL", EntryPoint = "?operator_delete@@YAXPAX@Z", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe void CopyNative(nj* target, nj* source);
+    internal static extern unsafe void CopyNative(NativeObject* target, NativeObject* source);
 
-    internal static unsafe void DestroyException(kr* exception)
+    internal static unsafe void DestroyException(NativeException* exception)
     {
         ReleaseData((void*)exception);
     }
 
-    internal static unsafe kr* CopyException(kr* target, kr* source)
+    internal static unsafe NativeException* CopyException(NativeException* target, NativeException* source)
     {
         CopyData((void*)target, (void*)source);
         return target;
@@ -121,7 +84,7 @@ internal partial class Module1
     /// <summary>
     /// A null source gives ident 0.
     /// </summary>
-    internal static unsafe void AssignIdent(lf* target, lg* source)
+    internal static unsafe void AssignIdent(Ident* target, IdentSource* source)
     {
         if (source != null)
         {
@@ -178,13 +141,13 @@ internal partial class Module1
     /// The colour setters also raise a flag byte beside the colour, which the getters neither read
     /// nor clear.
     /// </summary>
-    internal static unsafe void SetEdgeColor(ll* edge, uint color)
+    internal static unsafe void SetEdgeColor(EdgeRecord* edge, uint color)
     {
         *(int*)((byte*)edge + 4) = (int)color;
         *(sbyte*)((byte*)edge + 16) = 1;
     }
 
-    internal static unsafe uint GetEdgeColor(ll* edge)
+    internal static unsafe uint GetEdgeColor(EdgeRecord* edge)
     {
         return (uint)(*(int*)((byte*)edge + 4));
     }
@@ -193,7 +156,7 @@ internal partial class Module1
     /// Clamps the limit to 1..20. A limit of exactly 10 clears the field to code 0, which
     /// GetMiterLimit reads back as 10.
     /// </summary>
-    internal static unsafe void SetMiterLimit(ll* edge, double miterLimit)
+    internal static unsafe void SetMiterLimit(EdgeRecord* edge, double miterLimit)
     {
         if (miterLimit < 1d)
         {
@@ -216,7 +179,7 @@ internal partial class Module1
     /// and 5.2 alike.
     /// Code 0 always gives 10.
     /// </summary>
-    internal static unsafe double GetMiterLimit(ll* edge)
+    internal static unsafe double GetMiterLimit(EdgeRecord* edge)
     {
         ushort code = (ushort)((uint)(*(ushort*)edge) >> 10);
         if (code != 0)
@@ -226,13 +189,13 @@ internal partial class Module1
         return 10d;
     }
 
-    internal static unsafe void SetFontColor(lm* font, uint color)
+    internal static unsafe void SetFontColor(FontRecord* font, uint color)
     {
         *(int*)((byte*)font + 268) = (int)color;
         *(sbyte*)((byte*)font + 304) = 1;
     }
 
-    internal static unsafe uint GetFontColor(lm* font)
+    internal static unsafe uint GetFontColor(FontRecord* font)
     {
         return (uint)(*(int*)((byte*)font + 268));
     }
@@ -241,7 +204,7 @@ internal partial class Module1
     /// Frees the string a text line owns and clears the pointer, so a later free cannot release it
     /// twice.
     /// </summary>
-    internal static unsafe void FreeText(lp* text)
+    internal static unsafe void FreeText(TextLineRecord* text)
     {
         // Native pointers are stored and read as 32-bit ints throughout this class, so the process
         // must run as 32-bit.
@@ -258,14 +221,14 @@ internal partial class Module1
     /// and the count is read from offset 280. The pointer and the count are zeroed afterwards, so a
     /// second call does nothing.
     /// </summary>
-    internal static unsafe void FreeTextLines(lq* text)
+    internal static unsafe void FreeTextLines(TextRecord* text)
     {
         if (*(int*)((byte*)text + 276) != 0)
         {
             int offset = 0;
             for (int index = 0; index < *(int*)((byte*)text + 280); index++)
             {
-                lp* line = (lp*)(offset + *(int*)((byte*)text + 276));
+                TextLineRecord* line = (TextLineRecord*)(offset + *(int*)((byte*)text + 276));
                 uint pointer = (uint)(*(int*)line);
                 if (pointer != 0u)
                 {
@@ -283,35 +246,35 @@ internal partial class Module1
         }
     }
 
-    internal static unsafe void SetFillColor(lv* fill, uint color)
+    internal static unsafe void SetFillColor(FillRecord* fill, uint color)
     {
         *(int*)((byte*)fill + 540) = (int)color;
         *(sbyte*)((byte*)fill + 568) = 1;
     }
 
-    internal static unsafe uint GetFillColor(lv* fill)
+    internal static unsafe uint GetFillColor(FillRecord* fill)
     {
         return (uint)(*(int*)((byte*)fill + 540));
     }
 
-    internal static unsafe void SetMultiEdgeColor(l1* multiEdge, uint color)
+    internal static unsafe void SetMultiEdgeColor(MLineRecord* multiEdge, uint color)
     {
         *(int*)((byte*)multiEdge + 292) = (int)color;
         *(sbyte*)((byte*)multiEdge + 312) = 1;
     }
 
-    internal static unsafe uint GetMultiEdgeColor(l1* multiEdge)
+    internal static unsafe uint GetMultiEdgeColor(MLineRecord* multiEdge)
     {
         return (uint)(*(int*)((byte*)multiEdge + 292));
     }
 
-    internal static unsafe void SetBackColor(l6* project, uint color)
+    internal static unsafe void SetBackColor(ProjectRecord* project, uint color)
     {
         *(int*)((byte*)project + 1128) = (int)color;
         *(sbyte*)((byte*)project + 1388) = 1;
     }
 
-    internal static unsafe uint GetBackColor(l6* project)
+    internal static unsafe uint GetBackColor(ProjectRecord* project)
     {
         return (uint)(*(int*)((byte*)project + 1128));
     }
@@ -334,13 +297,13 @@ internal partial class Module1
         }
     }
 
-    internal static unsafe void WritePoint(kl* target, IER_POINT point)
+    internal static unsafe void WritePoint(PointRecord* target, IER_POINT point)
     {
         *(double*)target = point.x;
         *(double*)((byte*)target + 8) = point.y;
     }
 
-    internal static unsafe void WritePoint3D(l7* target, IER_POINT3D point)
+    internal static unsafe void WritePoint3D(Point3DRecord* target, IER_POINT3D point)
     {
         *(double*)target = ((IER_POINT)point).x;
         *(double*)((byte*)target + 8) = ((IER_POINT)point).y;
@@ -351,13 +314,13 @@ internal partial class Module1
     /// Returns null for a missing point and for the default axis (0, 0, 1). Only other values get a
     /// 24-byte native block, which the caller must free.
     /// </summary>
-    internal static unsafe l7* AllocatePoint3D(IER_POINT3D point)
+    internal static unsafe Point3DRecord* AllocatePoint3D(IER_POINT3D point)
     {
         if ((object)point != null)
         {
             if (((IER_POINT)point).x != 0d || ((IER_POINT)point).y != 0d || point.z != 1d)
             {
-                l7* target = (l7*)Allocate(24u);
+                Point3DRecord* target = (Point3DRecord*)Allocate(24u);
                 *(double*)target = ((IER_POINT)point).x;
                 *(double*)((byte*)target + 8) = ((IER_POINT)point).y;
                 *(double*)((byte*)target + 16) = point.z;
@@ -371,7 +334,7 @@ internal partial class Module1
     /// Mirrors AllocatePoint3D: both a null pointer and a stored (0, 0, 1) come back as null, so
     /// the default axis round-trips as null.
     /// </summary>
-    internal static unsafe IER_POINT3D ReadPoint3D(l7* source)
+    internal static unsafe IER_POINT3D ReadPoint3D(Point3DRecord* source)
     {
         if (source != null)
         {
@@ -384,16 +347,16 @@ internal partial class Module1
         return null;
     }
 
-    internal static unsafe void ReadPoint(IER_POINT point, kl* source)
+    internal static unsafe void ReadPoint(IER_POINT point, PointRecord* source)
     {
         point.x = *(double*)source;
         point.y = *(double*)((byte*)source + 8);
     }
 
-    internal static unsafe void ReadFont(IER_FONT font, lm* source)
+    internal static unsafe void ReadFont(IER_FONT font, FontRecord* source)
     {
         font.m_dFontHeight = *(double*)source;
-        font.m_szFontName = ToManagedString((me*)((byte*)source + 8));
+        font.m_szFontName = ToManagedString((TextField*)((byte*)source + 8));
         font.m_nCharSet = *(int*)((byte*)source + 264);
         font.m_rgbColor = (uint)(*(int*)((byte*)source + 268));
         font.m_bBold = *(int*)((byte*)source + 272);
@@ -404,7 +367,7 @@ internal partial class Module1
         font.m_dFontWidthFactor = *(double*)((byte*)source + 296);
     }
 
-    internal static unsafe void ReadEdge(IER_EDGE edge, ll* source, Dictionary<int, IER_EDGE_STYLE> edgeStyleDict)
+    internal static unsafe void ReadEdge(IER_EDGE edge, EdgeRecord* source, Dictionary<int, IER_EDGE_STYLE> edgeStyleDict)
     {
         edge.m_dblWidth = *(double*)((byte*)source + 8);
         // Shifting left 28 and then right 28 sign-extends the low 4 bits, so a stored 0xF reads as
@@ -424,7 +387,7 @@ internal partial class Module1
         }
     }
 
-    internal static unsafe void ReadEdgeStyle(IER_EDGE_STYLE edgeStyle, lk* source)
+    internal static unsafe void ReadEdgeStyle(IER_EDGE_STYLE edgeStyle, EdgeStyleRecord* source)
     {
         edgeStyle.m_identStylu = (ushort)(*(int*)((byte*)source + 4));
         int count = *(int*)((byte*)source + 12);
@@ -442,12 +405,12 @@ internal partial class Module1
         edgeStyle.m_typDlug = (IER_EDGE.TypWidth)(*(ushort*)((byte*)source + 8) & 7);
     }
 
-    internal static unsafe void ReadProject(IER_PROJECT project, l6* source)
+    internal static unsafe void ReadProject(IER_PROJECT project, ProjectRecord* source)
     {
-        project.m_szName = ToManagedString((me*)((byte*)source + 4));
-        project.m_szAcadVer = ToManagedString((me*)((byte*)source + 260));
-        project.m_szCodePage = ToManagedString((me*)((byte*)source + 516));
-        project.m_szCLayer = ToManagedString((me*)((byte*)source + 772));
+        project.m_szName = ToManagedString((TextField*)((byte*)source + 4));
+        project.m_szAcadVer = ToManagedString((TextField*)((byte*)source + 260));
+        project.m_szCodePage = ToManagedString((TextField*)((byte*)source + 516));
+        project.m_szCLayer = ToManagedString((TextField*)((byte*)source + 772));
         project.m_nExtMin.x = *(double*)((byte*)source + 1032);
         project.m_nExtMin.y = *(double*)((byte*)source + 1040);
         project.m_nExtMax.x = *(double*)((byte*)source + 1048);
@@ -461,7 +424,7 @@ internal partial class Module1
         project.m_nUCSYDir.x = *(double*)((byte*)source + 1112);
         project.m_nUCSYDir.y = *(double*)((byte*)source + 1120);
         project.m_rgbBackColor = (uint)(*(int*)((byte*)source + 1128));
-        project.m_szDrawingUnit = ToManagedString((me*)((byte*)source + 1132));
+        project.m_szDrawingUnit = ToManagedString((TextField*)((byte*)source + 1132));
         // The int at offset 0 is the record's version. The fields at 1392 and later exist only in
         // version 4 and newer records. Older records leave the managed defaults untouched.
         if (*(int*)source >= 4)
@@ -473,10 +436,10 @@ internal partial class Module1
         }
     }
 
-    internal static unsafe void ReadLayer(IER_LAYER layer, lw* source)
+    internal static unsafe void ReadLayer(IER_LAYER layer, LayerRecord* source)
     {
         ((IER_BASE)layer).m_nIdent = *(int*)((byte*)source + 4);
-        layer.m_szName = ToManagedString((me*)((byte*)source + 8));
+        layer.m_szName = ToManagedString((TextField*)((byte*)source + 8));
         layer.flags = *(int*)((byte*)source + 264);
         layer.colorNumber = *(int*)((byte*)source + 268);
         // noplot exists only from version 3 and the opacity flag only from version 4. Older
@@ -492,14 +455,14 @@ internal partial class Module1
         }
     }
 
-    internal static unsafe void ReadLine(IER_LINE line, l9* source, Dictionary<int, IER_EDGE_STYLE> edgeStyleDict)
+    internal static unsafe void ReadLine(IER_LINE line, InlineLineRecord* source, Dictionary<int, IER_EDGE_STYLE> edgeStyleDict)
     {
         ((IER_BASE)line).m_nIdent = *(int*)((byte*)source + 4);
         ((IER_ENTITYBASE)line).m_nIdLayer = *(int*)((byte*)source + 8);
         ((IER_ENTITYBASE)line).m_nIdFill = *(int*)((byte*)source + 16);
         ((IER_GROUPBASE)line).m_nIdGroup = *(int*)((byte*)source + 12);
-        ((IER_ENTITYBASE)line).m_szName = ToManagedString((me*)((byte*)source + 20));
-        ReadEdge(line.m_Edge, (ll*)((byte*)source + 280), edgeStyleDict);
+        ((IER_ENTITYBASE)line).m_szName = ToManagedString((TextField*)((byte*)source + 20));
+        ReadEdge(line.m_Edge, (EdgeRecord*)((byte*)source + 280), edgeStyleDict);
         IER_POINT begin = line.m_ptBeg;
         begin.x = *(double*)((byte*)source + 304);
         begin.y = *(double*)((byte*)source + 312);
@@ -514,10 +477,10 @@ internal partial class Module1
         line.m_dHeight = *(double*)((byte*)source + 368);
     }
 
-    internal static unsafe void ReadTextLine(IER_TEXT_L textLine, lp* source)
+    internal static unsafe void ReadTextLine(IER_TEXT_L textLine, TextLineRecord* source)
     {
         textLine.m_pText = ToManagedString((sbyte**)source);
-        ReadFont(textLine.m_Font, (lm*)((byte*)source + 8));
+        ReadFont(textLine.m_Font, (FontRecord*)((byte*)source + 8));
         IER_POINT begin = textLine.m_ptBeg;
         begin.x = *(double*)((byte*)source + 320);
         begin.y = *(double*)((byte*)source + 328);
@@ -527,14 +490,14 @@ internal partial class Module1
         textLine.m_bNewLine = *(int*)((byte*)source + 352);
     }
 
-    internal static unsafe void ReadText(IER_TEXT text, lq* source)
+    internal static unsafe void ReadText(IER_TEXT text, TextRecord* source)
     {
         ((IER_BASE)text).m_nIdent = *(int*)((byte*)source + 4);
         ((IER_ENTITYBASE)text).m_nIdLayer = *(int*)((byte*)source + 8);
         ((IER_GROUPBASE)text).m_nIdGroup = *(int*)((byte*)source + 12);
         ((IER_ENTITYBASE)text).m_nIdFill = *(int*)((byte*)source + 272);
         text.m_nMultiline = (IER_TEXT.MultiLine)(*(int*)((byte*)source + 296));
-        ((IER_ENTITYBASE)text).m_szName = ToManagedString((me*)((byte*)source + 16));
+        ((IER_ENTITYBASE)text).m_szName = ToManagedString((TextField*)((byte*)source + 16));
         // With zero or negative lines, m_pText is left as it was, not set to null.
         int count = *(int*)((byte*)source + 280);
         if (count > 0)
@@ -544,7 +507,7 @@ internal partial class Module1
             for (int index = 0; index < *(int*)((byte*)source + 280); index++)
             {
                 text.m_pText[index] = new IER_TEXT_L();
-                ReadTextLine(text.m_pText[index], (lp*)(offset + *(int*)((byte*)source + 276)));
+                ReadTextLine(text.m_pText[index], (TextLineRecord*)(offset + *(int*)((byte*)source + 276)));
                 offset += 360;
             }
         }
@@ -552,14 +515,14 @@ internal partial class Module1
         text.m_nVertAlignment = *(int*)((byte*)source + 288);
     }
 
-    internal static unsafe void ReadArc(IER_ARC arc, l3* source, Dictionary<int, IER_EDGE_STYLE> edgeStyleDict)
+    internal static unsafe void ReadArc(IER_ARC arc, ArcRecord* source, Dictionary<int, IER_EDGE_STYLE> edgeStyleDict)
     {
         ((IER_BASE)arc).m_nIdent = *(int*)((byte*)source + 4);
         ((IER_ENTITYBASE)arc).m_nIdLayer = *(int*)((byte*)source + 8);
         ((IER_ENTITYBASE)arc).m_nIdFill = *(int*)((byte*)source + 16);
         ((IER_GROUPBASE)arc).m_nIdGroup = *(int*)((byte*)source + 12);
-        ReadEdge(arc.m_Edge, (ll*)((byte*)source + 280), edgeStyleDict);
-        ((IER_ENTITYBASE)arc).m_szName = ToManagedString((me*)((byte*)source + 20));
+        ReadEdge(arc.m_Edge, (EdgeRecord*)((byte*)source + 280), edgeStyleDict);
+        ((IER_ENTITYBASE)arc).m_szName = ToManagedString((TextField*)((byte*)source + 20));
         arc.m_ptC.x = *(double*)((byte*)source + 304);
         arc.m_ptC.y = *(double*)((byte*)source + 312);
         arc.m_ptBeg.x = *(double*)((byte*)source + 320);
@@ -572,7 +535,7 @@ internal partial class Module1
         // The axis pointer at 368 exists only in version 2 and newer records.
         if (*(int*)source >= 2)
         {
-            arc.m_zAxis = ReadPoint3D((l7*)(*(int*)((byte*)source + 368)));
+            arc.m_zAxis = ReadPoint3D((Point3DRecord*)(*(int*)((byte*)source + 368)));
         }
     }
 
@@ -580,10 +543,10 @@ internal partial class Module1
     /// Writes the same layout that ReadFillLine reads: points at 0..31, the angle at 32 and the
     /// edge at 40.
     /// </summary>
-    internal static unsafe void WriteFillLine(lt* target, IER_FILL_L fillLine)
+    internal static unsafe void WriteFillLine(FillLineRecord* target, IER_FILL_L fillLine)
     {
         *(double*)((byte*)target + 32) = fillLine.m_dAngle;
-        a((ll*)((byte*)target + 40), fillLine.m_Edge);
+        a((EdgeRecord*)((byte*)target + 40), fillLine.m_Edge);
         IER_POINT begin = fillLine.m_ptBeg;
         *(double*)target = begin.x;
         *(double*)((byte*)target + 8) = begin.y;
@@ -592,10 +555,10 @@ internal partial class Module1
         *(double*)((byte*)target + 24) = end.y;
     }
 
-    internal static unsafe void ReadFillLine(IER_FILL_L fillLine, lt* source, Dictionary<int, IER_EDGE_STYLE> edgeStyleDict)
+    internal static unsafe void ReadFillLine(IER_FILL_L fillLine, FillLineRecord* source, Dictionary<int, IER_EDGE_STYLE> edgeStyleDict)
     {
         fillLine.m_dAngle = *(double*)((byte*)source + 32);
-        ReadEdge(fillLine.m_Edge, (ll*)((byte*)source + 40), edgeStyleDict);
+        ReadEdge(fillLine.m_Edge, (EdgeRecord*)((byte*)source + 40), edgeStyleDict);
         IER_POINT begin = fillLine.m_ptBeg;
         begin.x = *(double*)source;
         begin.y = *(double*)((byte*)source + 8);
@@ -604,22 +567,22 @@ internal partial class Module1
         end.y = *(double*)((byte*)source + 24);
     }
 
-    internal static unsafe void ReadFillObject(IER_FILL_O fillObject, lu* source)
+    internal static unsafe void ReadFillObject(IER_FILL_O fillObject, FillObjectRecord* source)
     {
         fillObject.m_nIdent = *(int*)source;
         fillObject.m_OffsX = *(double*)((byte*)source + 264);
         fillObject.m_OffsX2 = *(double*)((byte*)source + 280);
         fillObject.m_OffsY = *(double*)((byte*)source + 272);
-        fillObject.m_szName = ToManagedString((me*)((byte*)source + 4));
+        fillObject.m_szName = ToManagedString((TextField*)((byte*)source + 4));
     }
 
-    internal static unsafe void ReadFill(IER_FILL fill, lv* source, Dictionary<int, IER_EDGE_STYLE> edgeStyleDict)
+    internal static unsafe void ReadFill(IER_FILL fill, FillRecord* source, Dictionary<int, IER_EDGE_STYLE> edgeStyleDict)
     {
         ((IER_BASE)fill).m_nIdent = *(int*)((byte*)source + 4);
         fill.m_nIdLayer = *(int*)((byte*)source + 8);
         ((IER_GROUPBASE)fill).m_nIdGroup = *(int*)((byte*)source + 12);
-        fill.m_szName = ToManagedString((me*)((byte*)source + 16));
-        fill.m_szStyle = ToManagedString((me*)((byte*)source + 272));
+        fill.m_szName = ToManagedString((TextField*)((byte*)source + 16));
+        fill.m_szStyle = ToManagedString((TextField*)((byte*)source + 272));
         // A non-positive count leaves m_pLines null. The loop below then runs zero times, because
         // it rereads the same count.
         int count = *(int*)((byte*)source + 532);
@@ -637,7 +600,7 @@ internal partial class Module1
         for (int index = 0; index < *(int*)((byte*)source + 532); index++)
         {
             fill.m_pLines[index] = new IER_FILL_L();
-            ReadFillLine(fill.m_pLines[index], (lt*)(*(int*)((byte*)source + 528) + offset), edgeStyleDict);
+            ReadFillLine(fill.m_pLines[index], (FillLineRecord*)(*(int*)((byte*)source + 528) + offset), edgeStyleDict);
             // Each fill line record is 64 bytes: four doubles for the points at 0..31, the angle
             // at 32 and the edge at 40.
             offset += 64;
@@ -669,7 +632,7 @@ internal partial class Module1
             {
                 IER_FILL_O fillObject = new IER_FILL_O();
                 fill.m_pObject = fillObject;
-                ReadFillObject(fillObject, (lu*)(*(int*)((byte*)source + 580)));
+                ReadFillObject(fillObject, (FillObjectRecord*)(*(int*)((byte*)source + 580)));
             }
             else
             {
@@ -679,14 +642,14 @@ internal partial class Module1
         }
     }
 
-    internal static unsafe void ReadEllipse(IER_ELLIPSE ellipse, l2* source, Dictionary<int, IER_EDGE_STYLE> edgeStyleDict)
+    internal static unsafe void ReadEllipse(IER_ELLIPSE ellipse, EllipseRecord* source, Dictionary<int, IER_EDGE_STYLE> edgeStyleDict)
     {
         ((IER_BASE)ellipse).m_nIdent = *(int*)((byte*)source + 4);
         ((IER_ENTITYBASE)ellipse).m_nIdLayer = *(int*)((byte*)source + 8);
         ((IER_GROUPBASE)ellipse).m_nIdGroup = *(int*)((byte*)source + 12);
         ((IER_ENTITYBASE)ellipse).m_nIdFill = *(int*)((byte*)source + 16);
-        ((IER_ENTITYBASE)ellipse).m_szName = ToManagedString((me*)((byte*)source + 20));
-        ReadEdge(ellipse.m_Edge, (ll*)((byte*)source + 280), edgeStyleDict);
+        ((IER_ENTITYBASE)ellipse).m_szName = ToManagedString((TextField*)((byte*)source + 20));
+        ReadEdge(ellipse.m_Edge, (EdgeRecord*)((byte*)source + 280), edgeStyleDict);
         IER_POINT center = ellipse.m_ptC;
         center.x = *(double*)((byte*)source + 304);
         center.y = *(double*)((byte*)source + 312);
@@ -705,134 +668,134 @@ internal partial class Module1
         }
         if (*(int*)source >= 3)
         {
-            ellipse.m_zAxis = ReadPoint3D((l7*)(*(int*)((byte*)source + 376)));
+            ellipse.m_zAxis = ReadPoint3D((Point3DRecord*)(*(int*)((byte*)source + 376)));
         }
     }
 
-    internal static unsafe void ReadGroup(IER_GROUP group, lx* source)
+    internal static unsafe void ReadGroup(IER_GROUP group, GroupRecord* source)
     {
         ((IER_BASE)group).m_nIdent = *(int*)((byte*)source + 4);
         ((IER_GROUPBASE)group).m_nIdGroup = *(int*)((byte*)source + 12);
         group.m_nIdLayer = *(int*)((byte*)source + 8);
-        group.m_szName = ToManagedString((me*)((byte*)source + 16));
+        group.m_szName = ToManagedString((TextField*)((byte*)source + 16));
     }
 
     /// <summary>
     /// Each writer stores its token type code first and then fills the shared data area with the
     /// matching record. Line tokens 6 and 8 share the same record layout.
     /// </summary>
-    internal static unsafe void WriteStepToken(kj* tokenType, mb* tokenData, IER_TOKEN token)
+    internal static unsafe void WriteStepToken(TokenHeader* tokenType, TokenData* tokenData, IER_TOKEN token)
     {
         *(int*)tokenType = 2;
         *(double*)tokenData = token.elemPostep.m_postep;
     }
 
-    internal static unsafe void WriteProjectToken(kj* tokenType, mb* tokenData, IER_TOKEN token)
+    internal static unsafe void WriteProjectToken(TokenHeader* tokenType, TokenData* tokenData, IER_TOKEN token)
     {
         *(int*)tokenType = 3;
-        a((l6*)tokenData, token.elemProject);
+        a((ProjectRecord*)tokenData, token.elemProject);
     }
 
-    internal static unsafe void WriteLayerToken(kj* tokenType, mb* tokenData, IER_TOKEN token, l8** allocations)
+    internal static unsafe void WriteLayerToken(TokenHeader* tokenType, TokenData* tokenData, IER_TOKEN token, ReferenceBlock** allocations)
     {
         *(int*)tokenType = 4;
-        a((lw*)tokenData, token.elemLayer, allocations);
+        a((LayerRecord*)tokenData, token.elemLayer, allocations);
     }
 
-    internal static unsafe void WriteGroupToken(kj* tokenType, mb* tokenData, IER_TOKEN token, l8** allocations)
+    internal static unsafe void WriteGroupToken(TokenHeader* tokenType, TokenData* tokenData, IER_TOKEN token, ReferenceBlock** allocations)
     {
         *(int*)tokenType = 5;
-        a((lx*)tokenData, token.elemGroup, allocations);
+        a((GroupRecord*)tokenData, token.elemGroup, allocations);
     }
 
-    internal static unsafe void WriteLineToken(kj* tokenType, mb* tokenData, IER_TOKEN token, l8** allocations)
+    internal static unsafe void WriteLineToken(TokenHeader* tokenType, TokenData* tokenData, IER_TOKEN token, ReferenceBlock** allocations)
     {
         *(int*)tokenType = 6;
-        a((lz*)tokenData, token.elemLine, allocations, true);
+        a((LineRecord*)tokenData, token.elemLine, allocations, true);
     }
 
-    internal static unsafe void WriteLineAltToken(kj* tokenType, mb* tokenData, IER_TOKEN token, l8** allocations)
+    internal static unsafe void WriteLineAltToken(TokenHeader* tokenType, TokenData* tokenData, IER_TOKEN token, ReferenceBlock** allocations)
     {
         *(int*)tokenType = 8;
-        a((lz*)tokenData, token.elemLine, allocations, true);
+        a((LineRecord*)tokenData, token.elemLine, allocations, true);
     }
 
-    internal static unsafe void WriteMultiLineToken(kj* tokenType, mb* tokenData, IER_TOKEN token, l8** allocations)
+    internal static unsafe void WriteMultiLineToken(TokenHeader* tokenType, TokenData* tokenData, IER_TOKEN token, ReferenceBlock** allocations)
     {
         *(int*)tokenType = 7;
-        a((l1*)tokenData, token.elemMLine, allocations);
+        a((MLineRecord*)tokenData, token.elemMLine, allocations);
     }
 
-    internal static unsafe void WriteEllipseToken(kj* tokenType, mb* tokenData, IER_TOKEN token, l8** allocations)
+    internal static unsafe void WriteEllipseToken(TokenHeader* tokenType, TokenData* tokenData, IER_TOKEN token, ReferenceBlock** allocations)
     {
         *(int*)tokenType = 10;
-        a((l2*)tokenData, token.elemEllipse, allocations);
+        a((EllipseRecord*)tokenData, token.elemEllipse, allocations);
     }
 
-    internal static unsafe void WriteArcToken(kj* tokenType, mb* tokenData, IER_TOKEN token, l8** allocations)
+    internal static unsafe void WriteArcToken(TokenHeader* tokenType, TokenData* tokenData, IER_TOKEN token, ReferenceBlock** allocations)
     {
         *(int*)tokenType = 12;
-        a((l3*)tokenData, token.elemArc, allocations);
+        a((ArcRecord*)tokenData, token.elemArc, allocations);
     }
 
-    internal static unsafe void WriteSplineToken(kj* tokenType, mb* tokenData, IER_TOKEN token, l8** allocations)
+    internal static unsafe void WriteSplineToken(TokenHeader* tokenType, TokenData* tokenData, IER_TOKEN token, ReferenceBlock** allocations)
     {
         *(int*)tokenType = 13;
-        a((l4*)tokenData, token.elemSpline, allocations, true);
+        a((SplineRecord*)tokenData, token.elemSpline, allocations, true);
     }
 
-    internal static unsafe void WriteTextToken(kj* tokenType, mb* tokenData, IER_TOKEN token, l8** allocations)
+    internal static unsafe void WriteTextToken(TokenHeader* tokenType, TokenData* tokenData, IER_TOKEN token, ReferenceBlock** allocations)
     {
         *(int*)tokenType = 15;
-        a((lq*)tokenData, token.elemText, allocations, true);
+        a((TextRecord*)tokenData, token.elemText, allocations, true);
     }
 
-    internal static unsafe void WriteDimensionToken(kj* tokenType, mb* tokenData, IER_TOKEN token, l8** allocations)
+    internal static unsafe void WriteDimensionToken(TokenHeader* tokenType, TokenData* tokenData, IER_TOKEN token, ReferenceBlock** allocations)
     {
         *(int*)tokenType = 16;
-        a((l5*)tokenData, token.elemDim, allocations);
+        a((DimensionRecord*)tokenData, token.elemDim, allocations);
     }
 
-    internal static unsafe void WriteFillToken(kj* tokenType, mb* tokenData, IER_TOKEN token, l8** allocations)
+    internal static unsafe void WriteFillToken(TokenHeader* tokenType, TokenData* tokenData, IER_TOKEN token, ReferenceBlock** allocations)
     {
         *(int*)tokenType = 17;
-        a((lv*)tokenData, token.elemFill, allocations);
+        a((FillRecord*)tokenData, token.elemFill, allocations);
     }
 
-    internal static unsafe void WriteXLineToken(kj* tokenType, mb* tokenData, IER_TOKEN token, l8** allocations)
+    internal static unsafe void WriteXLineToken(TokenHeader* tokenType, TokenData* tokenData, IER_TOKEN token, ReferenceBlock** allocations)
     {
         *(int*)tokenType = 18;
-        a((l0*)tokenData, token.elemXLine, allocations);
+        a((XLineRecord*)tokenData, token.elemXLine, allocations);
     }
 
-    internal static unsafe void WriteXPointToken(kj* tokenType, mb* tokenData, IER_TOKEN token, l8** allocations)
+    internal static unsafe void WriteXPointToken(TokenHeader* tokenType, TokenData* tokenData, IER_TOKEN token, ReferenceBlock** allocations)
     {
         *(int*)tokenType = 19;
-        a((ly*)tokenData, token.elemXPoint, allocations);
+        a((XPointRecord*)tokenData, token.elemXPoint, allocations);
     }
 
-    internal static unsafe void WriteMultiEdgeToken(kj* tokenType, mb* tokenData, IER_TOKEN token, l8** allocations)
+    internal static unsafe void WriteMultiEdgeToken(TokenHeader* tokenType, TokenData* tokenData, IER_TOKEN token, ReferenceBlock** allocations)
     {
         *(int*)tokenType = 21;
-        a((lr*)tokenData, token.elemMultiEdge, allocations);
+        a((MultiEdgeRecord*)tokenData, token.elemMultiEdge, allocations);
     }
 
-    internal static unsafe void WriteImageToken(kj* tokenType, mb* tokenData, IER_TOKEN token, l8** allocations)
+    internal static unsafe void WriteImageToken(TokenHeader* tokenType, TokenData* tokenData, IER_TOKEN token, ReferenceBlock** allocations)
     {
         *(int*)tokenType = 23;
-        a((ls*)tokenData, token.elemImage, allocations, true);
+        a((ImageRecord*)tokenData, token.elemImage, allocations, true);
     }
 
-    internal static unsafe void WriteEdgeStyleToken(kj* tokenType, mb* tokenData, IER_TOKEN token, l8** allocations)
+    internal static unsafe void WriteEdgeStyleToken(TokenHeader* tokenType, TokenData* tokenData, IER_TOKEN token, ReferenceBlock** allocations)
     {
         *(int*)tokenType = 24;
-        a((lk*)tokenData, token.elemEdgeStyle, allocations);
+        a((EdgeStyleRecord*)tokenData, token.elemEdgeStyle, allocations);
     }
 
-    internal static unsafe void WriteInsertToken(kj* tokenType, mb* tokenData, IER_TOKEN token, l8** allocations)
+    internal static unsafe void WriteInsertToken(TokenHeader* tokenType, TokenData* tokenData, IER_TOKEN token, ReferenceBlock** allocations)
     {
         *(int*)tokenType = 25;
-        a((lo*)tokenData, token.elemInsert, allocations);
+        a((InsertRecord*)tokenData, token.elemInsert, allocations);
     }
 
     /// <summary>
@@ -840,7 +803,7 @@ internal partial class Module1
     /// only when clearNext is set, so a record already in the list can be reset without cutting the
     /// chain.
     /// </summary>
-    internal static unsafe void ClearAllocationInfo(l8* info, [MarshalAs(UnmanagedType.U1)] bool clearNext)
+    internal static unsafe void ClearAllocationInfo(ReferenceBlock* info, [MarshalAs(UnmanagedType.U1)] bool clearNext)
     {
         *(int*)info = 0;
         *(int*)((byte*)info + 4) = 0;
@@ -866,7 +829,7 @@ internal partial class Module1
         *(int*)((byte*)info + 68) = 0;
     }
 
-    internal static unsafe l8* InitAllocationInfo(l8* info)
+    internal static unsafe ReferenceBlock* InitAllocationInfo(ReferenceBlock* info)
     {
         ClearAllocationInfo(info, true);
         return info;
@@ -876,7 +839,7 @@ internal partial class Module1
     /// Each overload copies the native pointers a record type owns into its own slots.
     /// FreeAllocationList can then release them later, once the element has been consumed.
     /// </summary>
-    internal static unsafe l8* InitAllocationInfo(l8* info, lz* source)
+    internal static unsafe ReferenceBlock* InitAllocationInfo(ReferenceBlock* info, LineRecord* source)
     {
         ClearAllocationInfo(info, true);
         *(int*)info = *(int*)((byte*)source + 340);
@@ -885,7 +848,7 @@ internal partial class Module1
         return info;
     }
 
-    internal static unsafe l8* InitAllocationInfo(l8* info, l1* source)
+    internal static unsafe ReferenceBlock* InitAllocationInfo(ReferenceBlock* info, MLineRecord* source)
     {
         ClearAllocationInfo(info, true);
         *(int*)((byte*)info + 8) = *(int*)((byte*)source + 280);
@@ -894,7 +857,7 @@ internal partial class Module1
         return info;
     }
 
-    internal static unsafe l8* InitAllocationInfo(l8* info, l4* source)
+    internal static unsafe ReferenceBlock* InitAllocationInfo(ReferenceBlock* info, SplineRecord* source)
     {
         ClearAllocationInfo(info, true);
         *(int*)((byte*)info + 20) = *(int*)((byte*)source + 304);
@@ -903,7 +866,7 @@ internal partial class Module1
         return info;
     }
 
-    internal static unsafe l8* InitAllocationInfo(l8* info, lq* source)
+    internal static unsafe ReferenceBlock* InitAllocationInfo(ReferenceBlock* info, TextRecord* source)
     {
         ClearAllocationInfo(info, true);
         *(int*)((byte*)info + 28) = *(int*)((byte*)source + 276);
@@ -911,14 +874,14 @@ internal partial class Module1
         return info;
     }
 
-    internal static unsafe l8* InitAllocationInfo(l8* info, l5* source)
+    internal static unsafe ReferenceBlock* InitAllocationInfo(ReferenceBlock* info, DimensionRecord* source)
     {
         ClearAllocationInfo(info, true);
         *(int*)((byte*)info + 36) = *(int*)((byte*)source + 168);
         return info;
     }
 
-    internal static unsafe l8* InitAllocationInfo(l8* info, lv* source)
+    internal static unsafe ReferenceBlock* InitAllocationInfo(ReferenceBlock* info, FillRecord* source)
     {
         ClearAllocationInfo(info, true);
         *(int*)((byte*)info + 40) = *(int*)((byte*)source + 528);
@@ -926,7 +889,7 @@ internal partial class Module1
         return info;
     }
 
-    internal static unsafe l8* InitAllocationInfo(l8* info, lr* source)
+    internal static unsafe ReferenceBlock* InitAllocationInfo(ReferenceBlock* info, MultiEdgeRecord* source)
     {
         ClearAllocationInfo(info, true);
         *(int*)((byte*)info + 52) = *(int*)((byte*)source + 276);
@@ -935,28 +898,28 @@ internal partial class Module1
         return info;
     }
 
-    internal static unsafe l8* InitAllocationInfo(l8* info, ls* source)
+    internal static unsafe ReferenceBlock* InitAllocationInfo(ReferenceBlock* info, ImageRecord* source)
     {
         ClearAllocationInfo(info, true);
         *(int*)((byte*)info + 60) = *(int*)((byte*)source + 348);
         return info;
     }
 
-    internal static unsafe l8* InitAllocationInfo(l8* info, l3* source)
+    internal static unsafe ReferenceBlock* InitAllocationInfo(ReferenceBlock* info, ArcRecord* source)
     {
         ClearAllocationInfo(info, true);
         *(int*)((byte*)info + 64) = *(int*)((byte*)source + 368);
         return info;
     }
 
-    internal static unsafe l8* InitAllocationInfo(l8* info, l2* source)
+    internal static unsafe ReferenceBlock* InitAllocationInfo(ReferenceBlock* info, EllipseRecord* source)
     {
         ClearAllocationInfo(info, true);
         *(int*)((byte*)info + 64) = *(int*)((byte*)source + 376);
         return info;
     }
 
-    internal static unsafe l8* InitAllocationInfo(l8* info, lk* source)
+    internal static unsafe ReferenceBlock* InitAllocationInfo(ReferenceBlock* info, EdgeStyleRecord* source)
     {
         ClearAllocationInfo(info, true);
         *(int*)((byte*)info + 4) = *(int*)((byte*)source + 16);
@@ -966,31 +929,31 @@ internal partial class Module1
     /// <summary>
     /// These element types own no separately allocated buffers, so only the reset is needed.
     /// </summary>
-    internal static unsafe l8* InitAllocationInfo(l8* info, lw* source)
+    internal static unsafe ReferenceBlock* InitAllocationInfo(ReferenceBlock* info, LayerRecord* source)
     {
         ClearAllocationInfo(info, true);
         return info;
     }
 
-    internal static unsafe l8* InitAllocationInfo(l8* info, l0* source)
+    internal static unsafe ReferenceBlock* InitAllocationInfo(ReferenceBlock* info, XLineRecord* source)
     {
         ClearAllocationInfo(info, true);
         return info;
     }
 
-    internal static unsafe l8* InitAllocationInfo(l8* info, ly* source)
+    internal static unsafe ReferenceBlock* InitAllocationInfo(ReferenceBlock* info, XPointRecord* source)
     {
         ClearAllocationInfo(info, true);
         return info;
     }
 
-    internal static unsafe l8* InitAllocationInfo(l8* info, lx* source)
+    internal static unsafe ReferenceBlock* InitAllocationInfo(ReferenceBlock* info, GroupRecord* source)
     {
         ClearAllocationInfo(info, true);
         return info;
     }
 
-    internal static unsafe l8* InitAllocationInfo(l8* info, lo* source)
+    internal static unsafe ReferenceBlock* InitAllocationInfo(ReferenceBlock* info, InsertRecord* source)
     {
         ClearAllocationInfo(info, true);
         *(int*)((byte*)info + 68) = *(int*)((byte*)source + 280);
@@ -1001,35 +964,35 @@ internal partial class Module1
     /// Hands ownership of the buffer to the caller and clears the field, so FreeCharBuffer then
     /// frees nothing.
     /// </summary>
-    internal static unsafe sbyte* DetachCharBuffer(mc* buffer)
+    internal static unsafe sbyte* DetachCharBuffer(AnsiBuffer* buffer)
     {
         int pointer = *(int*)buffer;
         *(int*)buffer = 0;
         return (sbyte*)pointer;
     }
 
-    internal static unsafe sbyte* GetCharBuffer(mc* buffer)
+    internal static unsafe sbyte* GetCharBuffer(AnsiBuffer* buffer)
     {
         return (sbyte*)(*(int*)buffer);
     }
 
-    internal static unsafe void FreeCharBuffer(mc* buffer)
+    internal static unsafe void FreeCharBuffer(AnsiBuffer* buffer)
     {
         FreeArray((void*)(*(int*)buffer));
     }
 
-    internal static unsafe mc* CreateCharBuffer(mc* buffer, uint size)
+    internal static unsafe AnsiBuffer* CreateCharBuffer(AnsiBuffer* buffer, uint size)
     {
         *(int*)buffer = (int)AllocateArray(size);
         return buffer;
     }
 
-    internal static unsafe char* GetWideCharBuffer(md* buffer)
+    internal static unsafe char* GetWideCharBuffer(WideBuffer* buffer)
     {
         return (char*)(*(int*)buffer);
     }
 
-    internal static unsafe void FreeWideCharBuffer(md* buffer)
+    internal static unsafe void FreeWideCharBuffer(WideBuffer* buffer)
     {
         FreeArray((void*)(*(int*)buffer));
     }
@@ -1038,7 +1001,7 @@ internal partial class Module1
     /// The count is in characters, so it is doubled into bytes. Counts above int.MaxValue saturate
     /// to uint.MaxValue instead of wrapping to a small size.
     /// </summary>
-    internal static unsafe md* CreateWideCharBuffer(md* buffer, uint count)
+    internal static unsafe WideBuffer* CreateWideCharBuffer(WideBuffer* buffer, uint count)
     {
         uint size;
         if (count <= 2147483647u)
@@ -1056,7 +1019,7 @@ internal partial class Module1
     /// <summary>
     /// The text is read up to its first null byte. A null pointer gives null, not an empty string.
     /// </summary>
-    internal static unsafe string ToManagedString(me* text)
+    internal static unsafe string ToManagedString(TextField* text)
     {
         if (text == null)
         {
@@ -1090,7 +1053,7 @@ internal partial class Module1
         return a(text, (uint)length);
     }
 
-    internal static unsafe string ToManagedString(km context, sbyte* text)
+    internal static unsafe string ToManagedString(OwnerTag context, sbyte* text)
     {
         if (text == null)
         {
@@ -1108,7 +1071,7 @@ internal partial class Module1
     /// <summary>
     /// Starts with 1 in the first field and zero in the other two.
     /// </summary>
-    internal static unsafe void InitDescriptor(mr* descriptor)
+    internal static unsafe void InitDescriptor(StateTriple* descriptor)
     {
         *(int*)descriptor = 1;
         *(int*)((byte*)descriptor + 4) = 0;
@@ -1129,11 +1092,11 @@ internal partial class Module1
     {
         if (oy != null)
         {
-            l8* next;
+            ReferenceBlock* next;
             do
             {
                 b(oy);
-                next = (l8*)(*(int*)((byte*)oy + 72));
+                next = (ReferenceBlock*)(*(int*)((byte*)oy + 72));
                 FreeSized((void*)oy, 76u);
                 oy = next;
             }
@@ -1146,7 +1109,7 @@ internal partial class Module1
     /// Buffers from the previous conversion are released first. The native side must therefore be
     /// done with the last result before asking for the next.
     /// </summary>
-    internal static unsafe ki ConvertToken(kj* tokenType, mb** tokenData)
+    internal static unsafe ConvertResult ConvertToken(TokenHeader* tokenType, TokenData** tokenData)
     {
         FreeAllocationList();
         try
@@ -1156,7 +1119,7 @@ internal partial class Module1
         catch (Exception ex)
         {
             MessageBox.Show(ex.Message, "Błąd", MessageBoxButtons.OK, MessageBoxIcon.Hand);
-            return (ki)ConversionFailedResult;
+            return (ConvertResult)ConversionFailedResult;
         }
     }
 

@@ -10,7 +10,7 @@ namespace ImpCad_CLR.Example;
 internal static unsafe class Program
 {
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    private delegate void HostCallback(Module1.ho* token, Module1.i4* data);
+    private delegate void HostCallback(Module1.TokenHeader* token, Module1.TokenData* data);
 
     private static void Main()
     {
@@ -31,9 +31,9 @@ internal static unsafe class Program
         {
             Globals.Tokens.Enqueue(item);
         }
-        Module1.ho header;
-        Module1.i4* data;
-        while (global::Module1.ConvertToken(&header, &data) == global::Module1.ki.TokenConverted)
+        Module1.TokenHeader header;
+        Module1.TokenData* data;
+        while (global::Module1.ConvertToken(&header, &data) == global::Module1.ConvertResult.TokenConverted)
         {
             ReadRecord(&header, data);
         }
@@ -66,14 +66,14 @@ internal static unsafe class Program
     /// <summary>
     /// What the host does with a record: reads it by its kind, here back through the library's readers.
     /// </summary>
-    private static void ReadRecord(Module1.ho* token, Module1.i4* data)
+    private static void ReadRecord(Module1.TokenHeader* token, Module1.TokenData* data)
     {
         byte* record = (byte*)data;
         switch (*(int*)token)
         {
             case 4:
                 var layer = new IER_LAYER();
-                Module1.ToManaged(layer, (Module1.kn*)data);
+                Module1.ToManaged(layer, (Module1.LayerRecord*)data);
                 Console.WriteLine($"layer {layer.m_nIdent} \"{layer.m_szName}\" colour {layer.colorNumber}");
                 break;
             case 6:
@@ -83,21 +83,21 @@ internal static unsafe class Program
                 {
                     points.Append($" ({next[2 * i]}, {next[2 * i + 1]})");
                 }
-                Console.WriteLine($"line {*(int*)(record + 4)} \"{Module1.ToManagedString((Module1.k8*)(record + 20))}\" on layer {*(int*)(record + 8)}: {points}");
+                Console.WriteLine($"line {*(int*)(record + 4)} \"{Module1.ToManagedString((Module1.TextField*)(record + 20))}\" on layer {*(int*)(record + 8)}: {points}");
                 break;
             case 15:
                 var text = new IER_TEXT();
-                Module1.ToManaged(text, (Module1.jr*)data);
+                Module1.ToManaged(text, (Module1.TextRecord*)data);
                 Console.WriteLine($"text {text.m_nIdent} \"{text.m_szName}\": {string.Join(" / ", Array.ConvertAll(text.m_pText, l => l.m_pText))}");
                 break;
             case 17:
                 var fill = new IER_FILL();
-                Module1.ToManaged(fill, (Module1.i8*)data, null);
+                Module1.ToManaged(fill, (Module1.FillRecord*)data, null);
                 Console.WriteLine($"fill {fill.m_nIdent} \"{fill.m_szName}\": {string.Join(" ", Array.ConvertAll(fill.m_pLines, l => $"({l.m_ptBeg.x}, {l.m_ptBeg.y})-({l.m_ptEnd.x}, {l.m_ptEnd.y})"))}");
                 break;
             case 24:
                 var style = new IER_EDGE_STYLE();
-                Module1.ToManaged(style, (Module1.kh*)data);
+                Module1.ToManaged(style, (Module1.EdgeStyleRecord*)data);
                 Console.WriteLine($"edge style {style.m_identStylu}: segments {string.Join(" ", style.m_lSegment)}");
                 break;
         }

@@ -9,223 +9,198 @@ internal partial class Module1
 {
     // Token header: the record kind.
     [StructLayout(LayoutKind.Sequential, Size = 4)]
-    internal struct ho
+    internal struct TokenHeader
     {
     }
 
     // Data block: room for the largest record (a union of them all).
     [StructLayout(LayoutKind.Sequential, Size = 1424)]
-    internal struct i4
+    internal struct TokenData
     {
     }
 
     // Reference block: the native pointers one record owns, next block at 72.
     [StructLayout(LayoutKind.Sequential, Size = 76)]
-    internal struct jg
+    internal struct ReferenceBlock
     {
     }
 
-    // Edge.
     [StructLayout(LayoutKind.Sequential, Size = 24)]
-    internal struct js
+    internal struct EdgeRecord
     {
     }
 
-    // Font.
     [StructLayout(LayoutKind.Sequential, Size = 312)]
-    internal struct jp
+    internal struct FontRecord
     {
     }
 
-    // Text line.
     [StructLayout(LayoutKind.Sequential, Size = 360)]
-    internal struct h4
+    internal struct TextLineRecord
     {
     }
 
-    // Text.
     [StructLayout(LayoutKind.Sequential, Size = 300)]
-    internal struct jr
+    internal struct TextRecord
     {
     }
 
-    // Fill.
     [StructLayout(LayoutKind.Sequential, Size = 588)]
-    internal struct i8
+    internal struct FillRecord
     {
     }
 
-    // Fill line.
     [StructLayout(LayoutKind.Sequential, Size = 64)]
-    internal struct ka
+    internal struct FillLineRecord
     {
     }
 
-    // Fill object.
     [StructLayout(LayoutKind.Sequential, Size = 288)]
-    internal struct j7
+    internal struct FillObjectRecord
     {
     }
 
-    // Project.
     [StructLayout(LayoutKind.Sequential, Size = 1424)]
-    internal struct ko
+    internal struct ProjectRecord
     {
     }
 
-    // Layer.
     [StructLayout(LayoutKind.Sequential, Size = 280)]
-    internal struct kn
+    internal struct LayerRecord
     {
     }
 
-    // Group.
     [StructLayout(LayoutKind.Sequential, Size = 272)]
-    internal struct ki
+    internal struct GroupRecord
     {
     }
 
     // Line as read, next points inline.
     [StructLayout(LayoutKind.Sequential, Size = 376)]
-    internal struct kt
+    internal struct InlineLineRecord
     {
     }
 
     // Line as written, next points behind pointers.
     [StructLayout(LayoutKind.Sequential, Size = 364)]
-    internal struct kk
+    internal struct LineRecord
     {
     }
 
-    // Multi-line.
     [StructLayout(LayoutKind.Sequential, Size = 316)]
-    internal struct j4
+    internal struct MLineRecord
     {
     }
 
-    // Ellipse.
     [StructLayout(LayoutKind.Sequential, Size = 380)]
-    internal struct ks
+    internal struct EllipseRecord
     {
     }
 
-    // Arc.
     [StructLayout(LayoutKind.Sequential, Size = 372)]
-    internal struct jj
+    internal struct ArcRecord
     {
     }
 
-    // Spline.
     [StructLayout(LayoutKind.Sequential, Size = 340)]
-    internal struct j9
+    internal struct SplineRecord
     {
     }
 
-    // Dimension.
     [StructLayout(LayoutKind.Sequential, Size = 176)]
-    internal struct kz
+    internal struct DimensionRecord
     {
     }
 
     // Construction line.
     [StructLayout(LayoutKind.Sequential, Size = 336)]
-    internal struct kx
+    internal struct XLineRecord
     {
     }
 
     // Construction point.
     [StructLayout(LayoutKind.Sequential, Size = 320)]
-    internal struct kl
+    internal struct XPointRecord
     {
     }
 
-    // Multi-edge.
     [StructLayout(LayoutKind.Sequential, Size = 296)]
-    internal struct k5
+    internal struct MultiEdgeRecord
     {
     }
 
-    // Image.
     [StructLayout(LayoutKind.Sequential, Size = 356)]
-    internal struct kw
+    internal struct ImageRecord
     {
     }
 
-    // Insert.
     [StructLayout(LayoutKind.Sequential, Size = 288)]
-    internal struct km
+    internal struct InsertRecord
     {
     }
 
-    // Edge style.
     [StructLayout(LayoutKind.Sequential, Size = 20)]
-    internal struct kh
+    internal struct EdgeStyleRecord
     {
     }
 
     // 2D point.
     [StructLayout(LayoutKind.Sequential, Size = 16)]
-    internal struct k6
+    internal struct PointRecord
     {
     }
 
     // 3D point (axis).
     [StructLayout(LayoutKind.Sequential, Size = 24)]
-    internal struct k7
+    internal struct Point3DRecord
     {
     }
 
     // Fixed ANSI text field.
     [StructLayout(LayoutKind.Sequential, Size = 256)]
-    internal struct k8
+    internal struct TextField
     {
     }
 
-    // State triple.
     [StructLayout(LayoutKind.Sequential, Size = 12)]
-    internal struct h5
+    internal struct StateTriple
     {
     }
 
     // ANSI text buffer holder.
     [StructLayout(LayoutKind.Sequential, Size = 4)]
-    internal struct i5
+    internal struct AnsiBuffer
     {
     }
 
     // Wide text buffer holder.
     [StructLayout(LayoutKind.Sequential, Size = 4)]
-    internal struct i6
+    internal struct WideBuffer
     {
     }
 
-    // Ident.
     [StructLayout(LayoutKind.Sequential, Size = 4)]
-    internal struct iy
+    internal struct Ident
     {
     }
 
-    // Ident.
     [StructLayout(LayoutKind.Sequential, Size = 4)]
-    internal struct iz
+    internal struct IdentSource
     {
     }
 
-    // Native object.
     [StructLayout(LayoutKind.Sequential, Size = 4)]
-    internal struct ia
+    internal struct NativeObject
     {
     }
 
-    // Owner tag.
     [StructLayout(LayoutKind.Sequential, Size = 1)]
-    internal struct h2
+    internal struct OwnerTag
     {
     }
 
-    // Native exception.
     [StructLayout(LayoutKind.Sequential, Size = 12)]
-    internal struct kj
+    internal struct NativeException
     {
     }
 }

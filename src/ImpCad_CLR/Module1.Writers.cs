@@ -12,7 +12,7 @@ internal partial class Module1
     /// <summary>
     /// Head of the list of reference blocks, newest first; FreeAllocations frees it.
     /// </summary>
-    internal unsafe static jg* oy;
+    internal unsafe static ReferenceBlock* oy;
 
     internal static bool ph;
 
@@ -41,7 +41,7 @@ internal partial class Module1
     internal unsafe static string a(sbyte* text, uint length)
     {
         uint wideLength = GetWideLength(text, length);
-        i6 buffer;
+        WideBuffer buffer;
         Allocate(&buffer, wideLength);
         try
         {
@@ -57,7 +57,7 @@ internal partial class Module1
     /// <summary>
     /// A string to null-terminated ANSI text in a new buffer, which the caller frees or detaches.
     /// </summary>
-    internal unsafe static i5* a(i5* buffer, string text)
+    internal unsafe static AnsiBuffer* a(AnsiBuffer* buffer, string text)
     {
         fixed (char* wide = text)
         {
@@ -72,17 +72,17 @@ internal partial class Module1
     /// <summary>
     /// Fills an empty char[256] field; a null string leaves it empty.
     /// </summary>
-    internal unsafe static void a(k8* target, string text)
+    internal unsafe static void a(TextField* target, string text)
     {
         if (text != null)
         {
-            i5 buffer;
+            AnsiBuffer buffer;
             CopyIfEmpty((sbyte*)target, 256u, Get(a(&buffer, text)));
             Free(&buffer);
         }
     }
 
-    internal unsafe static void a(js* target, IE_TYPES.IER_EDGE edge)
+    internal unsafe static void a(EdgeRecord* target, IE_TYPES.IER_EDGE edge)
     {
         *(ushort*)target = (ushort)((edge.m_edgeStyle & 0xF) | ((int)edge.m_typWidth & 7) << 4 | ((int)edge.m_capStyle & 7) << 7);
         SetMiterLimit(target, edge.m_miterLimit);
@@ -91,67 +91,67 @@ internal partial class Module1
         *(double*)((byte*)target + 8) = edge.m_dblWidth;
     }
 
-    internal unsafe static void a(ko* target, IE_TYPES.IER_PROJECT project)
+    internal unsafe static void a(ProjectRecord* target, IE_TYPES.IER_PROJECT project)
     {
         *(int*)target = 4;
-        a((k8*)((byte*)target + 4), project.m_szName);
-        a((k8*)((byte*)target + 260), project.m_szAcadVer);
-        a((k8*)((byte*)target + 516), project.m_szCodePage);
-        a((k8*)((byte*)target + 772), project.m_szCLayer);
-        ToNative((k6*)((byte*)target + 1032), project.m_nExtMin);
-        ToNative((k6*)((byte*)target + 1048), project.m_nExtMax);
-        ToNative((k6*)((byte*)target + 1064), project.m_nLimMin);
-        ToNative((k6*)((byte*)target + 1080), project.m_nLimMax);
-        ToNative((k6*)((byte*)target + 1096), project.m_nUCSXDir);
-        ToNative((k6*)((byte*)target + 1112), project.m_nUCSYDir);
+        a((TextField*)((byte*)target + 4), project.m_szName);
+        a((TextField*)((byte*)target + 260), project.m_szAcadVer);
+        a((TextField*)((byte*)target + 516), project.m_szCodePage);
+        a((TextField*)((byte*)target + 772), project.m_szCLayer);
+        ToNative((PointRecord*)((byte*)target + 1032), project.m_nExtMin);
+        ToNative((PointRecord*)((byte*)target + 1048), project.m_nExtMax);
+        ToNative((PointRecord*)((byte*)target + 1064), project.m_nLimMin);
+        ToNative((PointRecord*)((byte*)target + 1080), project.m_nLimMax);
+        ToNative((PointRecord*)((byte*)target + 1096), project.m_nUCSXDir);
+        ToNative((PointRecord*)((byte*)target + 1112), project.m_nUCSYDir);
         SetBackColor(target, project.m_rgbBackColor);
-        a((k8*)((byte*)target + 1132), project.m_szDrawingUnit);
-        ToNative((k6*)((byte*)target + 1392), project.m_rogWidoku1);
-        ToNative((k6*)((byte*)target + 1408), project.m_rogWidoku2);
+        a((TextField*)((byte*)target + 1132), project.m_szDrawingUnit);
+        ToNative((PointRecord*)((byte*)target + 1392), project.m_rogWidoku1);
+        ToNative((PointRecord*)((byte*)target + 1408), project.m_rogWidoku2);
     }
 
-    internal unsafe static void a(kn* target, IE_TYPES.IER_LAYER layer, jg** references)
+    internal unsafe static void a(LayerRecord* target, IE_TYPES.IER_LAYER layer, ReferenceBlock** references)
     {
         *(int*)target = 4;
         *(int*)((byte*)target + 4) = layer.m_nIdent;
-        a((k8*)((byte*)target + 8), layer.m_szName);
+        a((TextField*)((byte*)target + 8), layer.m_szName);
         *(int*)((byte*)target + 264) = layer.flags;
         *(int*)((byte*)target + 268) = layer.colorNumber;
         *(int*)((byte*)target + 272) = layer.noplot;
         *(int*)((byte*)target + 276) = layer.m_bNieprzezroczysta ? 1 : 0;
-        AddReferences(InitReferences((jg*)Allocate(76u), target), references);
+        AddReferences(InitReferences((ReferenceBlock*)Allocate(76u), target), references);
     }
 
-    internal unsafe static void a(ki* target, IE_TYPES.IER_GROUP group, jg** references)
+    internal unsafe static void a(GroupRecord* target, IE_TYPES.IER_GROUP group, ReferenceBlock** references)
     {
         *(int*)target = 1;
         *(int*)((byte*)target + 4) = group.m_nIdent;
         *(int*)((byte*)target + 8) = group.m_nIdLayer;
         *(int*)((byte*)target + 12) = group.m_nIdGroup;
-        a((k8*)((byte*)target + 16), group.m_szName);
-        AddReferences(InitReferences((jg*)Allocate(76u), target), references);
+        a((TextField*)((byte*)target + 16), group.m_szName);
+        AddReferences(InitReferences((ReferenceBlock*)Allocate(76u), target), references);
     }
 
     /// <summary>
     /// The line as the host reads it: the next points and the bulges behind pointers (the point
     /// count at 336), closed at 348, height at 352 and the axis at 360.
     /// </summary>
-    internal unsafe static void a(kk* target, IE_TYPES.IER_LINE line, jg** references, [MarshalAs(UnmanagedType.U1)] bool allocate)
+    internal unsafe static void a(LineRecord* target, IE_TYPES.IER_LINE line, ReferenceBlock** references, [MarshalAs(UnmanagedType.U1)] bool allocate)
     {
         WriteHeader((byte*)target, 2, line);
-        a((js*)((byte*)target + 280), line.m_Edge);
-        ToNative((k6*)((byte*)target + 304), line.m_ptBeg);
-        ToNative((k6*)((byte*)target + 320), line.m_ptEnd);
+        a((EdgeRecord*)((byte*)target + 280), line.m_Edge);
+        ToNative((PointRecord*)((byte*)target + 304), line.m_ptBeg);
+        ToNative((PointRecord*)((byte*)target + 320), line.m_ptEnd);
         *(int*)((byte*)target + 336) = line.m_pNextPt?.Length ?? 0;
-        *(k6**)((byte*)target + 340) = ToNative(line.m_pNextPt);
+        *(PointRecord**)((byte*)target + 340) = ToNative(line.m_pNextPt);
         *(double**)((byte*)target + 344) = ToNative(line.m_pBulge);
         *(int*)((byte*)target + 348) = line.m_bClosed;
         *(double*)((byte*)target + 352) = line.m_dHeight;
-        *(k7**)((byte*)target + 360) = CreateAxis(line.m_zAxis);
-        AddReferences(InitReferences((jg*)Allocate(76u), target), references);
+        *(Point3DRecord**)((byte*)target + 360) = CreateAxis(line.m_zAxis);
+        AddReferences(InitReferences((ReferenceBlock*)Allocate(76u), target), references);
     }
 
-    internal unsafe static void a(j4* target, IE_TYPES.IER_MLINE mline, jg** references)
+    internal unsafe static void a(MLineRecord* target, IE_TYPES.IER_MLINE mline, ReferenceBlock** references)
     {
         WriteHeader((byte*)target, 1, mline);
         *(double**)((byte*)target + 276) = ToNative(mline.m_pVertices);
@@ -159,74 +159,74 @@ internal partial class Module1
         *(int*)((byte*)target + 284) = mline.m_pSegments?.Length ?? 0;
         *(double**)((byte*)target + 288) = ToNative(mline.m_pElements);
         SetColor(target, mline.m_rgbColor);
-        AddReferences(InitReferences((jg*)Allocate(76u), target), references);
+        AddReferences(InitReferences((ReferenceBlock*)Allocate(76u), target), references);
     }
 
-    internal unsafe static void a(ks* target, IE_TYPES.IER_ELLIPSE ellipse, jg** references)
+    internal unsafe static void a(EllipseRecord* target, IE_TYPES.IER_ELLIPSE ellipse, ReferenceBlock** references)
     {
         WriteHeader((byte*)target, 3, ellipse);
-        a((js*)((byte*)target + 280), ellipse.m_Edge);
-        ToNative((k6*)((byte*)target + 304), ellipse.m_ptC);
-        ToNative((k6*)((byte*)target + 320), ellipse.m_ptStart);
-        ToNative((k6*)((byte*)target + 336), ellipse.m_ptEnd);
+        a((EdgeRecord*)((byte*)target + 280), ellipse.m_Edge);
+        ToNative((PointRecord*)((byte*)target + 304), ellipse.m_ptC);
+        ToNative((PointRecord*)((byte*)target + 320), ellipse.m_ptStart);
+        ToNative((PointRecord*)((byte*)target + 336), ellipse.m_ptEnd);
         *(double*)((byte*)target + 352) = ellipse.m_dHeight;
         *(double*)((byte*)target + 360) = ellipse.m_angleStart;
         *(double*)((byte*)target + 368) = ellipse.m_angleEnd;
-        *(k7**)((byte*)target + 376) = CreateAxis(ellipse.m_zAxis);
-        AddReferences(InitReferences((jg*)Allocate(76u), target), references);
+        *(Point3DRecord**)((byte*)target + 376) = CreateAxis(ellipse.m_zAxis);
+        AddReferences(InitReferences((ReferenceBlock*)Allocate(76u), target), references);
     }
 
-    internal unsafe static void a(jj* target, IE_TYPES.IER_ARC arc, jg** references)
+    internal unsafe static void a(ArcRecord* target, IE_TYPES.IER_ARC arc, ReferenceBlock** references)
     {
         WriteHeader((byte*)target, 2, arc);
-        a((js*)((byte*)target + 280), arc.m_Edge);
-        ToNative((k6*)((byte*)target + 304), arc.m_ptC);
-        ToNative((k6*)((byte*)target + 320), arc.m_ptBeg);
-        ToNative((k6*)((byte*)target + 336), arc.m_ptEnd);
+        a((EdgeRecord*)((byte*)target + 280), arc.m_Edge);
+        ToNative((PointRecord*)((byte*)target + 304), arc.m_ptC);
+        ToNative((PointRecord*)((byte*)target + 320), arc.m_ptBeg);
+        ToNative((PointRecord*)((byte*)target + 336), arc.m_ptEnd);
         *(int*)((byte*)target + 352) = arc.m_bClosedByChord;
         *(int*)((byte*)target + 356) = arc.m_bClosedByRadius;
         *(double*)((byte*)target + 360) = arc.m_dHeight;
-        *(k7**)((byte*)target + 368) = CreateAxis(arc.m_zAxis);
-        AddReferences(InitReferences((jg*)Allocate(76u), target), references);
+        *(Point3DRecord**)((byte*)target + 368) = CreateAxis(arc.m_zAxis);
+        AddReferences(InitReferences((ReferenceBlock*)Allocate(76u), target), references);
     }
 
-    internal unsafe static void a(j9* target, IE_TYPES.IER_SPLINE spline, jg** references, [MarshalAs(UnmanagedType.U1)] bool allocate)
+    internal unsafe static void a(SplineRecord* target, IE_TYPES.IER_SPLINE spline, ReferenceBlock** references, [MarshalAs(UnmanagedType.U1)] bool allocate)
     {
         WriteHeader((byte*)target, 1, spline);
-        a((js*)((byte*)target + 280), spline.m_Edge);
+        a((EdgeRecord*)((byte*)target + 280), spline.m_Edge);
         *(double**)((byte*)target + 304) = ToNative(spline.m_pControlPoints);
         *(double**)((byte*)target + 308) = ToNative(spline.m_pKnots);
         *(int*)((byte*)target + 312) = spline.m_pKnots?.Length ?? 0;
-        *(k7**)((byte*)target + 336) = CreateAxis(spline.m_zAxis);
-        AddReferences(InitReferences((jg*)Allocate(76u), target), references);
+        *(Point3DRecord**)((byte*)target + 336) = CreateAxis(spline.m_zAxis);
+        AddReferences(InitReferences((ReferenceBlock*)Allocate(76u), target), references);
     }
 
     /// <summary>
     /// The text lines go into a new array of 360-byte records, each text detached into its line.
     /// </summary>
-    internal unsafe static void a(jr* target, IE_TYPES.IER_TEXT text, jg** references, [MarshalAs(UnmanagedType.U1)] bool allocate)
+    internal unsafe static void a(TextRecord* target, IE_TYPES.IER_TEXT text, ReferenceBlock** references, [MarshalAs(UnmanagedType.U1)] bool allocate)
     {
         *(int*)target = 1;
         *(int*)((byte*)target + 4) = text.m_nIdent;
         *(int*)((byte*)target + 8) = text.m_nIdLayer;
         *(int*)((byte*)target + 12) = text.m_nIdGroup;
-        a((k8*)((byte*)target + 16), text.m_szName);
+        a((TextField*)((byte*)target + 16), text.m_szName);
         *(int*)((byte*)target + 272) = text.m_nIdFill;
         int count = text.m_pText?.Length ?? 0;
         byte* lines = count > 0 ? (byte*)Clear(AllocateArray((uint)(count * 360)), (uint)(count * 360)) : null;
         for (int i = 0; i < count; i++)
         {
-            ToNative((h4*)(lines + i * 360), text.m_pText[i]);
+            ToNative((TextLineRecord*)(lines + i * 360), text.m_pText[i]);
         }
         *(byte**)((byte*)target + 276) = lines;
         *(int*)((byte*)target + 280) = count;
         *(int*)((byte*)target + 288) = text.m_nVertAlignment;
         *(int*)((byte*)target + 292) = text.m_nHorzAlignment;
         *(int*)((byte*)target + 296) = (int)text.m_nMultiline;
-        AddReferences(InitReferences((jg*)Allocate(76u), target), references);
+        AddReferences(InitReferences((ReferenceBlock*)Allocate(76u), target), references);
     }
 
-    internal unsafe static void a(kz* target, IE_TYPES.IER_DIM dimension, jg** references)
+    internal unsafe static void a(DimensionRecord* target, IE_TYPES.IER_DIM dimension, ReferenceBlock** references)
     {
         *(int*)target = 1;
         *(int*)((byte*)target + 4) = dimension.m_nIdent;
@@ -235,26 +235,26 @@ internal partial class Module1
         *(int*)((byte*)target + 16) = dimension.m_nIdFill;
         *(double**)((byte*)target + 168) = ToNative(dimension.m_pPoints);
         *(int*)((byte*)target + 172) = dimension.m_pPoints?.Length ?? 0;
-        AddReferences(InitReferences((jg*)Allocate(76u), target), references);
+        AddReferences(InitReferences((ReferenceBlock*)Allocate(76u), target), references);
     }
 
     /// <summary>
     /// The fill lines go into a new array of 64-byte records and the fill object, if any, into a
     /// new 288-byte record. The background flag is stored inverted, as ToManaged reads it.
     /// </summary>
-    internal unsafe static void a(i8* target, IE_TYPES.IER_FILL fill, jg** references)
+    internal unsafe static void a(FillRecord* target, IE_TYPES.IER_FILL fill, ReferenceBlock** references)
     {
         *(int*)target = 4;
         *(int*)((byte*)target + 4) = fill.m_nIdent;
         *(int*)((byte*)target + 8) = fill.m_nIdLayer;
         *(int*)((byte*)target + 12) = fill.m_nIdGroup;
-        a((k8*)((byte*)target + 16), fill.m_szName);
-        a((k8*)((byte*)target + 272), fill.m_szStyle);
+        a((TextField*)((byte*)target + 16), fill.m_szName);
+        a((TextField*)((byte*)target + 272), fill.m_szStyle);
         int count = fill.m_pLines?.Length ?? 0;
         byte* lines = count > 0 ? (byte*)AllocateArray((uint)(count * 64)) : null;
         for (int i = 0; i < count; i++)
         {
-            ToNative((ka*)(lines + i * 64), fill.m_pLines[i]);
+            ToNative((FillLineRecord*)(lines + i * 64), fill.m_pLines[i]);
         }
         *(byte**)((byte*)target + 528) = lines;
         *(int*)((byte*)target + 532) = count;
@@ -265,39 +265,39 @@ internal partial class Module1
         *(int*)((byte*)target + 564) = fill.m_bJoined;
         *(int*)((byte*)target + 572) = fill.m_nieDopasowujKoloruDoTla ? 0 : 1;
         *((byte*)target + 576) = fill.m_przezroczystosc;
-        j7* fillObject = null;
+        FillObjectRecord* fillObject = null;
         if (fill.m_pObject != null)
         {
-            fillObject = (j7*)Clear(Allocate(288u), 288u);
+            fillObject = (FillObjectRecord*)Clear(Allocate(288u), 288u);
             *(int*)fillObject = fill.m_pObject.m_nIdent;
-            a((k8*)((byte*)fillObject + 4), fill.m_pObject.m_szName);
+            a((TextField*)((byte*)fillObject + 4), fill.m_pObject.m_szName);
             *(double*)((byte*)fillObject + 264) = fill.m_pObject.m_OffsX;
             *(double*)((byte*)fillObject + 272) = fill.m_pObject.m_OffsY;
             *(double*)((byte*)fillObject + 280) = fill.m_pObject.m_OffsX2;
         }
-        *(j7**)((byte*)target + 580) = fillObject;
+        *(FillObjectRecord**)((byte*)target + 580) = fillObject;
         *(int*)((byte*)target + 584) = fill.m_nIdentImage;
-        AddReferences(InitReferences((jg*)Allocate(76u), target), references);
+        AddReferences(InitReferences((ReferenceBlock*)Allocate(76u), target), references);
     }
 
-    internal unsafe static void a(kx* target, IE_TYPES.IER_XLINE xline, jg** references)
+    internal unsafe static void a(XLineRecord* target, IE_TYPES.IER_XLINE xline, ReferenceBlock** references)
     {
         WriteHeader((byte*)target, 1, xline);
-        a((js*)((byte*)target + 280), xline.m_Edge);
-        ToNative((k6*)((byte*)target + 304), xline.m_ptBeg);
-        ToNative((k6*)((byte*)target + 320), xline.m_ptEnd);
-        AddReferences(InitReferences((jg*)Allocate(76u), target), references);
+        a((EdgeRecord*)((byte*)target + 280), xline.m_Edge);
+        ToNative((PointRecord*)((byte*)target + 304), xline.m_ptBeg);
+        ToNative((PointRecord*)((byte*)target + 320), xline.m_ptEnd);
+        AddReferences(InitReferences((ReferenceBlock*)Allocate(76u), target), references);
     }
 
-    internal unsafe static void a(kl* target, IE_TYPES.IER_XPOINT xpoint, jg** references)
+    internal unsafe static void a(XPointRecord* target, IE_TYPES.IER_XPOINT xpoint, ReferenceBlock** references)
     {
         WriteHeader((byte*)target, 1, xpoint);
-        a((js*)((byte*)target + 280), xpoint.m_Edge);
-        ToNative((k6*)((byte*)target + 304), xpoint.m_pt);
-        AddReferences(InitReferences((jg*)Allocate(76u), target), references);
+        a((EdgeRecord*)((byte*)target + 280), xpoint.m_Edge);
+        ToNative((PointRecord*)((byte*)target + 304), xpoint.m_pt);
+        AddReferences(InitReferences((ReferenceBlock*)Allocate(76u), target), references);
     }
 
-    internal unsafe static void a(k5* target, IE_TYPES.IER_MULTI_EDGE multiEdge, jg** references)
+    internal unsafe static void a(MultiEdgeRecord* target, IE_TYPES.IER_MULTI_EDGE multiEdge, ReferenceBlock** references)
     {
         WriteHeader((byte*)target, 1, multiEdge);
         *(double**)((byte*)target + 276) = ToNative(multiEdge.m_pEdges);
@@ -305,34 +305,34 @@ internal partial class Module1
         *(double**)((byte*)target + 284) = ToNative(multiEdge.m_pPoints);
         *(double**)((byte*)target + 288) = ToNative(multiEdge.m_pWidths);
         *(int*)((byte*)target + 292) = multiEdge.m_pWidths?.Length ?? 0;
-        AddReferences(InitReferences((jg*)Allocate(76u), target), references);
+        AddReferences(InitReferences((ReferenceBlock*)Allocate(76u), target), references);
     }
 
-    internal unsafe static void a(kw* target, IE_TYPES.IER_IMAGE image, jg** references, [MarshalAs(UnmanagedType.U1)] bool allocate)
+    internal unsafe static void a(ImageRecord* target, IE_TYPES.IER_IMAGE image, ReferenceBlock** references, [MarshalAs(UnmanagedType.U1)] bool allocate)
     {
         WriteHeader((byte*)target, 1, image);
-        a((js*)((byte*)target + 280), image.m_Edge);
+        a((EdgeRecord*)((byte*)target + 280), image.m_Edge);
         *(double**)((byte*)target + 348) = ToNative(image.m_pData);
         *(int*)((byte*)target + 352) = image.m_pData?.Length ?? 0;
-        AddReferences(InitReferences((jg*)Allocate(76u), target), references);
+        AddReferences(InitReferences((ReferenceBlock*)Allocate(76u), target), references);
     }
 
-    internal unsafe static void a(kh* target, IE_TYPES.IER_EDGE_STYLE style, jg** references)
+    internal unsafe static void a(EdgeStyleRecord* target, IE_TYPES.IER_EDGE_STYLE style, ReferenceBlock** references)
     {
         *(int*)target = 1;
         *(int*)((byte*)target + 4) = style.m_identStylu;
         *(ushort*)((byte*)target + 8) = (ushort)style.m_typDlug;
         *(int*)((byte*)target + 12) = style.m_lSegment?.Length ?? 0;
         *(double**)((byte*)target + 16) = ToNative(style.m_lSegment);
-        AddReferences(InitReferences((jg*)Allocate(76u), target), references);
+        AddReferences(InitReferences((ReferenceBlock*)Allocate(76u), target), references);
     }
 
-    internal unsafe static void a(km* target, IE_TYPES.IER_INSERT insert, jg** references)
+    internal unsafe static void a(InsertRecord* target, IE_TYPES.IER_INSERT insert, ReferenceBlock** references)
     {
         WriteHeader((byte*)target, 1, insert);
         *(double**)((byte*)target + 280) = ToNative(insert.m_pAttributes);
         *(int*)((byte*)target + 284) = insert.m_pAttributes?.Length ?? 0;
-        AddReferences(InitReferences((jg*)Allocate(76u), target), references);
+        AddReferences(InitReferences((ReferenceBlock*)Allocate(76u), target), references);
     }
 
     /// <summary>
@@ -344,7 +344,7 @@ internal partial class Module1
     /// Frees what a reference block records: the text lines as ClearSymbols does, the fill object
     /// and the axis as single objects, every other slot as an array. The block itself stays.
     /// </summary>
-    internal unsafe static void b(jg* references)
+    internal unsafe static void b(ReferenceBlock* references)
     {
         int* slot = (int*)references;
         byte* lines = *(byte**)(slot + 7);
@@ -367,9 +367,9 @@ internal partial class Module1
     /// <summary>
     /// Links a block filled by InitReferences at the head of oy and hands it to the caller.
     /// </summary>
-    private unsafe static void AddReferences(jg* block, jg** references)
+    private unsafe static void AddReferences(ReferenceBlock* block, ReferenceBlock** references)
     {
-        *(jg**)((byte*)block + 72) = oy;
+        *(ReferenceBlock**)((byte*)block + 72) = oy;
         oy = block;
         *references = block;
     }
@@ -384,23 +384,23 @@ internal partial class Module1
         *(int*)(target + 8) = entity.m_nIdLayer;
         *(int*)(target + 12) = entity.m_nIdGroup;
         *(int*)(target + 16) = entity.m_nIdFill;
-        a((k8*)(target + 20), entity.m_szName);
+        a((TextField*)(target + 20), entity.m_szName);
     }
 
-    private unsafe static void ToNative(h4* target, IE_TYPES.IER_TEXT_L textLine)
+    private unsafe static void ToNative(TextLineRecord* target, IE_TYPES.IER_TEXT_L textLine)
     {
-        i5 buffer;
+        AnsiBuffer buffer;
         *(sbyte**)target = textLine.m_pText == null ? null : Detach(a(&buffer, textLine.m_pText));
-        ToNative((jp*)((byte*)target + 8), textLine.m_Font);
-        ToNative((k6*)((byte*)target + 320), textLine.m_ptBeg);
-        ToNative((k6*)((byte*)target + 336), textLine.m_ptEnd);
+        ToNative((FontRecord*)((byte*)target + 8), textLine.m_Font);
+        ToNative((PointRecord*)((byte*)target + 320), textLine.m_ptBeg);
+        ToNative((PointRecord*)((byte*)target + 336), textLine.m_ptEnd);
         *(int*)((byte*)target + 352) = textLine.m_bNewLine;
     }
 
-    private unsafe static void ToNative(jp* target, IE_TYPES.IER_FONT font)
+    private unsafe static void ToNative(FontRecord* target, IE_TYPES.IER_FONT font)
     {
         *(double*)target = font.m_dFontHeight;
-        a((k8*)((byte*)target + 8), font.m_szFontName);
+        a((TextField*)((byte*)target + 8), font.m_szFontName);
         *(int*)((byte*)target + 264) = font.m_nCharSet;
         SetColor(target, font.m_rgbColor);
         *(int*)((byte*)target + 272) = font.m_bBold;
@@ -414,13 +414,13 @@ internal partial class Module1
     /// <summary>
     /// A new native array of the points, or null for none.
     /// </summary>
-    private unsafe static k6* ToNative(IE_TYPES.IER_POINT[] points)
+    private unsafe static PointRecord* ToNative(IE_TYPES.IER_POINT[] points)
     {
         if (points == null || points.Length == 0)
         {
             return null;
         }
-        k6* target = (k6*)AllocateArray((uint)(points.Length * 16));
+        PointRecord* target = (PointRecord*)AllocateArray((uint)(points.Length * 16));
         for (int i = 0; i < points.Length; i++)
         {
             ToNative(target + i, points[i]);

@@ -37,7 +37,7 @@ internal partial class Module1
     [DllImport("VCRUNTIME140.dll", EntryPoint = "??R@YAXAAVexception@@ABV0@@Z", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static extern void Assign(kj* target, kj* source);
+    internal unsafe static extern void Assign(NativeException* target, NativeException* source);
 
     [DllImport("CORE_RL.DLL", EntryPoint = "?operator_delete@@YAXPAX@Z", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
@@ -56,7 +56,7 @@ internal partial class Module1
     [DllImport("CORE_RL.DLL", EntryPoint = "?operator_delete@@YAXPAX@Z", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static extern void Release(kj* item);
+    internal unsafe static extern void Release(NativeException* item);
 
     [DllImport("VCRUNTIME140.dll", EntryPoint = "?_log10_special@@YAOOH@Z", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
@@ -90,7 +90,7 @@ internal partial class Module1
     /// The first int is set to 1 and the next two are zeroed; any code reading this state relies on
     /// that start value.
     /// </summary>
-    internal unsafe static void Reset(h5* state)
+    internal unsafe static void Reset(StateTriple* state)
     {
         int* ptr = (int*)state;
         *ptr = 1;
@@ -98,12 +98,12 @@ internal partial class Module1
         ptr[2] = 0;
     }
 
-    internal unsafe static void DeleteItem(ia* item)
+    internal unsafe static void DeleteItem(NativeObject* item)
     {
         Delete((void*)item);
     }
 
-    internal unsafe static ia* Assign(ia* target, ia* source)
+    internal unsafe static NativeObject* Assign(NativeObject* target, NativeObject* source)
     {
         Assign((void*)target, (void*)source);
         return target;
@@ -112,7 +112,7 @@ internal partial class Module1
     /// <summary>
     /// A null source yields 0, so callers can pass an optional value without checking it first.
     /// </summary>
-    internal unsafe static void CopyValue(iy* target, iz* source)
+    internal unsafe static void CopyValue(Ident* target, IdentSource* source)
     {
         *(int*)target = ((source == null) ? 0 : (*(int*)source));
     }
@@ -170,12 +170,12 @@ internal partial class Module1
     {
         if (oy != null)
         {
-            jg* next;
+            ReferenceBlock* next;
             do
             {
                 // Each block's contents are released first, before the block itself is freed.
                 b(oy);
-                next = *(jg**)((byte*)oy + 72);
+                next = *(ReferenceBlock**)((byte*)oy + 72);
                 DeleteSized(oy, 76u);
                 oy = next;
             }
@@ -208,35 +208,35 @@ internal partial class Module1
     /// Transfers ownership of the buffer to the caller: the holder is nulled so a later Free will
     /// not release it again.
     /// </summary>
-    internal unsafe static sbyte* Detach(i5* buffer)
+    internal unsafe static sbyte* Detach(AnsiBuffer* buffer)
     {
         sbyte* text = *(sbyte**)buffer;
         *(sbyte**)buffer = null;
         return text;
     }
 
-    internal unsafe static sbyte* Get(i5* buffer)
+    internal unsafe static sbyte* Get(AnsiBuffer* buffer)
     {
         return *(sbyte**)buffer;
     }
 
-    internal unsafe static void Free(i5* buffer)
+    internal unsafe static void Free(AnsiBuffer* buffer)
     {
         DeleteArray(*(void**)buffer);
     }
 
-    internal unsafe static i5* Allocate(i5* buffer, uint size)
+    internal unsafe static AnsiBuffer* Allocate(AnsiBuffer* buffer, uint size)
     {
         *(void**)buffer = AllocateArray(size);
         return buffer;
     }
 
-    internal unsafe static char* Get(i6* buffer)
+    internal unsafe static char* Get(WideBuffer* buffer)
     {
         return *(char**)buffer;
     }
 
-    internal unsafe static void Free(i6* buffer)
+    internal unsafe static void Free(WideBuffer* buffer)
     {
         DeleteArray(*(void**)buffer);
     }
@@ -245,7 +245,7 @@ internal partial class Module1
     /// Length is in wide characters; the byte size is doubled, and lengths that would overflow when
     /// doubled saturate to uint.MaxValue. Example: 10 chars request 20 bytes.
     /// </summary>
-    internal unsafe static i6* Allocate(i6* buffer, uint length)
+    internal unsafe static WideBuffer* Allocate(WideBuffer* buffer, uint length)
     {
         uint num;
         if (length <= 2147483647u)
@@ -278,7 +278,7 @@ internal partial class Module1
         return a(text, (uint)(end - text));
     }
 
-    internal unsafe static string ToManagedString(h2 owner, sbyte* text)
+    internal unsafe static string ToManagedString(OwnerTag owner, sbyte* text)
     {
         if (text == null)
         {
@@ -295,13 +295,13 @@ internal partial class Module1
     /// <summary>
     /// Writing a colour also sets the flag byte at offset 16, marking the colour as set.
     /// </summary>
-    internal unsafe static void SetColor(js* edge, uint color)
+    internal unsafe static void SetColor(EdgeRecord* edge, uint color)
     {
         *(int*)((byte*)edge + 4) = (int)color;
         *((sbyte*)edge + 16) = 1;
     }
 
-    internal unsafe static uint GetColor(js* edge)
+    internal unsafe static uint GetColor(EdgeRecord* edge)
     {
         return (uint)(*(int*)((byte*)edge + 4));
     }
@@ -310,7 +310,7 @@ internal partial class Module1
     /// The miter limit is packed into the top 6 bits of the first ushort, clamped to 1..20.
     /// Example: 5.0 gives (4 * 65 / 20 + 1) = 14, stored as 14 &lt;&lt; 10.
     /// </summary>
-    internal unsafe static void SetMiterLimit(js* edge, double limit)
+    internal unsafe static void SetMiterLimit(EdgeRecord* edge, double limit)
     {
         if (limit < 1.0)
         {
@@ -332,7 +332,7 @@ internal partial class Module1
     /// Inverse of SetMiterLimit, but the truncation when storing loses precision. Example: stored
     /// 14 reads back (14 - 1) * 20 / 65 + 1 = 5.0, for 5.0 and 5.2 alike.
     /// </summary>
-    internal unsafe static double GetMiterLimit(js* edge)
+    internal unsafe static double GetMiterLimit(EdgeRecord* edge)
     {
         double num;
         ushort num2 = (ushort)((uint)(*(ushort*)edge) >> 10);
@@ -350,13 +350,13 @@ internal partial class Module1
     /// <summary>
     /// Setting the font colour also raises the flag byte at offset 304.
     /// </summary>
-    internal unsafe static void SetColor(jp* font, uint color)
+    internal unsafe static void SetColor(FontRecord* font, uint color)
     {
         *(int*)((byte*)font + 268) = (int)color;
         *((sbyte*)font + 304) = 1;
     }
 
-    internal unsafe static uint GetColor(jp* font)
+    internal unsafe static uint GetColor(FontRecord* font)
     {
         return (uint)(*(int*)((byte*)font + 268));
     }
@@ -364,7 +364,7 @@ internal partial class Module1
     /// <summary>
     /// Frees the line's text pointer and nulls it, so clearing twice does no double free.
     /// </summary>
-    internal unsafe static void ClearText(h4* line)
+    internal unsafe static void ClearText(TextLineRecord* line)
     {
         void* text = *(void**)line;
         if (text != null)
@@ -378,7 +378,7 @@ internal partial class Module1
     /// Each text line record is 360 bytes; the count at offset 280 bounds the loop. After freeing,
     /// the array pointer and count are reset together so the object stays consistent.
     /// </summary>
-    internal unsafe static void ClearSymbols(jr* text)
+    internal unsafe static void ClearSymbols(TextRecord* text)
     {
         if (*(byte**)((byte*)text + 276) == null)
         {
@@ -399,35 +399,35 @@ internal partial class Module1
         *(int*)((byte*)text + 280) = 0;
     }
 
-    internal unsafe static void SetColor(i8* fill, uint color)
+    internal unsafe static void SetColor(FillRecord* fill, uint color)
     {
         *(int*)((byte*)fill + 540) = (int)color;
         *((sbyte*)fill + 568) = 1;
     }
 
-    internal unsafe static uint GetColor(i8* fill)
+    internal unsafe static uint GetColor(FillRecord* fill)
     {
         return (uint)(*(int*)((byte*)fill + 540));
     }
 
-    internal unsafe static void SetColor(j4* line, uint color)
+    internal unsafe static void SetColor(MLineRecord* line, uint color)
     {
         *(int*)((byte*)line + 292) = (int)color;
         *((sbyte*)line + 312) = 1;
     }
 
-    internal unsafe static uint GetColor(j4* line)
+    internal unsafe static uint GetColor(MLineRecord* line)
     {
         return (uint)(*(int*)((byte*)line + 292));
     }
 
-    internal unsafe static void SetBackColor(ko* project, uint color)
+    internal unsafe static void SetBackColor(ProjectRecord* project, uint color)
     {
         *(int*)((byte*)project + 1128) = (int)color;
         *((sbyte*)project + 1388) = 1;
     }
 
-    internal unsafe static uint GetBackColor(ko* project)
+    internal unsafe static uint GetBackColor(ProjectRecord* project)
     {
         return (uint)(*(int*)((byte*)project + 1128));
     }
@@ -453,14 +453,14 @@ internal partial class Module1
         }
     }
 
-    internal unsafe static void ToNative(k6* target, IE_TYPES.IER_POINT point)
+    internal unsafe static void ToNative(PointRecord* target, IE_TYPES.IER_POINT point)
     {
         double* ptr = (double*)target;
         *ptr = point.x;
         ptr[1] = point.y;
     }
 
-    internal unsafe static void ToNative(k7* target, IE_TYPES.IER_POINT3D point)
+    internal unsafe static void ToNative(Point3DRecord* target, IE_TYPES.IER_POINT3D point)
     {
         double* ptr = (double*)target;
         *ptr = point.x;
@@ -472,13 +472,13 @@ internal partial class Module1
     /// A native axis is allocated only when it differs from the default (0,0,1); the default is
     /// represented by null.
     /// </summary>
-    internal unsafe static k7* CreateAxis(IE_TYPES.IER_POINT3D axis)
+    internal unsafe static Point3DRecord* CreateAxis(IE_TYPES.IER_POINT3D axis)
     {
         if ((object)axis != null)
         {
             if (axis.x != 0.0 || axis.y != 0.0 || axis.z != 1.0)
             {
-                k7* result = (k7*)Allocate(24u);
+                Point3DRecord* result = (Point3DRecord*)Allocate(24u);
                 double* ptr = (double*)result;
                 *ptr = axis.x;
                 ptr[1] = axis.y;
@@ -492,7 +492,7 @@ internal partial class Module1
     /// <summary>
     /// Mirrors CreateAxis: a null pointer or a (0,0,1) axis both become null on the managed side.
     /// </summary>
-    internal unsafe static IE_TYPES.IER_POINT3D ToManagedAxis(k7* axis)
+    internal unsafe static IE_TYPES.IER_POINT3D ToManagedAxis(Point3DRecord* axis)
     {
         if (axis != null)
         {
@@ -505,16 +505,16 @@ internal partial class Module1
         return null;
     }
 
-    internal unsafe static void ToManaged(IE_TYPES.IER_POINT point, k6* source)
+    internal unsafe static void ToManaged(IE_TYPES.IER_POINT point, PointRecord* source)
     {
         point.x = *(double*)source;
         point.y = *((double*)source + 1);
     }
 
-    internal unsafe static void ToManaged(IE_TYPES.IER_FONT font, jp* source)
+    internal unsafe static void ToManaged(IE_TYPES.IER_FONT font, FontRecord* source)
     {
         font.m_dFontHeight = *(double*)source;
-        font.m_szFontName = ToManagedString((k8*)((byte*)source + 8));
+        font.m_szFontName = ToManagedString((TextField*)((byte*)source + 8));
         font.m_nCharSet = *(int*)((byte*)source + 264);
         font.m_rgbColor = (uint)(*(int*)((byte*)source + 268));
         font.m_bBold = *(int*)((byte*)source + 272);
@@ -530,7 +530,7 @@ internal partial class Module1
     /// shift pair so values 8..15 become -8..-1; bits 4-6 are the width type; bits 7-9 are the cap
     /// style.
     /// </summary>
-    internal unsafe static void ToManaged(IE_TYPES.IER_EDGE edge, js* source, Dictionary<int, IE_TYPES.IER_EDGE_STYLE> edgeStyles)
+    internal unsafe static void ToManaged(IE_TYPES.IER_EDGE edge, EdgeRecord* source, Dictionary<int, IE_TYPES.IER_EDGE_STYLE> edgeStyles)
     {
         edge.m_dblWidth = *(double*)((byte*)source + 8);
         edge.m_edgeStyle = (sbyte)(*(short*)source << 28 >> 28);
@@ -546,7 +546,7 @@ internal partial class Module1
         }
     }
 
-    internal unsafe static void ToManaged(IE_TYPES.IER_EDGE_STYLE style, kh* source)
+    internal unsafe static void ToManaged(IE_TYPES.IER_EDGE_STYLE style, EdgeStyleRecord* source)
     {
         style.m_identStylu = (ushort)(*(int*)((byte*)source + 4));
         // A count of zero or below gives a null segment array, not an empty one.
@@ -563,12 +563,12 @@ internal partial class Module1
         style.m_typDlug = (IE_TYPES.IER_EDGE.TypWidth)(*(ushort*)((byte*)source + 8) & 7);
     }
 
-    internal unsafe static void ToManaged(IE_TYPES.IER_PROJECT project, ko* source)
+    internal unsafe static void ToManaged(IE_TYPES.IER_PROJECT project, ProjectRecord* source)
     {
-        project.m_szName = ToManagedString((k8*)((byte*)source + 4));
-        project.m_szAcadVer = ToManagedString((k8*)((byte*)source + 260));
-        project.m_szCodePage = ToManagedString((k8*)((byte*)source + 516));
-        project.m_szCLayer = ToManagedString((k8*)((byte*)source + 772));
+        project.m_szName = ToManagedString((TextField*)((byte*)source + 4));
+        project.m_szAcadVer = ToManagedString((TextField*)((byte*)source + 260));
+        project.m_szCodePage = ToManagedString((TextField*)((byte*)source + 516));
+        project.m_szCLayer = ToManagedString((TextField*)((byte*)source + 772));
         project.m_nExtMin.x = *(double*)((byte*)source + 1032);
         project.m_nExtMin.y = *(double*)((byte*)source + 1040);
         project.m_nExtMax.x = *(double*)((byte*)source + 1048);
@@ -582,7 +582,7 @@ internal partial class Module1
         project.m_nUCSYDir.x = *(double*)((byte*)source + 1112);
         project.m_nUCSYDir.y = *(double*)((byte*)source + 1120);
         project.m_rgbBackColor = (uint)(*(int*)((byte*)source + 1128));
-        project.m_szDrawingUnit = ToManagedString((k8*)((byte*)source + 1132));
+        project.m_szDrawingUnit = ToManagedString((TextField*)((byte*)source + 1132));
         // The first int is a record version; fields past offset 1392 exist only from version 4 on,
         // so older records leave them unchanged.
         if (*(int*)source >= 4)
@@ -594,10 +594,10 @@ internal partial class Module1
         }
     }
 
-    internal unsafe static void ToManaged(IE_TYPES.IER_LAYER layer, kn* source)
+    internal unsafe static void ToManaged(IE_TYPES.IER_LAYER layer, LayerRecord* source)
     {
         ((IE_TYPES.IER_BASE)layer).m_nIdent = *(int*)((byte*)source + 4);
-        layer.m_szName = ToManagedString((k8*)((byte*)source + 8));
+        layer.m_szName = ToManagedString((TextField*)((byte*)source + 8));
         layer.flags = *(int*)((byte*)source + 264);
         layer.colorNumber = *(int*)((byte*)source + 268);
         // Version-gated: noplot exists from version 3 on, the opacity flag from version 4 on.
@@ -612,14 +612,14 @@ internal partial class Module1
         }
     }
 
-    internal unsafe static void ToManaged(IE_TYPES.IER_LINE line, kt* source, Dictionary<int, IE_TYPES.IER_EDGE_STYLE> edgeStyles)
+    internal unsafe static void ToManaged(IE_TYPES.IER_LINE line, InlineLineRecord* source, Dictionary<int, IE_TYPES.IER_EDGE_STYLE> edgeStyles)
     {
         ((IE_TYPES.IER_BASE)line).m_nIdent = *(int*)((byte*)source + 4);
         ((IE_TYPES.IER_ENTITYBASE)line).m_nIdLayer = *(int*)((byte*)source + 8);
         ((IE_TYPES.IER_ENTITYBASE)line).m_nIdFill = *(int*)((byte*)source + 16);
         ((IE_TYPES.IER_GROUPBASE)line).m_nIdGroup = *(int*)((byte*)source + 12);
-        ((IE_TYPES.IER_ENTITYBASE)line).m_szName = ToManagedString((k8*)((byte*)source + 20));
-        ToManaged(line.m_Edge, (js*)((byte*)source + 280), edgeStyles);
+        ((IE_TYPES.IER_ENTITYBASE)line).m_szName = ToManagedString((TextField*)((byte*)source + 20));
+        ToManaged(line.m_Edge, (EdgeRecord*)((byte*)source + 280), edgeStyles);
         line.m_ptBeg.x = *(double*)((byte*)source + 304);
         line.m_ptBeg.y = *(double*)((byte*)source + 312);
         line.m_ptEnd.x = *(double*)((byte*)source + 320);
@@ -632,10 +632,10 @@ internal partial class Module1
         line.m_dHeight = *(double*)((byte*)source + 368);
     }
 
-    internal unsafe static void ToManaged(IE_TYPES.IER_TEXT_L textLine, h4* source)
+    internal unsafe static void ToManaged(IE_TYPES.IER_TEXT_L textLine, TextLineRecord* source)
     {
         textLine.m_pText = ReadText((sbyte**)source);
-        ToManaged(textLine.m_Font, (jp*)((byte*)source + 8));
+        ToManaged(textLine.m_Font, (FontRecord*)((byte*)source + 8));
         textLine.m_ptBeg.x = *(double*)((byte*)source + 320);
         textLine.m_ptBeg.y = *(double*)((byte*)source + 328);
         textLine.m_ptEnd.x = *(double*)((byte*)source + 336);
@@ -643,14 +643,14 @@ internal partial class Module1
         textLine.m_bNewLine = *(int*)((byte*)source + 352);
     }
 
-    internal unsafe static void ToManaged(IE_TYPES.IER_TEXT text, jr* source)
+    internal unsafe static void ToManaged(IE_TYPES.IER_TEXT text, TextRecord* source)
     {
         ((IE_TYPES.IER_BASE)text).m_nIdent = *(int*)((byte*)source + 4);
         ((IE_TYPES.IER_ENTITYBASE)text).m_nIdLayer = *(int*)((byte*)source + 8);
         ((IE_TYPES.IER_GROUPBASE)text).m_nIdGroup = *(int*)((byte*)source + 12);
         ((IE_TYPES.IER_ENTITYBASE)text).m_nIdFill = *(int*)((byte*)source + 272);
         text.m_nMultiline = (IE_TYPES.IER_TEXT.MultiLine)(*(int*)((byte*)source + 296));
-        ((IE_TYPES.IER_ENTITYBASE)text).m_szName = ToManagedString((k8*)((byte*)source + 16));
+        ((IE_TYPES.IER_ENTITYBASE)text).m_szName = ToManagedString((TextField*)((byte*)source + 16));
         // The text line count is read again inside the loop; both reads must agree with the array
         // size.
         int symbolCount = *(int*)((byte*)source + 280);
@@ -660,21 +660,21 @@ internal partial class Module1
             for (int i = 0; i < *(int*)((byte*)source + 280); i++)
             {
                 text.m_pText[i] = new IE_TYPES.IER_TEXT_L();
-                ToManaged(text.m_pText[i], (h4*)(*(byte**)((byte*)source + 276) + i * 360));
+                ToManaged(text.m_pText[i], (TextLineRecord*)(*(byte**)((byte*)source + 276) + i * 360));
             }
         }
         text.m_nHorzAlignment = *(int*)((byte*)source + 292);
         text.m_nVertAlignment = *(int*)((byte*)source + 288);
     }
 
-    internal unsafe static void ToManaged(IE_TYPES.IER_ARC arc, jj* source, Dictionary<int, IE_TYPES.IER_EDGE_STYLE> edgeStyles)
+    internal unsafe static void ToManaged(IE_TYPES.IER_ARC arc, ArcRecord* source, Dictionary<int, IE_TYPES.IER_EDGE_STYLE> edgeStyles)
     {
         ((IE_TYPES.IER_BASE)arc).m_nIdent = *(int*)((byte*)source + 4);
         ((IE_TYPES.IER_ENTITYBASE)arc).m_nIdLayer = *(int*)((byte*)source + 8);
         ((IE_TYPES.IER_ENTITYBASE)arc).m_nIdFill = *(int*)((byte*)source + 16);
         ((IE_TYPES.IER_GROUPBASE)arc).m_nIdGroup = *(int*)((byte*)source + 12);
-        ToManaged(arc.m_Edge, (js*)((byte*)source + 280), edgeStyles);
-        ((IE_TYPES.IER_ENTITYBASE)arc).m_szName = ToManagedString((k8*)((byte*)source + 20));
+        ToManaged(arc.m_Edge, (EdgeRecord*)((byte*)source + 280), edgeStyles);
+        ((IE_TYPES.IER_ENTITYBASE)arc).m_szName = ToManagedString((TextField*)((byte*)source + 20));
         arc.m_ptC.x = *(double*)((byte*)source + 304);
         arc.m_ptC.y = *(double*)((byte*)source + 312);
         arc.m_ptBeg.x = *(double*)((byte*)source + 320);
@@ -687,14 +687,14 @@ internal partial class Module1
         // The axis pointer exists only from version 2 on.
         if (*(int*)source >= 2)
         {
-            arc.m_zAxis = ToManagedAxis(*(k7**)((byte*)source + 368));
+            arc.m_zAxis = ToManagedAxis(*(Point3DRecord**)((byte*)source + 368));
         }
     }
 
-    internal unsafe static void ToNative(ka* target, IE_TYPES.IER_FILL_L fillLine)
+    internal unsafe static void ToNative(FillLineRecord* target, IE_TYPES.IER_FILL_L fillLine)
     {
         *(double*)((byte*)target + 32) = fillLine.m_dAngle;
-        a((js*)((byte*)target + 40), fillLine.m_Edge);
+        a((EdgeRecord*)((byte*)target + 40), fillLine.m_Edge);
         IE_TYPES.IER_POINT pE = fillLine.m_ptBeg;
         *(double*)target = pE.x;
         *(double*)((byte*)target + 8) = pE.y;
@@ -703,32 +703,32 @@ internal partial class Module1
         *(double*)((byte*)target + 16 + 8) = pE2.y;
     }
 
-    internal unsafe static void ToManaged(IE_TYPES.IER_FILL_L fillLine, ka* source, Dictionary<int, IE_TYPES.IER_EDGE_STYLE> edgeStyles)
+    internal unsafe static void ToManaged(IE_TYPES.IER_FILL_L fillLine, FillLineRecord* source, Dictionary<int, IE_TYPES.IER_EDGE_STYLE> edgeStyles)
     {
         fillLine.m_dAngle = *(double*)((byte*)source + 32);
-        ToManaged(fillLine.m_Edge, (js*)((byte*)source + 40), edgeStyles);
+        ToManaged(fillLine.m_Edge, (EdgeRecord*)((byte*)source + 40), edgeStyles);
         fillLine.m_ptBeg.x = *(double*)source;
         fillLine.m_ptBeg.y = *(double*)((byte*)source + 8);
         fillLine.m_ptEnd.x = *(double*)((byte*)source + 16);
         fillLine.m_ptEnd.y = *(double*)((byte*)source + 16 + 8);
     }
 
-    internal unsafe static void ToManaged(IE_TYPES.IER_FILL_O fillObject, j7* source)
+    internal unsafe static void ToManaged(IE_TYPES.IER_FILL_O fillObject, FillObjectRecord* source)
     {
         fillObject.m_nIdent = *(int*)source;
         fillObject.m_OffsX = *(double*)((byte*)source + 264);
         fillObject.m_OffsX2 = *(double*)((byte*)source + 280);
         fillObject.m_OffsY = *(double*)((byte*)source + 272);
-        fillObject.m_szName = ToManagedString((k8*)((byte*)source + 4));
+        fillObject.m_szName = ToManagedString((TextField*)((byte*)source + 4));
     }
 
-    internal unsafe static void ToManaged(IE_TYPES.IER_FILL fill, i8* source, Dictionary<int, IE_TYPES.IER_EDGE_STYLE> edgeStyles)
+    internal unsafe static void ToManaged(IE_TYPES.IER_FILL fill, FillRecord* source, Dictionary<int, IE_TYPES.IER_EDGE_STYLE> edgeStyles)
     {
         ((IE_TYPES.IER_BASE)fill).m_nIdent = *(int*)((byte*)source + 4);
         fill.m_nIdLayer = *(int*)((byte*)source + 8);
         ((IE_TYPES.IER_GROUPBASE)fill).m_nIdGroup = *(int*)((byte*)source + 12);
-        fill.m_szName = ToManagedString((k8*)((byte*)source + 16));
-        fill.m_szStyle = ToManagedString((k8*)((byte*)source + 272));
+        fill.m_szName = ToManagedString((TextField*)((byte*)source + 16));
+        fill.m_szStyle = ToManagedString((TextField*)((byte*)source + 272));
         // Line records are 64 bytes each; a non-positive count gives null and the loop does not
         // run.
         int num = *(int*)((byte*)source + 532);
@@ -743,7 +743,7 @@ internal partial class Module1
         for (int i = 0; i < *(int*)((byte*)source + 532); i++)
         {
             fill.m_pLines[i] = new IE_TYPES.IER_FILL_L();
-            ToManaged(fill.m_pLines[i], (ka*)(*(byte**)((byte*)source + 528) + i * 64), edgeStyles);
+            ToManaged(fill.m_pLines[i], (FillLineRecord*)(*(byte**)((byte*)source + 528) + i * 64), edgeStyles);
         }
         fill.m_rgbColor = (uint)(*(int*)((byte*)source + 540));
         // Native codes 0, 2 and 3 map directly; every other value, including 1, becomes cross
@@ -780,7 +780,7 @@ internal partial class Module1
             {
                 IE_TYPES.IER_FILL_O pObject = new IE_TYPES.IER_FILL_O();
                 fill.m_pObject = pObject;
-                ToManaged(pObject, *(j7**)((byte*)source + 580));
+                ToManaged(pObject, *(FillObjectRecord**)((byte*)source + 580));
             }
             else
             {
@@ -790,14 +790,14 @@ internal partial class Module1
         }
     }
 
-    internal unsafe static void ToManaged(IE_TYPES.IER_ELLIPSE ellipse, ks* source, Dictionary<int, IE_TYPES.IER_EDGE_STYLE> edgeStyles)
+    internal unsafe static void ToManaged(IE_TYPES.IER_ELLIPSE ellipse, EllipseRecord* source, Dictionary<int, IE_TYPES.IER_EDGE_STYLE> edgeStyles)
     {
         ((IE_TYPES.IER_BASE)ellipse).m_nIdent = *(int*)((byte*)source + 4);
         ((IE_TYPES.IER_ENTITYBASE)ellipse).m_nIdLayer = *(int*)((byte*)source + 8);
         ((IE_TYPES.IER_GROUPBASE)ellipse).m_nIdGroup = *(int*)((byte*)source + 12);
         ((IE_TYPES.IER_ENTITYBASE)ellipse).m_nIdFill = *(int*)((byte*)source + 16);
-        ((IE_TYPES.IER_ENTITYBASE)ellipse).m_szName = ToManagedString((k8*)((byte*)source + 20));
-        ToManaged(ellipse.m_Edge, (js*)((byte*)source + 280), edgeStyles);
+        ((IE_TYPES.IER_ENTITYBASE)ellipse).m_szName = ToManagedString((TextField*)((byte*)source + 20));
+        ToManaged(ellipse.m_Edge, (EdgeRecord*)((byte*)source + 280), edgeStyles);
         ellipse.m_ptC.x = *(double*)((byte*)source + 304);
         ellipse.m_ptC.y = *(double*)((byte*)source + 312);
         ellipse.m_ptStart.x = *(double*)((byte*)source + 320);
@@ -813,141 +813,141 @@ internal partial class Module1
         }
         if (*(int*)source >= 3)
         {
-            ellipse.m_zAxis = ToManagedAxis(*(k7**)((byte*)source + 376));
+            ellipse.m_zAxis = ToManagedAxis(*(Point3DRecord**)((byte*)source + 376));
         }
     }
 
-    internal unsafe static void ToManaged(IE_TYPES.IER_GROUP group, ki* source)
+    internal unsafe static void ToManaged(IE_TYPES.IER_GROUP group, GroupRecord* source)
     {
         ((IE_TYPES.IER_BASE)group).m_nIdent = *(int*)((byte*)source + 4);
         ((IE_TYPES.IER_GROUPBASE)group).m_nIdGroup = *(int*)((byte*)source + 12);
         group.m_nIdLayer = *(int*)((byte*)source + 8);
-        group.m_szName = ToManagedString((k8*)((byte*)source + 16));
+        group.m_szName = ToManagedString((TextField*)((byte*)source + 16));
     }
 
     /// <summary>
     /// The ints written into the header below are the record kinds the receiver switches on;
     /// dimension lines use 8 and plain lines 6 despite sharing one packer.
     /// </summary>
-    internal unsafe static void FillProgressToken(ho* token, i4* parameters, IE_TYPES.IER_TOKEN source)
+    internal unsafe static void FillProgressToken(TokenHeader* token, TokenData* parameters, IE_TYPES.IER_TOKEN source)
     {
         *(int*)token = 2;
         *(double*)parameters = source.elemPostep.m_postep;
     }
 
-    internal unsafe static void FillProjectToken(ho* token, i4* parameters, IE_TYPES.IER_TOKEN source)
+    internal unsafe static void FillProjectToken(TokenHeader* token, TokenData* parameters, IE_TYPES.IER_TOKEN source)
     {
         *(int*)token = 3;
-        a((ko*)parameters, source.elemProject);
+        a((ProjectRecord*)parameters, source.elemProject);
     }
 
-    internal unsafe static void FillLayerToken(ho* token, i4* parameters, IE_TYPES.IER_TOKEN source, jg** references)
+    internal unsafe static void FillLayerToken(TokenHeader* token, TokenData* parameters, IE_TYPES.IER_TOKEN source, ReferenceBlock** references)
     {
         *(int*)token = 4;
-        a((kn*)parameters, source.elemLayer, references);
+        a((LayerRecord*)parameters, source.elemLayer, references);
     }
 
-    internal unsafe static void FillGroupToken(ho* token, i4* parameters, IE_TYPES.IER_TOKEN source, jg** references)
+    internal unsafe static void FillGroupToken(TokenHeader* token, TokenData* parameters, IE_TYPES.IER_TOKEN source, ReferenceBlock** references)
     {
         *(int*)token = 5;
-        a((ki*)parameters, source.elemGroup, references);
+        a((GroupRecord*)parameters, source.elemGroup, references);
     }
 
-    internal unsafe static void FillLineToken(ho* token, i4* parameters, IE_TYPES.IER_TOKEN source, jg** references)
+    internal unsafe static void FillLineToken(TokenHeader* token, TokenData* parameters, IE_TYPES.IER_TOKEN source, ReferenceBlock** references)
     {
         *(int*)token = 6;
-        a((kk*)parameters, source.elemLine, references, true);
+        a((LineRecord*)parameters, source.elemLine, references, true);
     }
 
-    internal unsafe static void FillDimLineToken(ho* token, i4* parameters, IE_TYPES.IER_TOKEN source, jg** references)
+    internal unsafe static void FillDimLineToken(TokenHeader* token, TokenData* parameters, IE_TYPES.IER_TOKEN source, ReferenceBlock** references)
     {
         *(int*)token = 8;
-        a((kk*)parameters, source.elemLine, references, true);
+        a((LineRecord*)parameters, source.elemLine, references, true);
     }
 
-    internal unsafe static void FillMLineToken(ho* token, i4* parameters, IE_TYPES.IER_TOKEN source, jg** references)
+    internal unsafe static void FillMLineToken(TokenHeader* token, TokenData* parameters, IE_TYPES.IER_TOKEN source, ReferenceBlock** references)
     {
         *(int*)token = 7;
-        a((j4*)parameters, source.elemMLine, references);
+        a((MLineRecord*)parameters, source.elemMLine, references);
     }
 
-    internal unsafe static void FillEllipseToken(ho* token, i4* parameters, IE_TYPES.IER_TOKEN source, jg** references)
+    internal unsafe static void FillEllipseToken(TokenHeader* token, TokenData* parameters, IE_TYPES.IER_TOKEN source, ReferenceBlock** references)
     {
         *(int*)token = 10;
-        a((ks*)parameters, source.elemEllipse, references);
+        a((EllipseRecord*)parameters, source.elemEllipse, references);
     }
 
-    internal unsafe static void FillArcToken(ho* token, i4* parameters, IE_TYPES.IER_TOKEN source, jg** references)
+    internal unsafe static void FillArcToken(TokenHeader* token, TokenData* parameters, IE_TYPES.IER_TOKEN source, ReferenceBlock** references)
     {
         *(int*)token = 12;
-        a((jj*)parameters, source.elemArc, references);
+        a((ArcRecord*)parameters, source.elemArc, references);
     }
 
-    internal unsafe static void FillSplineToken(ho* token, i4* parameters, IE_TYPES.IER_TOKEN source, jg** references)
+    internal unsafe static void FillSplineToken(TokenHeader* token, TokenData* parameters, IE_TYPES.IER_TOKEN source, ReferenceBlock** references)
     {
         *(int*)token = 13;
-        a((j9*)parameters, source.elemSpline, references, true);
+        a((SplineRecord*)parameters, source.elemSpline, references, true);
     }
 
-    internal unsafe static void FillTextToken(ho* token, i4* parameters, IE_TYPES.IER_TOKEN source, jg** references)
+    internal unsafe static void FillTextToken(TokenHeader* token, TokenData* parameters, IE_TYPES.IER_TOKEN source, ReferenceBlock** references)
     {
         *(int*)token = 15;
-        a((jr*)parameters, source.elemText, references, true);
+        a((TextRecord*)parameters, source.elemText, references, true);
     }
 
-    internal unsafe static void FillDimToken(ho* token, i4* parameters, IE_TYPES.IER_TOKEN source, jg** references)
+    internal unsafe static void FillDimToken(TokenHeader* token, TokenData* parameters, IE_TYPES.IER_TOKEN source, ReferenceBlock** references)
     {
         *(int*)token = 16;
-        a((kz*)parameters, source.elemDim, references);
+        a((DimensionRecord*)parameters, source.elemDim, references);
     }
 
-    internal unsafe static void FillFillToken(ho* token, i4* parameters, IE_TYPES.IER_TOKEN source, jg** references)
+    internal unsafe static void FillFillToken(TokenHeader* token, TokenData* parameters, IE_TYPES.IER_TOKEN source, ReferenceBlock** references)
     {
         *(int*)token = 17;
-        a((i8*)parameters, source.elemFill, references);
+        a((FillRecord*)parameters, source.elemFill, references);
     }
 
-    internal unsafe static void FillXLineToken(ho* token, i4* parameters, IE_TYPES.IER_TOKEN source, jg** references)
+    internal unsafe static void FillXLineToken(TokenHeader* token, TokenData* parameters, IE_TYPES.IER_TOKEN source, ReferenceBlock** references)
     {
         *(int*)token = 18;
-        a((kx*)parameters, source.elemXLine, references);
+        a((XLineRecord*)parameters, source.elemXLine, references);
     }
 
-    internal unsafe static void FillXPointToken(ho* token, i4* parameters, IE_TYPES.IER_TOKEN source, jg** references)
+    internal unsafe static void FillXPointToken(TokenHeader* token, TokenData* parameters, IE_TYPES.IER_TOKEN source, ReferenceBlock** references)
     {
         *(int*)token = 19;
-        a((kl*)parameters, source.elemXPoint, references);
+        a((XPointRecord*)parameters, source.elemXPoint, references);
     }
 
-    internal unsafe static void FillMultiEdgeToken(ho* token, i4* parameters, IE_TYPES.IER_TOKEN source, jg** references)
+    internal unsafe static void FillMultiEdgeToken(TokenHeader* token, TokenData* parameters, IE_TYPES.IER_TOKEN source, ReferenceBlock** references)
     {
         *(int*)token = 21;
-        a((k5*)parameters, source.elemMultiEdge, references);
+        a((MultiEdgeRecord*)parameters, source.elemMultiEdge, references);
     }
 
-    internal unsafe static void FillImageToken(ho* token, i4* parameters, IE_TYPES.IER_TOKEN source, jg** references)
+    internal unsafe static void FillImageToken(TokenHeader* token, TokenData* parameters, IE_TYPES.IER_TOKEN source, ReferenceBlock** references)
     {
         *(int*)token = 23;
-        a((kw*)parameters, source.elemImage, references, true);
+        a((ImageRecord*)parameters, source.elemImage, references, true);
     }
 
-    internal unsafe static void FillEdgeStyleToken(ho* token, i4* parameters, IE_TYPES.IER_TOKEN source, jg** references)
+    internal unsafe static void FillEdgeStyleToken(TokenHeader* token, TokenData* parameters, IE_TYPES.IER_TOKEN source, ReferenceBlock** references)
     {
         *(int*)token = 24;
-        a((kh*)parameters, source.elemEdgeStyle, references);
+        a((EdgeStyleRecord*)parameters, source.elemEdgeStyle, references);
     }
 
-    internal unsafe static void FillInsertToken(ho* token, i4* parameters, IE_TYPES.IER_TOKEN source, jg** references)
+    internal unsafe static void FillInsertToken(TokenHeader* token, TokenData* parameters, IE_TYPES.IER_TOKEN source, ReferenceBlock** references)
     {
         *(int*)token = 25;
-        a((km*)parameters, source.elemInsert, references);
+        a((InsertRecord*)parameters, source.elemInsert, references);
     }
 
     /// <summary>
     /// Zeroes the reference slots of a block; slot 18 (the next-block link read at offset 72 by
     /// FreeAllocations) is cleared only when asked.
     /// </summary>
-    internal unsafe static void ClearReferences(jg* references, [MarshalAs(UnmanagedType.U1)] bool clearNext)
+    internal unsafe static void ClearReferences(ReferenceBlock* references, [MarshalAs(UnmanagedType.U1)] bool clearNext)
     {
         int* ptr = (int*)references;
         *ptr = 0;
@@ -974,7 +974,7 @@ internal partial class Module1
         ptr[17] = 0;
     }
 
-    internal unsafe static jg* InitReferences(jg* references)
+    internal unsafe static ReferenceBlock* InitReferences(ReferenceBlock* references)
     {
         ClearReferences(references, true);
         return references;
@@ -984,7 +984,7 @@ internal partial class Module1
     /// Each overload copies the native pointers of one element kind into fixed slots, so the block
     /// can later release them. Offset 64 is shared by the line, spline, arc and ellipse axis.
     /// </summary>
-    internal unsafe static jg* InitReferences(jg* references, kk* line)
+    internal unsafe static ReferenceBlock* InitReferences(ReferenceBlock* references, LineRecord* line)
     {
         ClearReferences(references, true);
         *(int*)references = *(int*)((byte*)line + 340);
@@ -993,7 +993,7 @@ internal partial class Module1
         return references;
     }
 
-    internal unsafe static jg* InitReferences(jg* references, j4* mline)
+    internal unsafe static ReferenceBlock* InitReferences(ReferenceBlock* references, MLineRecord* mline)
     {
         ClearReferences(references, true);
         *(int*)((byte*)references + 8) = *(int*)((byte*)mline + 280);
@@ -1002,7 +1002,7 @@ internal partial class Module1
         return references;
     }
 
-    internal unsafe static jg* InitReferences(jg* references, j9* spline)
+    internal unsafe static ReferenceBlock* InitReferences(ReferenceBlock* references, SplineRecord* spline)
     {
         ClearReferences(references, true);
         *(int*)((byte*)references + 20) = *(int*)((byte*)spline + 304);
@@ -1011,7 +1011,7 @@ internal partial class Module1
         return references;
     }
 
-    internal unsafe static jg* InitReferences(jg* references, jr* text)
+    internal unsafe static ReferenceBlock* InitReferences(ReferenceBlock* references, TextRecord* text)
     {
         ClearReferences(references, true);
         *(int*)((byte*)references + 28) = *(int*)((byte*)text + 276);
@@ -1019,14 +1019,14 @@ internal partial class Module1
         return references;
     }
 
-    internal unsafe static jg* InitReferences(jg* references, kz* dimension)
+    internal unsafe static ReferenceBlock* InitReferences(ReferenceBlock* references, DimensionRecord* dimension)
     {
         ClearReferences(references, true);
         *(int*)((byte*)references + 36) = *(int*)((byte*)dimension + 168);
         return references;
     }
 
-    internal unsafe static jg* InitReferences(jg* references, i8* fill)
+    internal unsafe static ReferenceBlock* InitReferences(ReferenceBlock* references, FillRecord* fill)
     {
         ClearReferences(references, true);
         *(int*)((byte*)references + 40) = *(int*)((byte*)fill + 528);
@@ -1034,7 +1034,7 @@ internal partial class Module1
         return references;
     }
 
-    internal unsafe static jg* InitReferences(jg* references, k5* multiEdge)
+    internal unsafe static ReferenceBlock* InitReferences(ReferenceBlock* references, MultiEdgeRecord* multiEdge)
     {
         ClearReferences(references, true);
         *(int*)((byte*)references + 52) = *(int*)((byte*)multiEdge + 276);
@@ -1043,28 +1043,28 @@ internal partial class Module1
         return references;
     }
 
-    internal unsafe static jg* InitReferences(jg* references, kw* image)
+    internal unsafe static ReferenceBlock* InitReferences(ReferenceBlock* references, ImageRecord* image)
     {
         ClearReferences(references, true);
         *(int*)((byte*)references + 60) = *(int*)((byte*)image + 348);
         return references;
     }
 
-    internal unsafe static jg* InitReferences(jg* references, jj* arc)
+    internal unsafe static ReferenceBlock* InitReferences(ReferenceBlock* references, ArcRecord* arc)
     {
         ClearReferences(references, true);
         *(int*)((byte*)references + 64) = *(int*)((byte*)arc + 368);
         return references;
     }
 
-    internal unsafe static jg* InitReferences(jg* references, ks* ellipse)
+    internal unsafe static ReferenceBlock* InitReferences(ReferenceBlock* references, EllipseRecord* ellipse)
     {
         ClearReferences(references, true);
         *(int*)((byte*)references + 64) = *(int*)((byte*)ellipse + 376);
         return references;
     }
 
-    internal unsafe static jg* InitReferences(jg* references, kh* edgeStyle)
+    internal unsafe static ReferenceBlock* InitReferences(ReferenceBlock* references, EdgeStyleRecord* edgeStyle)
     {
         ClearReferences(references, true);
         *(int*)((byte*)references + 4) = *(int*)((byte*)edgeStyle + 16);
@@ -1074,38 +1074,38 @@ internal partial class Module1
     /// <summary>
     /// Layers, xlines, xpoints and groups own no extra native memory, so only clearing is needed.
     /// </summary>
-    internal unsafe static jg* InitReferences(jg* references, kn* layer)
+    internal unsafe static ReferenceBlock* InitReferences(ReferenceBlock* references, LayerRecord* layer)
     {
         ClearReferences(references, true);
         return references;
     }
 
-    internal unsafe static jg* InitReferences(jg* references, kx* xline)
+    internal unsafe static ReferenceBlock* InitReferences(ReferenceBlock* references, XLineRecord* xline)
     {
         ClearReferences(references, true);
         return references;
     }
 
-    internal unsafe static jg* InitReferences(jg* references, kl* xpoint)
+    internal unsafe static ReferenceBlock* InitReferences(ReferenceBlock* references, XPointRecord* xpoint)
     {
         ClearReferences(references, true);
         return references;
     }
 
-    internal unsafe static jg* InitReferences(jg* references, ki* group)
+    internal unsafe static ReferenceBlock* InitReferences(ReferenceBlock* references, GroupRecord* group)
     {
         ClearReferences(references, true);
         return references;
     }
 
-    internal unsafe static jg* InitReferences(jg* references, km* insert)
+    internal unsafe static ReferenceBlock* InitReferences(ReferenceBlock* references, InsertRecord* insert)
     {
         ClearReferences(references, true);
         *(int*)((byte*)references + 68) = *(int*)((byte*)insert + 280);
         return references;
     }
 
-    internal unsafe static string ToManagedString(k8* source)
+    internal unsafe static string ToManagedString(TextField* source)
     {
         if (source == null)
         {

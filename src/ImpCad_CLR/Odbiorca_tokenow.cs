@@ -20,9 +20,9 @@ public class Odbiorca_tokenow : ImpCadCs.OdbiorcaTokenow
     /// Hands a packed record to the host's callback, the native function pointer the receiver was
     /// created with; the record lives only for the call.
     /// </summary>
-    private unsafe void HandToHost(Module1.ho* token, Module1.i4* parameters)
+    private unsafe void HandToHost(Module1.TokenHeader* token, Module1.TokenData* parameters)
     {
-        ((delegate* unmanaged[Cdecl]<Module1.ho*, Module1.i4*, void>)m_pNative)(token, parameters);
+        ((delegate* unmanaged[Cdecl]<Module1.TokenHeader*, Module1.TokenData*, void>)m_pNative)(token, parameters);
     }
 
     /// <summary>
@@ -34,7 +34,7 @@ public class Odbiorca_tokenow : ImpCadCs.OdbiorcaTokenow
         {
             // One record header on the stack per call; each Fill*Token writes the numeric kind
             // into its first int, so it lives only for the duration of this call.
-            Module1.ho* temp = stackalloc Module1.ho[1];
+            Module1.TokenHeader* temp = stackalloc Module1.TokenHeader[1];
 
             switch (TypToken)
             {
@@ -42,7 +42,7 @@ public class Odbiorca_tokenow : ImpCadCs.OdbiorcaTokenow
                 {
                     // Progress and project records need no reference list, so only the parameter
                     // block is passed.
-                    Module1.i4 nic = new();
+                    Module1.TokenData nic = new();
 
                     Module1.FillProgressToken(temp, &nic, pToken);
                     HandToHost(temp, &nic);
@@ -51,7 +51,7 @@ public class Odbiorca_tokenow : ImpCadCs.OdbiorcaTokenow
 
                 case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_PROJECT:
                 {
-                    Module1.i4 nic = new();
+                    Module1.TokenData nic = new();
 
                     Module1.FillProjectToken(temp, &nic, pToken);
                     HandToHost(temp, &nic);
@@ -61,9 +61,9 @@ public class Odbiorca_tokenow : ImpCadCs.OdbiorcaTokenow
                 {
                     // The reference list starts null for every element kind; the Fill helper
                     // receives its address so it can set it.
-                    Module1.jg* nic = null;
+                    Module1.ReferenceBlock* nic = null;
 
-                    Module1.i4 parametry = new();
+                    Module1.TokenData parametry = new();
 
                     Module1.FillLayerToken(temp, &parametry, pToken, &nic);
                     HandToHost(temp, &parametry);
@@ -71,20 +71,20 @@ public class Odbiorca_tokenow : ImpCadCs.OdbiorcaTokenow
                 }
                 case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_GROUP:
                 {
-                    Module1.jg* nic = null;
+                    Module1.ReferenceBlock* nic = null;
 
                     // The parameter block is a fresh stack value per call, so data from a previous
                     // token never carries over.
-                    Module1.i4 parametry = new();
+                    Module1.TokenData parametry = new();
                     Module1.FillGroupToken(temp, &parametry, pToken, &nic);
                     HandToHost(temp, &parametry);
                     break;
                 }
                 case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_LINE:
                 {
-                    Module1.jg* nic = null;
+                    Module1.ReferenceBlock* nic = null;
 
-                    Module1.i4 parametry = new();
+                    Module1.TokenData parametry = new();
 
                     Module1.FillLineToken(temp, &parametry, pToken, &nic);
                     HandToHost(temp, &parametry);
@@ -94,9 +94,9 @@ public class Odbiorca_tokenow : ImpCadCs.OdbiorcaTokenow
                 // kind written into the header differs.
                 case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_DIM_LINE:
                 {
-                    Module1.jg* nic = null;
+                    Module1.ReferenceBlock* nic = null;
 
-                    Module1.i4 parametry = new();
+                    Module1.TokenData parametry = new();
 
                     Module1.FillDimLineToken(temp, &parametry, pToken, &nic);
                     HandToHost(temp, &parametry);
@@ -104,9 +104,9 @@ public class Odbiorca_tokenow : ImpCadCs.OdbiorcaTokenow
                 }
                 case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_MLINE:
                 {
-                    Module1.jg* nic = null;
+                    Module1.ReferenceBlock* nic = null;
 
-                    Module1.i4 parametry = new();
+                    Module1.TokenData parametry = new();
 
                     Module1.FillMLineToken(temp, &parametry, pToken, &nic);
                     HandToHost(temp, &parametry);
@@ -114,9 +114,9 @@ public class Odbiorca_tokenow : ImpCadCs.OdbiorcaTokenow
                 }
                 case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_ELLIPSE:
                 {
-                    Module1.jg* nic = null;
+                    Module1.ReferenceBlock* nic = null;
 
-                    Module1.i4 parametry = new();
+                    Module1.TokenData parametry = new();
 
                     Module1.FillEllipseToken(temp, &parametry, pToken, &nic);
                     HandToHost(temp, &parametry);
@@ -125,9 +125,9 @@ public class Odbiorca_tokenow : ImpCadCs.OdbiorcaTokenow
 
                 case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_ARC:
                 {
-                    Module1.jg* nic = null;
+                    Module1.ReferenceBlock* nic = null;
 
-                    Module1.i4 parametry = new();
+                    Module1.TokenData parametry = new();
 
                     Module1.FillArcToken(temp, &parametry, pToken, &nic);
                     HandToHost(temp, &parametry);
@@ -136,9 +136,9 @@ public class Odbiorca_tokenow : ImpCadCs.OdbiorcaTokenow
                 
                 case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_SPLINE:
                 {
-                    Module1.jg* nic = null;
+                    Module1.ReferenceBlock* nic = null;
 
-                    Module1.i4 parametry = new();
+                    Module1.TokenData parametry = new();
 
                     Module1.FillSplineToken(temp, &parametry, pToken, &nic);
                     HandToHost(temp, &parametry);
@@ -147,9 +147,9 @@ public class Odbiorca_tokenow : ImpCadCs.OdbiorcaTokenow
 
                 case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_TEXT:
                 {
-                    Module1.jg* nic = null;
+                    Module1.ReferenceBlock* nic = null;
 
-                    Module1.i4 parametry = new();
+                    Module1.TokenData parametry = new();
 
                     Module1.FillTextToken(temp, &parametry, pToken, &nic);
                     HandToHost(temp, &parametry);
@@ -157,9 +157,9 @@ public class Odbiorca_tokenow : ImpCadCs.OdbiorcaTokenow
                 }
                 case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_DIM:
                 {
-                    Module1.jg* nic = null;
+                    Module1.ReferenceBlock* nic = null;
 
-                    Module1.i4 parametry = new();
+                    Module1.TokenData parametry = new();
 
                     Module1.FillDimToken(temp, &parametry, pToken, &nic);
                     HandToHost(temp, &parametry);
@@ -167,9 +167,9 @@ public class Odbiorca_tokenow : ImpCadCs.OdbiorcaTokenow
                 }
                 case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_FILL:
                 {
-                    Module1.jg* nic = null;
+                    Module1.ReferenceBlock* nic = null;
 
-                    Module1.i4 parametry = new();
+                    Module1.TokenData parametry = new();
 
                     Module1.FillFillToken(temp, &parametry, pToken, &nic);
                     HandToHost(temp, &parametry);
@@ -177,9 +177,9 @@ public class Odbiorca_tokenow : ImpCadCs.OdbiorcaTokenow
                 }
                 case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_XLINE:
                 {
-                    Module1.jg* nic = null;
+                    Module1.ReferenceBlock* nic = null;
 
-                    Module1.i4 parametry = new();
+                    Module1.TokenData parametry = new();
 
                     Module1.FillXLineToken(temp, &parametry, pToken, &nic);
                     HandToHost(temp, &parametry);
@@ -187,9 +187,9 @@ public class Odbiorca_tokenow : ImpCadCs.OdbiorcaTokenow
                 }
                 case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_XPOINT:
                 {
-                    Module1.jg* nic = null;
+                    Module1.ReferenceBlock* nic = null;
 
-                    Module1.i4 parametry = new();
+                    Module1.TokenData parametry = new();
 
                     Module1.FillXPointToken(temp, &parametry, pToken, &nic);
                     HandToHost(temp, &parametry);
@@ -197,9 +197,9 @@ public class Odbiorca_tokenow : ImpCadCs.OdbiorcaTokenow
                 }
                 case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_EDGE_MULTI:
                 {
-                    Module1.jg* nic = null;
+                    Module1.ReferenceBlock* nic = null;
 
-                    Module1.i4 parametry = new();
+                    Module1.TokenData parametry = new();
 
                     Module1.FillMultiEdgeToken(temp, &parametry, pToken, &nic);
                     HandToHost(temp, &parametry);
@@ -207,9 +207,9 @@ public class Odbiorca_tokenow : ImpCadCs.OdbiorcaTokenow
                 }
                 case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_IMAGE:
                 {
-                    Module1.jg* nic = null;
+                    Module1.ReferenceBlock* nic = null;
 
-                    Module1.i4 parametry = new();
+                    Module1.TokenData parametry = new();
 
                     Module1.FillImageToken(temp, &parametry, pToken, &nic);
                     HandToHost(temp, &parametry);
@@ -217,9 +217,9 @@ public class Odbiorca_tokenow : ImpCadCs.OdbiorcaTokenow
                 }
                 case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_EDGE:
                 {
-                    Module1.jg* nic = null;
+                    Module1.ReferenceBlock* nic = null;
 
-                    Module1.i4 parametry = new();
+                    Module1.TokenData parametry = new();
 
                     Module1.FillEdgeStyleToken(temp, &parametry, pToken, &nic);
                     HandToHost(temp, &parametry);
@@ -229,9 +229,9 @@ public class Odbiorca_tokenow : ImpCadCs.OdbiorcaTokenow
                 // Module1.
                 case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_INSERT:
                 {
-                    Module1.jg* nic = null;
+                    Module1.ReferenceBlock* nic = null;
 
-                    Module1.i4 parametry = new();
+                    Module1.TokenData parametry = new();
 
 
                     Module1.FillInsertToken(temp, &parametry, pToken, &nic);

@@ -13,7 +13,7 @@ namespace ImpCad_CLR.Tests;
 public unsafe class LifecycleTests
 {
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    private delegate void HostCallback(Module1.ho* token, Module1.i4* data);
+    private delegate void HostCallback(Module1.TokenHeader* token, Module1.TokenData* data);
 
     private readonly List<string> received = new();
 
@@ -23,7 +23,7 @@ public unsafe class LifecycleTests
         HostCallback host = (token, data) =>
         {
             var layer = new IER_LAYER();
-            Module1.ToManaged(layer, (Module1.kn*)data);
+            Module1.ToManaged(layer, (Module1.LayerRecord*)data);
             received.Add($"{*(int*)token} {layer.m_nIdent} {layer.m_szName}");
         };
         var started = Module1.StartReceiver(Marshal.GetFunctionPointerForDelegate(host));
@@ -46,7 +46,7 @@ public unsafe class LifecycleTests
         {
             block[i] = -1;
         }
-        Module1.ClearReferences((Module1.jg*)block, false);
+        Module1.ClearReferences((Module1.ReferenceBlock*)block, false);
         for (int i = 0; i < 18; i++)
         {
             Assert.Equal(0, block[i]);
@@ -90,7 +90,7 @@ public unsafe class LifecycleTests
         Assert.Equal("2 3 4 5 6 8 7 10 12 13 15 16 17 18 19 21 23 24 25", string.Join(" ", received));
         int blocks = 0;
         int filledSlots = 0;
-        for (var block = Module1.oy; block != null; block = *(Module1.jg**)((byte*)block + 72))
+        for (var block = Module1.oy; block != null; block = *(Module1.ReferenceBlock**)((byte*)block + 72))
         {
             blocks++;
             for (int i = 0; i < 18; i++)

@@ -15,7 +15,7 @@ public unsafe class PackingTests
     [InlineData(10.0, 0, 10.0)]
     public void MiterLimitIsClampedAndCoded(double limit, int code, double readBack)
     {
-        Module1.js edge = new();
+        Module1.EdgeRecord edge = new();
         *(ushort*)&edge = 0x3FF;
         Module1.SetMiterLimit(&edge, limit);
         Assert.Equal(code << 10 | 0x3FF, *(ushort*)&edge);
@@ -27,7 +27,7 @@ public unsafe class PackingTests
     public void EdgeBitsKeepTheStyleSignAndTheColourIsFlagged()
     {
         var edge = new IER_EDGE { m_edgeStyle = -3, m_typWidth = (IER_EDGE.TypWidth)7, m_capStyle = (IER_EDGE.CapStyle)2, m_rgbColor = 0xFFFFFFFF, m_miterLimit = 10 };
-        Module1.js native = new();
+        Module1.EdgeRecord native = new();
         Module1.a(&native, edge);
         Assert.Equal(0xD | 7 << 4 | 2 << 7, *(ushort*)&native);
         Assert.Equal(1, *((byte*)&native + 16));

@@ -20,7 +20,7 @@ public unsafe class TextTests
             Assert.Equal("Zażółć", Module1.a((sbyte*)ansi, 6u));
             Assert.Equal("", Module1.a((sbyte*)ansi, 0u));
         }
-        Module1.k8 field = new();
+        Module1.TextField field = new();
         Module1.a(&field, "Zażółć");
         var written = new byte[7];
         Marshal.Copy((IntPtr)(&field), written, 0, 7);
