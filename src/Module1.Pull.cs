@@ -40,7 +40,7 @@ namespace ImpCad_CLR
         /// Writes the next waiting token into the data block, which stays valid until the next call,
         /// and points *tokenData at it.
         /// </summary>
-        internal static unsafe global::Module1.ConvertResult a(TokenHeader* tokenType, TokenData** tokenData)
+        internal static unsafe global::Module1.ConvertResult WriteNextToken(TokenHeader* tokenType, TokenData** tokenData)
         {
             if (Globals.Tokens.Count == 0)
             {

@@ -546,7 +546,7 @@ internal partial class Module1
     internal static unsafe void WriteFillLine(FillLineRecord* target, IER_FILL_L fillLine)
     {
         *(double*)((byte*)target + 32) = fillLine.m_dAngle;
-        a((EdgeRecord*)((byte*)target + 40), fillLine.m_Edge);
+        ToNative((EdgeRecord*)((byte*)target + 40), fillLine.m_Edge);
         IER_POINT begin = fillLine.m_ptBeg;
         *(double*)target = begin.x;
         *(double*)((byte*)target + 8) = begin.y;
@@ -693,109 +693,109 @@ internal partial class Module1
     internal static unsafe void WriteProjectToken(TokenHeader* tokenType, TokenData* tokenData, IER_TOKEN token)
     {
         *(int*)tokenType = 3;
-        a((ProjectRecord*)tokenData, token.elemProject);
+        ToNative((ProjectRecord*)tokenData, token.elemProject);
     }
 
     internal static unsafe void WriteLayerToken(TokenHeader* tokenType, TokenData* tokenData, IER_TOKEN token, ReferenceBlock** allocations)
     {
         *(int*)tokenType = 4;
-        a((LayerRecord*)tokenData, token.elemLayer, allocations);
+        ToNative((LayerRecord*)tokenData, token.elemLayer, allocations);
     }
 
     internal static unsafe void WriteGroupToken(TokenHeader* tokenType, TokenData* tokenData, IER_TOKEN token, ReferenceBlock** allocations)
     {
         *(int*)tokenType = 5;
-        a((GroupRecord*)tokenData, token.elemGroup, allocations);
+        ToNative((GroupRecord*)tokenData, token.elemGroup, allocations);
     }
 
     internal static unsafe void WriteLineToken(TokenHeader* tokenType, TokenData* tokenData, IER_TOKEN token, ReferenceBlock** allocations)
     {
         *(int*)tokenType = 6;
-        a((LineRecord*)tokenData, token.elemLine, allocations, true);
+        ToNative((LineRecord*)tokenData, token.elemLine, allocations, true);
     }
 
     internal static unsafe void WriteLineAltToken(TokenHeader* tokenType, TokenData* tokenData, IER_TOKEN token, ReferenceBlock** allocations)
     {
         *(int*)tokenType = 8;
-        a((LineRecord*)tokenData, token.elemLine, allocations, true);
+        ToNative((LineRecord*)tokenData, token.elemLine, allocations, true);
     }
 
     internal static unsafe void WriteMultiLineToken(TokenHeader* tokenType, TokenData* tokenData, IER_TOKEN token, ReferenceBlock** allocations)
     {
         *(int*)tokenType = 7;
-        a((MLineRecord*)tokenData, token.elemMLine, allocations);
+        ToNative((MLineRecord*)tokenData, token.elemMLine, allocations);
     }
 
     internal static unsafe void WriteEllipseToken(TokenHeader* tokenType, TokenData* tokenData, IER_TOKEN token, ReferenceBlock** allocations)
     {
         *(int*)tokenType = 10;
-        a((EllipseRecord*)tokenData, token.elemEllipse, allocations);
+        ToNative((EllipseRecord*)tokenData, token.elemEllipse, allocations);
     }
 
     internal static unsafe void WriteArcToken(TokenHeader* tokenType, TokenData* tokenData, IER_TOKEN token, ReferenceBlock** allocations)
     {
         *(int*)tokenType = 12;
-        a((ArcRecord*)tokenData, token.elemArc, allocations);
+        ToNative((ArcRecord*)tokenData, token.elemArc, allocations);
     }
 
     internal static unsafe void WriteSplineToken(TokenHeader* tokenType, TokenData* tokenData, IER_TOKEN token, ReferenceBlock** allocations)
     {
         *(int*)tokenType = 13;
-        a((SplineRecord*)tokenData, token.elemSpline, allocations, true);
+        ToNative((SplineRecord*)tokenData, token.elemSpline, allocations, true);
     }
 
     internal static unsafe void WriteTextToken(TokenHeader* tokenType, TokenData* tokenData, IER_TOKEN token, ReferenceBlock** allocations)
     {
         *(int*)tokenType = 15;
-        a((TextRecord*)tokenData, token.elemText, allocations, true);
+        ToNative((TextRecord*)tokenData, token.elemText, allocations, true);
     }
 
     internal static unsafe void WriteDimensionToken(TokenHeader* tokenType, TokenData* tokenData, IER_TOKEN token, ReferenceBlock** allocations)
     {
         *(int*)tokenType = 16;
-        a((DimensionRecord*)tokenData, token.elemDim, allocations);
+        ToNative((DimensionRecord*)tokenData, token.elemDim, allocations);
     }
 
     internal static unsafe void WriteFillToken(TokenHeader* tokenType, TokenData* tokenData, IER_TOKEN token, ReferenceBlock** allocations)
     {
         *(int*)tokenType = 17;
-        a((FillRecord*)tokenData, token.elemFill, allocations);
+        ToNative((FillRecord*)tokenData, token.elemFill, allocations);
     }
 
     internal static unsafe void WriteXLineToken(TokenHeader* tokenType, TokenData* tokenData, IER_TOKEN token, ReferenceBlock** allocations)
     {
         *(int*)tokenType = 18;
-        a((XLineRecord*)tokenData, token.elemXLine, allocations);
+        ToNative((XLineRecord*)tokenData, token.elemXLine, allocations);
     }
 
     internal static unsafe void WriteXPointToken(TokenHeader* tokenType, TokenData* tokenData, IER_TOKEN token, ReferenceBlock** allocations)
     {
         *(int*)tokenType = 19;
-        a((XPointRecord*)tokenData, token.elemXPoint, allocations);
+        ToNative((XPointRecord*)tokenData, token.elemXPoint, allocations);
     }
 
     internal static unsafe void WriteMultiEdgeToken(TokenHeader* tokenType, TokenData* tokenData, IER_TOKEN token, ReferenceBlock** allocations)
     {
         *(int*)tokenType = 21;
-        a((MultiEdgeRecord*)tokenData, token.elemMultiEdge, allocations);
+        ToNative((MultiEdgeRecord*)tokenData, token.elemMultiEdge, allocations);
     }
 
     internal static unsafe void WriteImageToken(TokenHeader* tokenType, TokenData* tokenData, IER_TOKEN token, ReferenceBlock** allocations)
     {
         *(int*)tokenType = 23;
-        a((ImageRecord*)tokenData, token.elemImage, allocations, true);
+        ToNative((ImageRecord*)tokenData, token.elemImage, allocations, true);
     }
 
     internal static unsafe void WriteEdgeStyleToken(TokenHeader* tokenType, TokenData* tokenData, IER_TOKEN token, ReferenceBlock** allocations)
     {
         *(int*)tokenType = 24;
-        a((EdgeStyleRecord*)tokenData, token.elemEdgeStyle, allocations);
+        ToNative((EdgeStyleRecord*)tokenData, token.elemEdgeStyle, allocations);
     }
 
     internal static unsafe void WriteInsertToken(TokenHeader* tokenType, TokenData* tokenData, IER_TOKEN token, ReferenceBlock** allocations)
     {
         *(int*)tokenType = 25;
-        a((InsertRecord*)tokenData, token.elemInsert, allocations);
+        ToNative((InsertRecord*)tokenData, token.elemInsert, allocations);
     }
 
     /// <summary>
@@ -1031,7 +1031,7 @@ internal partial class Module1
             end++;
         }
         int length = (int)(end - (sbyte*)text);
-        return a((sbyte*)text, (uint)length);
+        return FromAnsi((sbyte*)text, (uint)length);
     }
 
     /// <summary>
@@ -1050,7 +1050,7 @@ internal partial class Module1
             end++;
         }
         int length = (int)(end - text);
-        return a(text, (uint)length);
+        return FromAnsi(text, (uint)length);
     }
 
     internal static unsafe string ToManagedString(OwnerTag context, sbyte* text)
@@ -1065,7 +1065,7 @@ internal partial class Module1
             end++;
         }
         int length = (int)(end - text);
-        return a(text, (uint)length);
+        return FromAnsi(text, (uint)length);
     }
 
     /// <summary>
@@ -1086,23 +1086,23 @@ internal partial class Module1
     /// <summary>
     /// Walks the list through the link at offset 72, releasing each record's buffers first and then
     /// the 76-byte record. The link is read before the record is freed, because it cannot be read
-    /// afterwards. oy is always null on return.
+    /// afterwards. ReferenceList is always null on return.
     /// </summary>
     internal static unsafe void FreeAllocationList()
     {
-        if (oy != null)
+        if (ReferenceList != null)
         {
             ReferenceBlock* next;
             do
             {
-                b(oy);
-                next = (ReferenceBlock*)(*(int*)((byte*)oy + 72));
-                FreeSized((void*)oy, 76u);
-                oy = next;
+                FreeReferences(ReferenceList);
+                next = (ReferenceBlock*)(*(int*)((byte*)ReferenceList + 72));
+                FreeSized((void*)ReferenceList, 76u);
+                ReferenceList = next;
             }
             while (next != null);
         }
-        oy = null;
+        ReferenceList = null;
     }
 
     /// <summary>
@@ -1114,7 +1114,7 @@ internal partial class Module1
         FreeAllocationList();
         try
         {
-            return a(tokenType, tokenData);
+            return WriteNextToken(tokenType, tokenData);
         }
         catch (Exception ex)
         {
@@ -1148,6 +1148,6 @@ internal partial class Module1
             end++;
         }
         int length = (int)(end - text);
-        return a(text, (uint)length);
+        return FromAnsi(text, (uint)length);
     }
 }

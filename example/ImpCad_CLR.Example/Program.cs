@@ -20,10 +20,10 @@ internal static unsafe class Program
         Console.WriteLine("pushed by the engine:");
         foreach (var (token, type) in Tokens())
         {
-            Module1.hl.a.OdbierzToken(token, type);
+            Module1.ReceiverHolder.Receiver.OdbierzToken(token, type);
         }
         Module1.ReleaseReceiver();
-        Console.WriteLine($"released: receiver {(Module1.hl.a == null ? "gone" : "left")}, blocks {(Module1.oy == null ? "all freed" : "left")}");
+        Console.WriteLine($"released: receiver {(Module1.ReceiverHolder.Receiver == null ? "gone" : "left")}, blocks {(Module1.ReferenceList == null ? "all freed" : "left")}");
         GC.KeepAlive(callback);
 
         Console.WriteLine("pulled by the host:");
@@ -38,7 +38,7 @@ internal static unsafe class Program
             ReadRecord(&header, data);
         }
         global::Module1.Shutdown();
-        Console.WriteLine($"shut down: {Globals.Tokens.Count} tokens waiting, blocks {(Module1.oy == null ? "all freed" : "left")}");
+        Console.WriteLine($"shut down: {Globals.Tokens.Count} tokens waiting, blocks {(Module1.ReferenceList == null ? "all freed" : "left")}");
     }
 
     private static (IER_TOKEN, IER_TOKEN_TYPE)[] Tokens()

@@ -12,16 +12,16 @@ internal partial class Module1
     /// <summary>
     /// Head of the list of reference blocks, newest first; FreeAllocations frees it.
     /// </summary>
-    internal unsafe static ReferenceBlock* oy;
+    internal unsafe static ReferenceBlock* ReferenceList;
 
     internal static bool ph;
 
     /// <summary>
     /// Holds the receiver that ReleaseReceiver disposes.
     /// </summary>
-    internal static class hl
+    internal static class ReceiverHolder
     {
-        internal static OdbiorcaTokenow a;
+        internal static OdbiorcaTokenow Receiver;
     }
 
     /// <summary>
@@ -31,14 +31,14 @@ internal partial class Module1
     internal static Odbiorca_tokenow StartReceiver(System.IntPtr hostCallback)
     {
         Odbiorca_tokenow receiver = new Odbiorca_tokenow(hostCallback);
-        hl.a = receiver;
+        ReceiverHolder.Receiver = receiver;
         return receiver;
     }
 
     /// <summary>
     /// ANSI text of the given length to a string, through a wide buffer sized by GetWideLength.
     /// </summary>
-    internal unsafe static string a(sbyte* text, uint length)
+    internal unsafe static string FromAnsi(sbyte* text, uint length)
     {
         uint wideLength = GetWideLength(text, length);
         WideBuffer buffer;
@@ -57,7 +57,7 @@ internal partial class Module1
     /// <summary>
     /// A string to null-terminated ANSI text in a new buffer, which the caller frees or detaches.
     /// </summary>
-    internal unsafe static AnsiBuffer* a(AnsiBuffer* buffer, string text)
+    internal unsafe static AnsiBuffer* ToAnsi(AnsiBuffer* buffer, string text)
     {
         fixed (char* wide = text)
         {
@@ -72,17 +72,17 @@ internal partial class Module1
     /// <summary>
     /// Fills an empty char[256] field; a null string leaves it empty.
     /// </summary>
-    internal unsafe static void a(TextField* target, string text)
+    internal unsafe static void ToNative(TextField* target, string text)
     {
         if (text != null)
         {
             AnsiBuffer buffer;
-            CopyIfEmpty((sbyte*)target, 256u, Get(a(&buffer, text)));
+            CopyIfEmpty((sbyte*)target, 256u, Get(ToAnsi(&buffer, text)));
             Free(&buffer);
         }
     }
 
-    internal unsafe static void a(EdgeRecord* target, IE_TYPES.IER_EDGE edge)
+    internal unsafe static void ToNative(EdgeRecord* target, IE_TYPES.IER_EDGE edge)
     {
         *(ushort*)target = (ushort)((edge.m_edgeStyle & 0xF) | ((int)edge.m_typWidth & 7) << 4 | ((int)edge.m_capStyle & 7) << 7);
         SetMiterLimit(target, edge.m_miterLimit);
@@ -91,13 +91,13 @@ internal partial class Module1
         *(double*)((byte*)target + 8) = edge.m_dblWidth;
     }
 
-    internal unsafe static void a(ProjectRecord* target, IE_TYPES.IER_PROJECT project)
+    internal unsafe static void ToNative(ProjectRecord* target, IE_TYPES.IER_PROJECT project)
     {
         *(int*)target = 4;
-        a((TextField*)((byte*)target + 4), project.m_szName);
-        a((TextField*)((byte*)target + 260), project.m_szAcadVer);
-        a((TextField*)((byte*)target + 516), project.m_szCodePage);
-        a((TextField*)((byte*)target + 772), project.m_szCLayer);
+        ToNative((TextField*)((byte*)target + 4), project.m_szName);
+        ToNative((TextField*)((byte*)target + 260), project.m_szAcadVer);
+        ToNative((TextField*)((byte*)target + 516), project.m_szCodePage);
+        ToNative((TextField*)((byte*)target + 772), project.m_szCLayer);
         ToNative((PointRecord*)((byte*)target + 1032), project.m_nExtMin);
         ToNative((PointRecord*)((byte*)target + 1048), project.m_nExtMax);
         ToNative((PointRecord*)((byte*)target + 1064), project.m_nLimMin);
@@ -105,16 +105,16 @@ internal partial class Module1
         ToNative((PointRecord*)((byte*)target + 1096), project.m_nUCSXDir);
         ToNative((PointRecord*)((byte*)target + 1112), project.m_nUCSYDir);
         SetBackColor(target, project.m_rgbBackColor);
-        a((TextField*)((byte*)target + 1132), project.m_szDrawingUnit);
+        ToNative((TextField*)((byte*)target + 1132), project.m_szDrawingUnit);
         ToNative((PointRecord*)((byte*)target + 1392), project.m_rogWidoku1);
         ToNative((PointRecord*)((byte*)target + 1408), project.m_rogWidoku2);
     }
 
-    internal unsafe static void a(LayerRecord* target, IE_TYPES.IER_LAYER layer, ReferenceBlock** references)
+    internal unsafe static void ToNative(LayerRecord* target, IE_TYPES.IER_LAYER layer, ReferenceBlock** references)
     {
         *(int*)target = 4;
         *(int*)((byte*)target + 4) = layer.m_nIdent;
-        a((TextField*)((byte*)target + 8), layer.m_szName);
+        ToNative((TextField*)((byte*)target + 8), layer.m_szName);
         *(int*)((byte*)target + 264) = layer.flags;
         *(int*)((byte*)target + 268) = layer.colorNumber;
         *(int*)((byte*)target + 272) = layer.noplot;
@@ -122,13 +122,13 @@ internal partial class Module1
         AddReferences(InitReferences((ReferenceBlock*)Allocate(76u), target), references);
     }
 
-    internal unsafe static void a(GroupRecord* target, IE_TYPES.IER_GROUP group, ReferenceBlock** references)
+    internal unsafe static void ToNative(GroupRecord* target, IE_TYPES.IER_GROUP group, ReferenceBlock** references)
     {
         *(int*)target = 1;
         *(int*)((byte*)target + 4) = group.m_nIdent;
         *(int*)((byte*)target + 8) = group.m_nIdLayer;
         *(int*)((byte*)target + 12) = group.m_nIdGroup;
-        a((TextField*)((byte*)target + 16), group.m_szName);
+        ToNative((TextField*)((byte*)target + 16), group.m_szName);
         AddReferences(InitReferences((ReferenceBlock*)Allocate(76u), target), references);
     }
 
@@ -136,10 +136,10 @@ internal partial class Module1
     /// The line as the host reads it: the next points and the bulges behind pointers (the point
     /// count at 336), closed at 348, height at 352 and the axis at 360.
     /// </summary>
-    internal unsafe static void a(LineRecord* target, IE_TYPES.IER_LINE line, ReferenceBlock** references, [MarshalAs(UnmanagedType.U1)] bool allocate)
+    internal unsafe static void ToNative(LineRecord* target, IE_TYPES.IER_LINE line, ReferenceBlock** references, [MarshalAs(UnmanagedType.U1)] bool allocate)
     {
         WriteHeader((byte*)target, 2, line);
-        a((EdgeRecord*)((byte*)target + 280), line.m_Edge);
+        ToNative((EdgeRecord*)((byte*)target + 280), line.m_Edge);
         ToNative((PointRecord*)((byte*)target + 304), line.m_ptBeg);
         ToNative((PointRecord*)((byte*)target + 320), line.m_ptEnd);
         *(int*)((byte*)target + 336) = line.m_pNextPt?.Length ?? 0;
@@ -151,7 +151,7 @@ internal partial class Module1
         AddReferences(InitReferences((ReferenceBlock*)Allocate(76u), target), references);
     }
 
-    internal unsafe static void a(MLineRecord* target, IE_TYPES.IER_MLINE mline, ReferenceBlock** references)
+    internal unsafe static void ToNative(MLineRecord* target, IE_TYPES.IER_MLINE mline, ReferenceBlock** references)
     {
         WriteHeader((byte*)target, 1, mline);
         *(double**)((byte*)target + 276) = ToNative(mline.m_pVertices);
@@ -162,10 +162,10 @@ internal partial class Module1
         AddReferences(InitReferences((ReferenceBlock*)Allocate(76u), target), references);
     }
 
-    internal unsafe static void a(EllipseRecord* target, IE_TYPES.IER_ELLIPSE ellipse, ReferenceBlock** references)
+    internal unsafe static void ToNative(EllipseRecord* target, IE_TYPES.IER_ELLIPSE ellipse, ReferenceBlock** references)
     {
         WriteHeader((byte*)target, 3, ellipse);
-        a((EdgeRecord*)((byte*)target + 280), ellipse.m_Edge);
+        ToNative((EdgeRecord*)((byte*)target + 280), ellipse.m_Edge);
         ToNative((PointRecord*)((byte*)target + 304), ellipse.m_ptC);
         ToNative((PointRecord*)((byte*)target + 320), ellipse.m_ptStart);
         ToNative((PointRecord*)((byte*)target + 336), ellipse.m_ptEnd);
@@ -176,10 +176,10 @@ internal partial class Module1
         AddReferences(InitReferences((ReferenceBlock*)Allocate(76u), target), references);
     }
 
-    internal unsafe static void a(ArcRecord* target, IE_TYPES.IER_ARC arc, ReferenceBlock** references)
+    internal unsafe static void ToNative(ArcRecord* target, IE_TYPES.IER_ARC arc, ReferenceBlock** references)
     {
         WriteHeader((byte*)target, 2, arc);
-        a((EdgeRecord*)((byte*)target + 280), arc.m_Edge);
+        ToNative((EdgeRecord*)((byte*)target + 280), arc.m_Edge);
         ToNative((PointRecord*)((byte*)target + 304), arc.m_ptC);
         ToNative((PointRecord*)((byte*)target + 320), arc.m_ptBeg);
         ToNative((PointRecord*)((byte*)target + 336), arc.m_ptEnd);
@@ -190,10 +190,10 @@ internal partial class Module1
         AddReferences(InitReferences((ReferenceBlock*)Allocate(76u), target), references);
     }
 
-    internal unsafe static void a(SplineRecord* target, IE_TYPES.IER_SPLINE spline, ReferenceBlock** references, [MarshalAs(UnmanagedType.U1)] bool allocate)
+    internal unsafe static void ToNative(SplineRecord* target, IE_TYPES.IER_SPLINE spline, ReferenceBlock** references, [MarshalAs(UnmanagedType.U1)] bool allocate)
     {
         WriteHeader((byte*)target, 1, spline);
-        a((EdgeRecord*)((byte*)target + 280), spline.m_Edge);
+        ToNative((EdgeRecord*)((byte*)target + 280), spline.m_Edge);
         *(double**)((byte*)target + 304) = ToNative(spline.m_pControlPoints);
         *(double**)((byte*)target + 308) = ToNative(spline.m_pKnots);
         *(int*)((byte*)target + 312) = spline.m_pKnots?.Length ?? 0;
@@ -204,13 +204,13 @@ internal partial class Module1
     /// <summary>
     /// The text lines go into a new array of 360-byte records, each text detached into its line.
     /// </summary>
-    internal unsafe static void a(TextRecord* target, IE_TYPES.IER_TEXT text, ReferenceBlock** references, [MarshalAs(UnmanagedType.U1)] bool allocate)
+    internal unsafe static void ToNative(TextRecord* target, IE_TYPES.IER_TEXT text, ReferenceBlock** references, [MarshalAs(UnmanagedType.U1)] bool allocate)
     {
         *(int*)target = 1;
         *(int*)((byte*)target + 4) = text.m_nIdent;
         *(int*)((byte*)target + 8) = text.m_nIdLayer;
         *(int*)((byte*)target + 12) = text.m_nIdGroup;
-        a((TextField*)((byte*)target + 16), text.m_szName);
+        ToNative((TextField*)((byte*)target + 16), text.m_szName);
         *(int*)((byte*)target + 272) = text.m_nIdFill;
         int count = text.m_pText?.Length ?? 0;
         byte* lines = count > 0 ? (byte*)Clear(AllocateArray((uint)(count * 360)), (uint)(count * 360)) : null;
@@ -226,7 +226,7 @@ internal partial class Module1
         AddReferences(InitReferences((ReferenceBlock*)Allocate(76u), target), references);
     }
 
-    internal unsafe static void a(DimensionRecord* target, IE_TYPES.IER_DIM dimension, ReferenceBlock** references)
+    internal unsafe static void ToNative(DimensionRecord* target, IE_TYPES.IER_DIM dimension, ReferenceBlock** references)
     {
         *(int*)target = 1;
         *(int*)((byte*)target + 4) = dimension.m_nIdent;
@@ -242,14 +242,14 @@ internal partial class Module1
     /// The fill lines go into a new array of 64-byte records and the fill object, if any, into a
     /// new 288-byte record. The background flag is stored inverted, as ToManaged reads it.
     /// </summary>
-    internal unsafe static void a(FillRecord* target, IE_TYPES.IER_FILL fill, ReferenceBlock** references)
+    internal unsafe static void ToNative(FillRecord* target, IE_TYPES.IER_FILL fill, ReferenceBlock** references)
     {
         *(int*)target = 4;
         *(int*)((byte*)target + 4) = fill.m_nIdent;
         *(int*)((byte*)target + 8) = fill.m_nIdLayer;
         *(int*)((byte*)target + 12) = fill.m_nIdGroup;
-        a((TextField*)((byte*)target + 16), fill.m_szName);
-        a((TextField*)((byte*)target + 272), fill.m_szStyle);
+        ToNative((TextField*)((byte*)target + 16), fill.m_szName);
+        ToNative((TextField*)((byte*)target + 272), fill.m_szStyle);
         int count = fill.m_pLines?.Length ?? 0;
         byte* lines = count > 0 ? (byte*)AllocateArray((uint)(count * 64)) : null;
         for (int i = 0; i < count; i++)
@@ -270,7 +270,7 @@ internal partial class Module1
         {
             fillObject = (FillObjectRecord*)Clear(Allocate(288u), 288u);
             *(int*)fillObject = fill.m_pObject.m_nIdent;
-            a((TextField*)((byte*)fillObject + 4), fill.m_pObject.m_szName);
+            ToNative((TextField*)((byte*)fillObject + 4), fill.m_pObject.m_szName);
             *(double*)((byte*)fillObject + 264) = fill.m_pObject.m_OffsX;
             *(double*)((byte*)fillObject + 272) = fill.m_pObject.m_OffsY;
             *(double*)((byte*)fillObject + 280) = fill.m_pObject.m_OffsX2;
@@ -280,24 +280,24 @@ internal partial class Module1
         AddReferences(InitReferences((ReferenceBlock*)Allocate(76u), target), references);
     }
 
-    internal unsafe static void a(XLineRecord* target, IE_TYPES.IER_XLINE xline, ReferenceBlock** references)
+    internal unsafe static void ToNative(XLineRecord* target, IE_TYPES.IER_XLINE xline, ReferenceBlock** references)
     {
         WriteHeader((byte*)target, 1, xline);
-        a((EdgeRecord*)((byte*)target + 280), xline.m_Edge);
+        ToNative((EdgeRecord*)((byte*)target + 280), xline.m_Edge);
         ToNative((PointRecord*)((byte*)target + 304), xline.m_ptBeg);
         ToNative((PointRecord*)((byte*)target + 320), xline.m_ptEnd);
         AddReferences(InitReferences((ReferenceBlock*)Allocate(76u), target), references);
     }
 
-    internal unsafe static void a(XPointRecord* target, IE_TYPES.IER_XPOINT xpoint, ReferenceBlock** references)
+    internal unsafe static void ToNative(XPointRecord* target, IE_TYPES.IER_XPOINT xpoint, ReferenceBlock** references)
     {
         WriteHeader((byte*)target, 1, xpoint);
-        a((EdgeRecord*)((byte*)target + 280), xpoint.m_Edge);
+        ToNative((EdgeRecord*)((byte*)target + 280), xpoint.m_Edge);
         ToNative((PointRecord*)((byte*)target + 304), xpoint.m_pt);
         AddReferences(InitReferences((ReferenceBlock*)Allocate(76u), target), references);
     }
 
-    internal unsafe static void a(MultiEdgeRecord* target, IE_TYPES.IER_MULTI_EDGE multiEdge, ReferenceBlock** references)
+    internal unsafe static void ToNative(MultiEdgeRecord* target, IE_TYPES.IER_MULTI_EDGE multiEdge, ReferenceBlock** references)
     {
         WriteHeader((byte*)target, 1, multiEdge);
         *(double**)((byte*)target + 276) = ToNative(multiEdge.m_pEdges);
@@ -308,16 +308,16 @@ internal partial class Module1
         AddReferences(InitReferences((ReferenceBlock*)Allocate(76u), target), references);
     }
 
-    internal unsafe static void a(ImageRecord* target, IE_TYPES.IER_IMAGE image, ReferenceBlock** references, [MarshalAs(UnmanagedType.U1)] bool allocate)
+    internal unsafe static void ToNative(ImageRecord* target, IE_TYPES.IER_IMAGE image, ReferenceBlock** references, [MarshalAs(UnmanagedType.U1)] bool allocate)
     {
         WriteHeader((byte*)target, 1, image);
-        a((EdgeRecord*)((byte*)target + 280), image.m_Edge);
+        ToNative((EdgeRecord*)((byte*)target + 280), image.m_Edge);
         *(double**)((byte*)target + 348) = ToNative(image.m_pData);
         *(int*)((byte*)target + 352) = image.m_pData?.Length ?? 0;
         AddReferences(InitReferences((ReferenceBlock*)Allocate(76u), target), references);
     }
 
-    internal unsafe static void a(EdgeStyleRecord* target, IE_TYPES.IER_EDGE_STYLE style, ReferenceBlock** references)
+    internal unsafe static void ToNative(EdgeStyleRecord* target, IE_TYPES.IER_EDGE_STYLE style, ReferenceBlock** references)
     {
         *(int*)target = 1;
         *(int*)((byte*)target + 4) = style.m_identStylu;
@@ -327,7 +327,7 @@ internal partial class Module1
         AddReferences(InitReferences((ReferenceBlock*)Allocate(76u), target), references);
     }
 
-    internal unsafe static void a(InsertRecord* target, IE_TYPES.IER_INSERT insert, ReferenceBlock** references)
+    internal unsafe static void ToNative(InsertRecord* target, IE_TYPES.IER_INSERT insert, ReferenceBlock** references)
     {
         WriteHeader((byte*)target, 1, insert);
         *(double**)((byte*)target + 280) = ToNative(insert.m_pAttributes);
@@ -344,7 +344,7 @@ internal partial class Module1
     /// Frees what a reference block records: the text lines as ClearSymbols does, the fill object
     /// and the axis as single objects, every other slot as an array. The block itself stays.
     /// </summary>
-    internal unsafe static void b(ReferenceBlock* references)
+    internal unsafe static void FreeReferences(ReferenceBlock* references)
     {
         int* slot = (int*)references;
         byte* lines = *(byte**)(slot + 7);
@@ -365,12 +365,12 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// Links a block filled by InitReferences at the head of oy and hands it to the caller.
+    /// Links a block filled by InitReferences at the head of ReferenceList and hands it to the caller.
     /// </summary>
     private unsafe static void AddReferences(ReferenceBlock* block, ReferenceBlock** references)
     {
-        *(ReferenceBlock**)((byte*)block + 72) = oy;
-        oy = block;
+        *(ReferenceBlock**)((byte*)block + 72) = ReferenceList;
+        ReferenceList = block;
         *references = block;
     }
 
@@ -384,13 +384,13 @@ internal partial class Module1
         *(int*)(target + 8) = entity.m_nIdLayer;
         *(int*)(target + 12) = entity.m_nIdGroup;
         *(int*)(target + 16) = entity.m_nIdFill;
-        a((TextField*)(target + 20), entity.m_szName);
+        ToNative((TextField*)(target + 20), entity.m_szName);
     }
 
     private unsafe static void ToNative(TextLineRecord* target, IE_TYPES.IER_TEXT_L textLine)
     {
         AnsiBuffer buffer;
-        *(sbyte**)target = textLine.m_pText == null ? null : Detach(a(&buffer, textLine.m_pText));
+        *(sbyte**)target = textLine.m_pText == null ? null : Detach(ToAnsi(&buffer, textLine.m_pText));
         ToNative((FontRecord*)((byte*)target + 8), textLine.m_Font);
         ToNative((PointRecord*)((byte*)target + 320), textLine.m_ptBeg);
         ToNative((PointRecord*)((byte*)target + 336), textLine.m_ptEnd);
@@ -400,7 +400,7 @@ internal partial class Module1
     private unsafe static void ToNative(FontRecord* target, IE_TYPES.IER_FONT font)
     {
         *(double*)target = font.m_dFontHeight;
-        a((TextField*)((byte*)target + 8), font.m_szFontName);
+        ToNative((TextField*)((byte*)target + 8), font.m_szFontName);
         *(int*)((byte*)target + 264) = font.m_nCharSet;
         SetColor(target, font.m_rgbColor);
         *(int*)((byte*)target + 272) = font.m_bBold;

@@ -168,20 +168,20 @@ internal partial class Module1
     /// </summary>
     internal unsafe static void FreeAllocations()
     {
-        if (oy != null)
+        if (ReferenceList != null)
         {
             ReferenceBlock* next;
             do
             {
                 // Each block's contents are released first, before the block itself is freed.
-                b(oy);
-                next = *(ReferenceBlock**)((byte*)oy + 72);
-                DeleteSized(oy, 76u);
-                oy = next;
+                FreeReferences(ReferenceList);
+                next = *(ReferenceBlock**)((byte*)ReferenceList + 72);
+                DeleteSized(ReferenceList, 76u);
+                ReferenceList = next;
             }
             while (next != null);
         }
-        oy = null;
+        ReferenceList = null;
     }
 
     /// <summary>
@@ -191,15 +191,15 @@ internal partial class Module1
     /// </summary>
     internal static void ReleaseReceiver()
     {
-        if ((object)hl.a != null)
+        if ((object)ReceiverHolder.Receiver != null)
         {
-            ImpCadCs.OdbiorcaTokenow receiver = hl.a;
+            ImpCadCs.OdbiorcaTokenow receiver = ReceiverHolder.Receiver;
             if ((object)receiver != null)
             {
                 ((IDisposable)receiver).Dispose();
             }
         }
-        hl.a = null;
+        ReceiverHolder.Receiver = null;
         GC.Collect();
         FreeAllocations();
     }
@@ -275,7 +275,7 @@ internal partial class Module1
         {
             end++;
         }
-        return a(text, (uint)(end - text));
+        return FromAnsi(text, (uint)(end - text));
     }
 
     internal unsafe static string ToManagedString(OwnerTag owner, sbyte* text)
@@ -289,7 +289,7 @@ internal partial class Module1
         {
             end++;
         }
-        return a(text, (uint)(end - text));
+        return FromAnsi(text, (uint)(end - text));
     }
 
     /// <summary>
@@ -694,7 +694,7 @@ internal partial class Module1
     internal unsafe static void ToNative(FillLineRecord* target, IE_TYPES.IER_FILL_L fillLine)
     {
         *(double*)((byte*)target + 32) = fillLine.m_dAngle;
-        a((EdgeRecord*)((byte*)target + 40), fillLine.m_Edge);
+        ToNative((EdgeRecord*)((byte*)target + 40), fillLine.m_Edge);
         IE_TYPES.IER_POINT pE = fillLine.m_ptBeg;
         *(double*)target = pE.x;
         *(double*)((byte*)target + 8) = pE.y;
@@ -838,109 +838,109 @@ internal partial class Module1
     internal unsafe static void FillProjectToken(TokenHeader* token, TokenData* parameters, IE_TYPES.IER_TOKEN source)
     {
         *(int*)token = 3;
-        a((ProjectRecord*)parameters, source.elemProject);
+        ToNative((ProjectRecord*)parameters, source.elemProject);
     }
 
     internal unsafe static void FillLayerToken(TokenHeader* token, TokenData* parameters, IE_TYPES.IER_TOKEN source, ReferenceBlock** references)
     {
         *(int*)token = 4;
-        a((LayerRecord*)parameters, source.elemLayer, references);
+        ToNative((LayerRecord*)parameters, source.elemLayer, references);
     }
 
     internal unsafe static void FillGroupToken(TokenHeader* token, TokenData* parameters, IE_TYPES.IER_TOKEN source, ReferenceBlock** references)
     {
         *(int*)token = 5;
-        a((GroupRecord*)parameters, source.elemGroup, references);
+        ToNative((GroupRecord*)parameters, source.elemGroup, references);
     }
 
     internal unsafe static void FillLineToken(TokenHeader* token, TokenData* parameters, IE_TYPES.IER_TOKEN source, ReferenceBlock** references)
     {
         *(int*)token = 6;
-        a((LineRecord*)parameters, source.elemLine, references, true);
+        ToNative((LineRecord*)parameters, source.elemLine, references, true);
     }
 
     internal unsafe static void FillDimLineToken(TokenHeader* token, TokenData* parameters, IE_TYPES.IER_TOKEN source, ReferenceBlock** references)
     {
         *(int*)token = 8;
-        a((LineRecord*)parameters, source.elemLine, references, true);
+        ToNative((LineRecord*)parameters, source.elemLine, references, true);
     }
 
     internal unsafe static void FillMLineToken(TokenHeader* token, TokenData* parameters, IE_TYPES.IER_TOKEN source, ReferenceBlock** references)
     {
         *(int*)token = 7;
-        a((MLineRecord*)parameters, source.elemMLine, references);
+        ToNative((MLineRecord*)parameters, source.elemMLine, references);
     }
 
     internal unsafe static void FillEllipseToken(TokenHeader* token, TokenData* parameters, IE_TYPES.IER_TOKEN source, ReferenceBlock** references)
     {
         *(int*)token = 10;
-        a((EllipseRecord*)parameters, source.elemEllipse, references);
+        ToNative((EllipseRecord*)parameters, source.elemEllipse, references);
     }
 
     internal unsafe static void FillArcToken(TokenHeader* token, TokenData* parameters, IE_TYPES.IER_TOKEN source, ReferenceBlock** references)
     {
         *(int*)token = 12;
-        a((ArcRecord*)parameters, source.elemArc, references);
+        ToNative((ArcRecord*)parameters, source.elemArc, references);
     }
 
     internal unsafe static void FillSplineToken(TokenHeader* token, TokenData* parameters, IE_TYPES.IER_TOKEN source, ReferenceBlock** references)
     {
         *(int*)token = 13;
-        a((SplineRecord*)parameters, source.elemSpline, references, true);
+        ToNative((SplineRecord*)parameters, source.elemSpline, references, true);
     }
 
     internal unsafe static void FillTextToken(TokenHeader* token, TokenData* parameters, IE_TYPES.IER_TOKEN source, ReferenceBlock** references)
     {
         *(int*)token = 15;
-        a((TextRecord*)parameters, source.elemText, references, true);
+        ToNative((TextRecord*)parameters, source.elemText, references, true);
     }
 
     internal unsafe static void FillDimToken(TokenHeader* token, TokenData* parameters, IE_TYPES.IER_TOKEN source, ReferenceBlock** references)
     {
         *(int*)token = 16;
-        a((DimensionRecord*)parameters, source.elemDim, references);
+        ToNative((DimensionRecord*)parameters, source.elemDim, references);
     }
 
     internal unsafe static void FillFillToken(TokenHeader* token, TokenData* parameters, IE_TYPES.IER_TOKEN source, ReferenceBlock** references)
     {
         *(int*)token = 17;
-        a((FillRecord*)parameters, source.elemFill, references);
+        ToNative((FillRecord*)parameters, source.elemFill, references);
     }
 
     internal unsafe static void FillXLineToken(TokenHeader* token, TokenData* parameters, IE_TYPES.IER_TOKEN source, ReferenceBlock** references)
     {
         *(int*)token = 18;
-        a((XLineRecord*)parameters, source.elemXLine, references);
+        ToNative((XLineRecord*)parameters, source.elemXLine, references);
     }
 
     internal unsafe static void FillXPointToken(TokenHeader* token, TokenData* parameters, IE_TYPES.IER_TOKEN source, ReferenceBlock** references)
     {
         *(int*)token = 19;
-        a((XPointRecord*)parameters, source.elemXPoint, references);
+        ToNative((XPointRecord*)parameters, source.elemXPoint, references);
     }
 
     internal unsafe static void FillMultiEdgeToken(TokenHeader* token, TokenData* parameters, IE_TYPES.IER_TOKEN source, ReferenceBlock** references)
     {
         *(int*)token = 21;
-        a((MultiEdgeRecord*)parameters, source.elemMultiEdge, references);
+        ToNative((MultiEdgeRecord*)parameters, source.elemMultiEdge, references);
     }
 
     internal unsafe static void FillImageToken(TokenHeader* token, TokenData* parameters, IE_TYPES.IER_TOKEN source, ReferenceBlock** references)
     {
         *(int*)token = 23;
-        a((ImageRecord*)parameters, source.elemImage, references, true);
+        ToNative((ImageRecord*)parameters, source.elemImage, references, true);
     }
 
     internal unsafe static void FillEdgeStyleToken(TokenHeader* token, TokenData* parameters, IE_TYPES.IER_TOKEN source, ReferenceBlock** references)
     {
         *(int*)token = 24;
-        a((EdgeStyleRecord*)parameters, source.elemEdgeStyle, references);
+        ToNative((EdgeStyleRecord*)parameters, source.elemEdgeStyle, references);
     }
 
     internal unsafe static void FillInsertToken(TokenHeader* token, TokenData* parameters, IE_TYPES.IER_TOKEN source, ReferenceBlock** references)
     {
         *(int*)token = 25;
-        a((InsertRecord*)parameters, source.elemInsert, references);
+        ToNative((InsertRecord*)parameters, source.elemInsert, references);
     }
 
     /// <summary>
@@ -1117,7 +1117,7 @@ internal partial class Module1
         {
             end++;
         }
-        return a(text, (uint)(end - text));
+        return FromAnsi(text, (uint)(end - text));
     }
 
     /// <summary>
@@ -1135,6 +1135,6 @@ internal partial class Module1
         {
             end++;
         }
-        return a(text, (uint)(end - text));
+        return FromAnsi(text, (uint)(end - text));
     }
 }

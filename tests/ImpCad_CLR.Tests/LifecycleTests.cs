@@ -27,15 +27,15 @@ public unsafe class LifecycleTests
             received.Add($"{*(int*)token} {layer.m_nIdent} {layer.m_szName}");
         };
         var started = Module1.StartReceiver(Marshal.GetFunctionPointerForDelegate(host));
-        Assert.Same(started, Module1.hl.a);
+        Assert.Same(started, Module1.ReceiverHolder.Receiver);
         started.OdbierzToken(new IER_TOKEN { elemLayer = new IER_LAYER { m_nIdent = 3, m_szName = "Ściany" } }, IER_TOKEN_TYPE.IE_TT_LAYER);
         started.OdbierzToken(new IER_TOKEN { elemLayer = new IER_LAYER { m_nIdent = 4, m_szName = "Okna" } }, IER_TOKEN_TYPE.IE_TT_LAYER);
         Assert.Equal(new[] { "4 3 Ściany", "4 4 Okna" }, received);
-        Assert.True(Module1.oy != null);
+        Assert.True(Module1.ReferenceList != null);
         Module1.ReleaseReceiver();
         GC.KeepAlive(host);
-        Assert.Null(Module1.hl.a);
-        Assert.True(Module1.oy == null);
+        Assert.Null(Module1.ReceiverHolder.Receiver);
+        Assert.True(Module1.ReferenceList == null);
     }
 
     [Fact]
@@ -90,7 +90,7 @@ public unsafe class LifecycleTests
         Assert.Equal("2 3 4 5 6 8 7 10 12 13 15 16 17 18 19 21 23 24 25", string.Join(" ", received));
         int blocks = 0;
         int filledSlots = 0;
-        for (var block = Module1.oy; block != null; block = *(Module1.ReferenceBlock**)((byte*)block + 72))
+        for (var block = Module1.ReferenceList; block != null; block = *(Module1.ReferenceBlock**)((byte*)block + 72))
         {
             blocks++;
             for (int i = 0; i < 18; i++)
@@ -101,6 +101,6 @@ public unsafe class LifecycleTests
         Assert.Equal(17, blocks);
         Assert.Equal(21, filledSlots);
         Module1.ReleaseReceiver();
-        Assert.True(Module1.oy == null);
+        Assert.True(Module1.ReferenceList == null);
     }
 }

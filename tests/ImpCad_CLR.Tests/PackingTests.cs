@@ -28,7 +28,7 @@ public unsafe class PackingTests
     {
         var edge = new IER_EDGE { m_edgeStyle = -3, m_typWidth = (IER_EDGE.TypWidth)7, m_capStyle = (IER_EDGE.CapStyle)2, m_rgbColor = 0xFFFFFFFF, m_miterLimit = 10 };
         Module1.EdgeRecord native = new();
-        Module1.a(&native, edge);
+        Module1.ToNative(&native, edge);
         Assert.Equal(0xD | 7 << 4 | 2 << 7, *(ushort*)&native);
         Assert.Equal(1, *((byte*)&native + 16));
         var back = new IER_EDGE();

@@ -12,7 +12,7 @@ public unsafe class PullTests
     private static int Blocks()
     {
         int count = 0;
-        for (var block = Module1.oy; block != null; block = *(Module1.ReferenceBlock**)((byte*)block + 72))
+        for (var block = Module1.ReferenceList; block != null; block = *(Module1.ReferenceBlock**)((byte*)block + 72))
         {
             count++;
         }

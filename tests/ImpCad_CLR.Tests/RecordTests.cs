@@ -33,7 +33,7 @@ public unsafe class RecordTests : IDisposable
     private void AssertKindAndBlock(int kind)
     {
         Assert.Equal(kind, *(int*)header);
-        Assert.True(references != null && references == Module1.oy);
+        Assert.True(references != null && references == Module1.ReferenceList);
     }
 
     [Fact]

@@ -17,15 +17,15 @@ public unsafe class TextTests
     {
         fixed (byte* ansi = Ansi)
         {
-            Assert.Equal("Zażółć", Module1.a((sbyte*)ansi, 6u));
-            Assert.Equal("", Module1.a((sbyte*)ansi, 0u));
+            Assert.Equal("Zażółć", Module1.FromAnsi((sbyte*)ansi, 6u));
+            Assert.Equal("", Module1.FromAnsi((sbyte*)ansi, 0u));
         }
         Module1.TextField field = new();
-        Module1.a(&field, "Zażółć");
+        Module1.ToNative(&field, "Zażółć");
         var written = new byte[7];
         Marshal.Copy((IntPtr)(&field), written, 0, 7);
         Assert.Equal(Ansi, written);
-        Module1.a(&field, "inny");
+        Module1.ToNative(&field, "inny");
         Assert.Equal("Zażółć", Module1.ToManagedString(&field));
     }
 
