@@ -55,12 +55,12 @@ namespace ImpCad_CLR
             ReferenceBlock* references = null;
             switch (type)
             {
-                case IER_TOKEN_TYPE.IE_TT_POSTEP: global::Module1.WriteStepToken(tokenType, data, token); break;
+                case IER_TOKEN_TYPE.IE_TT_POSTEP: global::Module1.WriteProgressToken(tokenType, data, token); break;
                 case IER_TOKEN_TYPE.IE_TT_PROJECT: global::Module1.WriteProjectToken(tokenType, data, token); break;
                 case IER_TOKEN_TYPE.IE_TT_LAYER: global::Module1.WriteLayerToken(tokenType, data, token, &references); break;
                 case IER_TOKEN_TYPE.IE_TT_GROUP: global::Module1.WriteGroupToken(tokenType, data, token, &references); break;
                 case IER_TOKEN_TYPE.IE_TT_LINE: global::Module1.WriteLineToken(tokenType, data, token, &references); break;
-                case IER_TOKEN_TYPE.IE_TT_DIM_LINE: global::Module1.WriteLineAltToken(tokenType, data, token, &references); break;
+                case IER_TOKEN_TYPE.IE_TT_DIM_LINE: global::Module1.WriteDimLineToken(tokenType, data, token, &references); break;
                 case IER_TOKEN_TYPE.IE_TT_MLINE: global::Module1.WriteMultiLineToken(tokenType, data, token, &references); break;
                 case IER_TOKEN_TYPE.IE_TT_ELLIPSE: global::Module1.WriteEllipseToken(tokenType, data, token, &references); break;
                 case IER_TOKEN_TYPE.IE_TT_ARC: global::Module1.WriteArcToken(tokenType, data, token, &references); break;

@@ -257,15 +257,15 @@ internal partial class Module1
         return (uint)(*(int*)((byte*)fill + 540));
     }
 
-    internal static unsafe void SetMultiEdgeColor(MLineRecord* multiEdge, uint color)
+    internal static unsafe void SetMLineColor(MLineRecord* mline, uint color)
     {
-        *(int*)((byte*)multiEdge + 292) = (int)color;
-        *(sbyte*)((byte*)multiEdge + 312) = 1;
+        *(int*)((byte*)mline + 292) = (int)color;
+        *(sbyte*)((byte*)mline + 312) = 1;
     }
 
-    internal static unsafe uint GetMultiEdgeColor(MLineRecord* multiEdge)
+    internal static unsafe uint GetMLineColor(MLineRecord* mline)
     {
-        return (uint)(*(int*)((byte*)multiEdge + 292));
+        return (uint)(*(int*)((byte*)mline + 292));
     }
 
     internal static unsafe void SetBackColor(ProjectRecord* project, uint color)
@@ -684,7 +684,7 @@ internal partial class Module1
     /// Each writer stores its token type code first and then fills the shared data area with the
     /// matching record. Line tokens 6 and 8 share the same record layout.
     /// </summary>
-    internal static unsafe void WriteStepToken(TokenHeader* tokenType, TokenData* tokenData, IER_TOKEN token)
+    internal static unsafe void WriteProgressToken(TokenHeader* tokenType, TokenData* tokenData, IER_TOKEN token)
     {
         *(int*)tokenType = 2;
         *(double*)tokenData = token.elemPostep.m_postep;
@@ -714,7 +714,7 @@ internal partial class Module1
         ToNative((LineRecord*)tokenData, token.elemLine, allocations, true);
     }
 
-    internal static unsafe void WriteLineAltToken(TokenHeader* tokenType, TokenData* tokenData, IER_TOKEN token, ReferenceBlock** allocations)
+    internal static unsafe void WriteDimLineToken(TokenHeader* tokenType, TokenData* tokenData, IER_TOKEN token, ReferenceBlock** allocations)
     {
         *(int*)tokenType = 8;
         ToNative((LineRecord*)tokenData, token.elemLine, allocations, true);

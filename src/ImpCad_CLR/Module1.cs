@@ -410,15 +410,15 @@ internal partial class Module1
         return (uint)(*(int*)((byte*)fill + 540));
     }
 
-    internal unsafe static void SetColor(MLineRecord* line, uint color)
+    internal unsafe static void SetColor(MLineRecord* mline, uint color)
     {
-        *(int*)((byte*)line + 292) = (int)color;
-        *((sbyte*)line + 312) = 1;
+        *(int*)((byte*)mline + 292) = (int)color;
+        *((sbyte*)mline + 312) = 1;
     }
 
-    internal unsafe static uint GetColor(MLineRecord* line)
+    internal unsafe static uint GetColor(MLineRecord* mline)
     {
-        return (uint)(*(int*)((byte*)line + 292));
+        return (uint)(*(int*)((byte*)mline + 292));
     }
 
     internal unsafe static void SetBackColor(ProjectRecord* project, uint color)

@@ -34,7 +34,7 @@ public class Odbiorca_tokenow : ImpCadCs.OdbiorcaTokenow
         {
             // One record header on the stack per call; each Fill*Token writes the numeric kind
             // into its first int, so it lives only for the duration of this call.
-            Module1.TokenHeader* temp = stackalloc Module1.TokenHeader[1];
+            Module1.TokenHeader* header = stackalloc Module1.TokenHeader[1];
 
             switch (TypToken)
             {
@@ -42,200 +42,200 @@ public class Odbiorca_tokenow : ImpCadCs.OdbiorcaTokenow
                 {
                     // Progress and project records need no reference list, so only the parameter
                     // block is passed.
-                    Module1.TokenData nic = new();
+                    Module1.TokenData parametry = new();
 
-                    Module1.FillProgressToken(temp, &nic, pToken);
-                    HandToHost(temp, &nic);
+                    Module1.FillProgressToken(header, &parametry, pToken);
+                    HandToHost(header, &parametry);
                     break;
                 }
 
                 case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_PROJECT:
                 {
-                    Module1.TokenData nic = new();
+                    Module1.TokenData parametry = new();
 
-                    Module1.FillProjectToken(temp, &nic, pToken);
-                    HandToHost(temp, &nic);
+                    Module1.FillProjectToken(header, &parametry, pToken);
+                    HandToHost(header, &parametry);
                     break;
                 }
                 case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_LAYER:
                 {
                     // The reference list starts null for every element kind; the Fill helper
                     // receives its address so it can set it.
-                    Module1.ReferenceBlock* nic = null;
+                    Module1.ReferenceBlock* references = null;
 
                     Module1.TokenData parametry = new();
 
-                    Module1.FillLayerToken(temp, &parametry, pToken, &nic);
-                    HandToHost(temp, &parametry);
+                    Module1.FillLayerToken(header, &parametry, pToken, &references);
+                    HandToHost(header, &parametry);
                     break;
                 }
                 case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_GROUP:
                 {
-                    Module1.ReferenceBlock* nic = null;
+                    Module1.ReferenceBlock* references = null;
 
                     // The parameter block is a fresh stack value per call, so data from a previous
                     // token never carries over.
                     Module1.TokenData parametry = new();
-                    Module1.FillGroupToken(temp, &parametry, pToken, &nic);
-                    HandToHost(temp, &parametry);
+                    Module1.FillGroupToken(header, &parametry, pToken, &references);
+                    HandToHost(header, &parametry);
                     break;
                 }
                 case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_LINE:
                 {
-                    Module1.ReferenceBlock* nic = null;
+                    Module1.ReferenceBlock* references = null;
 
                     Module1.TokenData parametry = new();
 
-                    Module1.FillLineToken(temp, &parametry, pToken, &nic);
-                    HandToHost(temp, &parametry);
+                    Module1.FillLineToken(header, &parametry, pToken, &references);
+                    HandToHost(header, &parametry);
                     break;
                 }
                 // A dimension line is packed from the same line data as a plain line; only the
                 // kind written into the header differs.
                 case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_DIM_LINE:
                 {
-                    Module1.ReferenceBlock* nic = null;
+                    Module1.ReferenceBlock* references = null;
 
                     Module1.TokenData parametry = new();
 
-                    Module1.FillDimLineToken(temp, &parametry, pToken, &nic);
-                    HandToHost(temp, &parametry);
+                    Module1.FillDimLineToken(header, &parametry, pToken, &references);
+                    HandToHost(header, &parametry);
                     break;
                 }
                 case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_MLINE:
                 {
-                    Module1.ReferenceBlock* nic = null;
+                    Module1.ReferenceBlock* references = null;
 
                     Module1.TokenData parametry = new();
 
-                    Module1.FillMLineToken(temp, &parametry, pToken, &nic);
-                    HandToHost(temp, &parametry);
+                    Module1.FillMLineToken(header, &parametry, pToken, &references);
+                    HandToHost(header, &parametry);
                     break;
                 }
                 case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_ELLIPSE:
                 {
-                    Module1.ReferenceBlock* nic = null;
+                    Module1.ReferenceBlock* references = null;
 
                     Module1.TokenData parametry = new();
 
-                    Module1.FillEllipseToken(temp, &parametry, pToken, &nic);
-                    HandToHost(temp, &parametry);
+                    Module1.FillEllipseToken(header, &parametry, pToken, &references);
+                    HandToHost(header, &parametry);
                     break;
                 }
 
                 case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_ARC:
                 {
-                    Module1.ReferenceBlock* nic = null;
+                    Module1.ReferenceBlock* references = null;
 
                     Module1.TokenData parametry = new();
 
-                    Module1.FillArcToken(temp, &parametry, pToken, &nic);
-                    HandToHost(temp, &parametry);
+                    Module1.FillArcToken(header, &parametry, pToken, &references);
+                    HandToHost(header, &parametry);
                     break;
                 }
                 
                 case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_SPLINE:
                 {
-                    Module1.ReferenceBlock* nic = null;
+                    Module1.ReferenceBlock* references = null;
 
                     Module1.TokenData parametry = new();
 
-                    Module1.FillSplineToken(temp, &parametry, pToken, &nic);
-                    HandToHost(temp, &parametry);
+                    Module1.FillSplineToken(header, &parametry, pToken, &references);
+                    HandToHost(header, &parametry);
                     break;
                 }
 
                 case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_TEXT:
                 {
-                    Module1.ReferenceBlock* nic = null;
+                    Module1.ReferenceBlock* references = null;
 
                     Module1.TokenData parametry = new();
 
-                    Module1.FillTextToken(temp, &parametry, pToken, &nic);
-                    HandToHost(temp, &parametry);
+                    Module1.FillTextToken(header, &parametry, pToken, &references);
+                    HandToHost(header, &parametry);
                     break;
                 }
                 case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_DIM:
                 {
-                    Module1.ReferenceBlock* nic = null;
+                    Module1.ReferenceBlock* references = null;
 
                     Module1.TokenData parametry = new();
 
-                    Module1.FillDimToken(temp, &parametry, pToken, &nic);
-                    HandToHost(temp, &parametry);
+                    Module1.FillDimToken(header, &parametry, pToken, &references);
+                    HandToHost(header, &parametry);
                     break;
                 }
                 case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_FILL:
                 {
-                    Module1.ReferenceBlock* nic = null;
+                    Module1.ReferenceBlock* references = null;
 
                     Module1.TokenData parametry = new();
 
-                    Module1.FillFillToken(temp, &parametry, pToken, &nic);
-                    HandToHost(temp, &parametry);
+                    Module1.FillFillToken(header, &parametry, pToken, &references);
+                    HandToHost(header, &parametry);
                     break;
                 }
                 case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_XLINE:
                 {
-                    Module1.ReferenceBlock* nic = null;
+                    Module1.ReferenceBlock* references = null;
 
                     Module1.TokenData parametry = new();
 
-                    Module1.FillXLineToken(temp, &parametry, pToken, &nic);
-                    HandToHost(temp, &parametry);
+                    Module1.FillXLineToken(header, &parametry, pToken, &references);
+                    HandToHost(header, &parametry);
                     break;
                 }
                 case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_XPOINT:
                 {
-                    Module1.ReferenceBlock* nic = null;
+                    Module1.ReferenceBlock* references = null;
 
                     Module1.TokenData parametry = new();
 
-                    Module1.FillXPointToken(temp, &parametry, pToken, &nic);
-                    HandToHost(temp, &parametry);
+                    Module1.FillXPointToken(header, &parametry, pToken, &references);
+                    HandToHost(header, &parametry);
                     break;
                 }
                 case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_EDGE_MULTI:
                 {
-                    Module1.ReferenceBlock* nic = null;
+                    Module1.ReferenceBlock* references = null;
 
                     Module1.TokenData parametry = new();
 
-                    Module1.FillMultiEdgeToken(temp, &parametry, pToken, &nic);
-                    HandToHost(temp, &parametry);
+                    Module1.FillMultiEdgeToken(header, &parametry, pToken, &references);
+                    HandToHost(header, &parametry);
                     break;
                 }
                 case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_IMAGE:
                 {
-                    Module1.ReferenceBlock* nic = null;
+                    Module1.ReferenceBlock* references = null;
 
                     Module1.TokenData parametry = new();
 
-                    Module1.FillImageToken(temp, &parametry, pToken, &nic);
-                    HandToHost(temp, &parametry);
+                    Module1.FillImageToken(header, &parametry, pToken, &references);
+                    HandToHost(header, &parametry);
                     break;
                 }
                 case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_EDGE:
                 {
-                    Module1.ReferenceBlock* nic = null;
+                    Module1.ReferenceBlock* references = null;
 
                     Module1.TokenData parametry = new();
 
-                    Module1.FillEdgeStyleToken(temp, &parametry, pToken, &nic);
-                    HandToHost(temp, &parametry);
+                    Module1.FillEdgeStyleToken(header, &parametry, pToken, &references);
+                    HandToHost(header, &parametry);
                     break;
                 }
                 // Insert records carry a single reference slot, filled from the insert data in
                 // Module1.
                 case ImpCadCs.IE_TYPES.IER_TOKEN_TYPE.IE_TT_INSERT:
                 {
-                    Module1.ReferenceBlock* nic = null;
+                    Module1.ReferenceBlock* references = null;
 
                     Module1.TokenData parametry = new();
 
 
-                    Module1.FillInsertToken(temp, &parametry, pToken, &nic);
-                    HandToHost(temp, &parametry);
+                    Module1.FillInsertToken(header, &parametry, pToken, &references);
+                    HandToHost(header, &parametry);
                     break;
                 }
             }
