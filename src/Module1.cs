@@ -72,12 +72,12 @@ internal partial class Module1
 
     internal static unsafe void DestroyException(NativeException* exception)
     {
-        ReleaseData((void*)exception);
+        ReleaseData(exception);
     }
 
     internal static unsafe NativeException* CopyException(NativeException* target, NativeException* source)
     {
-        CopyData((void*)target, (void*)source);
+        CopyData(target, source);
         return target;
     }
 
@@ -103,7 +103,7 @@ internal partial class Module1
     internal static unsafe uint GetWideCharCount(sbyte* source, uint length)
     {
         // The Win32 call takes an int length, so a larger length would turn negative when cast.
-        if (length > 2147483647u)
+        if (length > int.MaxValue)
         {
             throw new ArgumentOutOfRangeException("Size of string exceeds INT_MAX.");
         }
@@ -121,7 +121,7 @@ internal partial class Module1
 
     internal static unsafe void ConvertToWideChar(char* destination, uint destinationSize, sbyte* source, uint sourceLength)
     {
-        if (destinationSize > 2147483647u || sourceLength > 2147483647u)
+        if (destinationSize > int.MaxValue || sourceLength > int.MaxValue)
         {
             throw new ArgumentOutOfRangeException("Size of string exceeds INT_MAX.");
         }
@@ -305,8 +305,8 @@ internal partial class Module1
 
     internal static unsafe void WritePoint3D(Point3DRecord* target, IER_POINT3D point)
     {
-        *(double*)target = ((IER_POINT)point).x;
-        *(double*)((byte*)target + 8) = ((IER_POINT)point).y;
+        *(double*)target = point.x;
+        *(double*)((byte*)target + 8) = point.y;
         *(double*)((byte*)target + 16) = point.z;
     }
 
@@ -318,11 +318,11 @@ internal partial class Module1
     {
         if ((object)point != null)
         {
-            if (((IER_POINT)point).x != 0d || ((IER_POINT)point).y != 0d || point.z != 1d)
+            if (point.x != 0d || point.y != 0d || point.z != 1d)
             {
                 Point3DRecord* target = (Point3DRecord*)Allocate(24u);
-                *(double*)target = ((IER_POINT)point).x;
-                *(double*)((byte*)target + 8) = ((IER_POINT)point).y;
+                *(double*)target = point.x;
+                *(double*)((byte*)target + 8) = point.y;
                 *(double*)((byte*)target + 16) = point.z;
                 return target;
             }
@@ -381,7 +381,7 @@ internal partial class Module1
         edge.m_miterLimit = GetMiterLimit(source);
         // The 16-bit style ident at offset 2 is looked up in the dictionary. A null dictionary or
         // a missing key leaves no extended style.
-        if (edgeStyleDict == null || !edgeStyleDict.TryGetValue((int)(*(ushort*)((byte*)source + 2)), out edge.m_edgeStyleEx))
+        if (edgeStyleDict == null || !edgeStyleDict.TryGetValue(*(ushort*)((byte*)source + 2), out edge.m_edgeStyleEx))
         {
             edge.m_edgeStyleEx = null;
         }
@@ -438,7 +438,7 @@ internal partial class Module1
 
     internal static unsafe void ReadLayer(IER_LAYER layer, LayerRecord* source)
     {
-        ((IER_BASE)layer).m_nIdent = *(int*)((byte*)source + 4);
+        layer.m_nIdent = *(int*)((byte*)source + 4);
         layer.m_szName = ToManagedString((TextField*)((byte*)source + 8));
         layer.flags = *(int*)((byte*)source + 264);
         layer.colorNumber = *(int*)((byte*)source + 268);
@@ -457,18 +457,16 @@ internal partial class Module1
 
     internal static unsafe void ReadLine(IER_LINE line, InlineLineRecord* source, Dictionary<int, IER_EDGE_STYLE> edgeStyleDict)
     {
-        ((IER_BASE)line).m_nIdent = *(int*)((byte*)source + 4);
-        ((IER_ENTITYBASE)line).m_nIdLayer = *(int*)((byte*)source + 8);
-        ((IER_ENTITYBASE)line).m_nIdFill = *(int*)((byte*)source + 16);
-        ((IER_GROUPBASE)line).m_nIdGroup = *(int*)((byte*)source + 12);
-        ((IER_ENTITYBASE)line).m_szName = ToManagedString((TextField*)((byte*)source + 20));
+        line.m_nIdent = *(int*)((byte*)source + 4);
+        line.m_nIdLayer = *(int*)((byte*)source + 8);
+        line.m_nIdFill = *(int*)((byte*)source + 16);
+        line.m_nIdGroup = *(int*)((byte*)source + 12);
+        line.m_szName = ToManagedString((TextField*)((byte*)source + 20));
         ReadEdge(line.m_Edge, (EdgeRecord*)((byte*)source + 280), edgeStyleDict);
-        IER_POINT begin = line.m_ptBeg;
-        begin.x = *(double*)((byte*)source + 304);
-        begin.y = *(double*)((byte*)source + 312);
-        IER_POINT end = line.m_ptEnd;
-        end.x = *(double*)((byte*)source + 320);
-        end.y = *(double*)((byte*)source + 328);
+        line.m_ptBeg.x = *(double*)((byte*)source + 304);
+        line.m_ptBeg.y = *(double*)((byte*)source + 312);
+        line.m_ptEnd.x = *(double*)((byte*)source + 320);
+        line.m_ptEnd.y = *(double*)((byte*)source + 328);
         line.m_pNextPt = new IER_POINT[2];
         line.m_pNextPt[0] = new IER_POINT(*(double*)((byte*)source + 336), *(double*)((byte*)source + 344));
         line.m_pNextPt[1] = new IER_POINT(*(double*)((byte*)source + 352), *(double*)((byte*)source + 360));
@@ -481,23 +479,21 @@ internal partial class Module1
     {
         textLine.m_pText = ToManagedString((sbyte**)source);
         ReadFont(textLine.m_Font, (FontRecord*)((byte*)source + 8));
-        IER_POINT begin = textLine.m_ptBeg;
-        begin.x = *(double*)((byte*)source + 320);
-        begin.y = *(double*)((byte*)source + 328);
-        IER_POINT end = textLine.m_ptEnd;
-        end.x = *(double*)((byte*)source + 336);
-        end.y = *(double*)((byte*)source + 344);
+        textLine.m_ptBeg.x = *(double*)((byte*)source + 320);
+        textLine.m_ptBeg.y = *(double*)((byte*)source + 328);
+        textLine.m_ptEnd.x = *(double*)((byte*)source + 336);
+        textLine.m_ptEnd.y = *(double*)((byte*)source + 344);
         textLine.m_bNewLine = *(int*)((byte*)source + 352);
     }
 
     internal static unsafe void ReadText(IER_TEXT text, TextRecord* source)
     {
-        ((IER_BASE)text).m_nIdent = *(int*)((byte*)source + 4);
-        ((IER_ENTITYBASE)text).m_nIdLayer = *(int*)((byte*)source + 8);
-        ((IER_GROUPBASE)text).m_nIdGroup = *(int*)((byte*)source + 12);
-        ((IER_ENTITYBASE)text).m_nIdFill = *(int*)((byte*)source + 272);
+        text.m_nIdent = *(int*)((byte*)source + 4);
+        text.m_nIdLayer = *(int*)((byte*)source + 8);
+        text.m_nIdGroup = *(int*)((byte*)source + 12);
+        text.m_nIdFill = *(int*)((byte*)source + 272);
         text.m_nMultiline = (IER_TEXT.MultiLine)(*(int*)((byte*)source + 296));
-        ((IER_ENTITYBASE)text).m_szName = ToManagedString((TextField*)((byte*)source + 16));
+        text.m_szName = ToManagedString((TextField*)((byte*)source + 16));
         // With zero or negative lines, m_pText is left as it was, not set to null.
         int count = *(int*)((byte*)source + 280);
         if (count > 0)
@@ -517,12 +513,12 @@ internal partial class Module1
 
     internal static unsafe void ReadArc(IER_ARC arc, ArcRecord* source, Dictionary<int, IER_EDGE_STYLE> edgeStyleDict)
     {
-        ((IER_BASE)arc).m_nIdent = *(int*)((byte*)source + 4);
-        ((IER_ENTITYBASE)arc).m_nIdLayer = *(int*)((byte*)source + 8);
-        ((IER_ENTITYBASE)arc).m_nIdFill = *(int*)((byte*)source + 16);
-        ((IER_GROUPBASE)arc).m_nIdGroup = *(int*)((byte*)source + 12);
+        arc.m_nIdent = *(int*)((byte*)source + 4);
+        arc.m_nIdLayer = *(int*)((byte*)source + 8);
+        arc.m_nIdFill = *(int*)((byte*)source + 16);
+        arc.m_nIdGroup = *(int*)((byte*)source + 12);
         ReadEdge(arc.m_Edge, (EdgeRecord*)((byte*)source + 280), edgeStyleDict);
-        ((IER_ENTITYBASE)arc).m_szName = ToManagedString((TextField*)((byte*)source + 20));
+        arc.m_szName = ToManagedString((TextField*)((byte*)source + 20));
         arc.m_ptC.x = *(double*)((byte*)source + 304);
         arc.m_ptC.y = *(double*)((byte*)source + 312);
         arc.m_ptBeg.x = *(double*)((byte*)source + 320);
@@ -547,24 +543,20 @@ internal partial class Module1
     {
         *(double*)((byte*)target + 32) = fillLine.m_dAngle;
         ToNative((EdgeRecord*)((byte*)target + 40), fillLine.m_Edge);
-        IER_POINT begin = fillLine.m_ptBeg;
-        *(double*)target = begin.x;
-        *(double*)((byte*)target + 8) = begin.y;
-        IER_POINT end = fillLine.m_ptEnd;
-        *(double*)((byte*)target + 16) = end.x;
-        *(double*)((byte*)target + 24) = end.y;
+        *(double*)target = fillLine.m_ptBeg.x;
+        *(double*)((byte*)target + 8) = fillLine.m_ptBeg.y;
+        *(double*)((byte*)target + 16) = fillLine.m_ptEnd.x;
+        *(double*)((byte*)target + 24) = fillLine.m_ptEnd.y;
     }
 
     internal static unsafe void ReadFillLine(IER_FILL_L fillLine, FillLineRecord* source, Dictionary<int, IER_EDGE_STYLE> edgeStyleDict)
     {
         fillLine.m_dAngle = *(double*)((byte*)source + 32);
         ReadEdge(fillLine.m_Edge, (EdgeRecord*)((byte*)source + 40), edgeStyleDict);
-        IER_POINT begin = fillLine.m_ptBeg;
-        begin.x = *(double*)source;
-        begin.y = *(double*)((byte*)source + 8);
-        IER_POINT end = fillLine.m_ptEnd;
-        end.x = *(double*)((byte*)source + 16);
-        end.y = *(double*)((byte*)source + 24);
+        fillLine.m_ptBeg.x = *(double*)source;
+        fillLine.m_ptBeg.y = *(double*)((byte*)source + 8);
+        fillLine.m_ptEnd.x = *(double*)((byte*)source + 16);
+        fillLine.m_ptEnd.y = *(double*)((byte*)source + 24);
     }
 
     internal static unsafe void ReadFillObject(IER_FILL_O fillObject, FillObjectRecord* source)
@@ -578,24 +570,22 @@ internal partial class Module1
 
     internal static unsafe void ReadFill(IER_FILL fill, FillRecord* source, Dictionary<int, IER_EDGE_STYLE> edgeStyleDict)
     {
-        ((IER_BASE)fill).m_nIdent = *(int*)((byte*)source + 4);
+        fill.m_nIdent = *(int*)((byte*)source + 4);
         fill.m_nIdLayer = *(int*)((byte*)source + 8);
-        ((IER_GROUPBASE)fill).m_nIdGroup = *(int*)((byte*)source + 12);
+        fill.m_nIdGroup = *(int*)((byte*)source + 12);
         fill.m_szName = ToManagedString((TextField*)((byte*)source + 16));
         fill.m_szStyle = ToManagedString((TextField*)((byte*)source + 272));
         // A non-positive count leaves m_pLines null. The loop below then runs zero times, because
         // it rereads the same count.
         int count = *(int*)((byte*)source + 532);
-        IER_FILL_L[] lines;
         if (count > 0)
         {
-            lines = new IER_FILL_L[count];
+            fill.m_pLines = new IER_FILL_L[count];
         }
         else
         {
-            lines = null;
+            fill.m_pLines = null;
         }
-        fill.m_pLines = lines;
         int offset = 0;
         for (int index = 0; index < *(int*)((byte*)source + 532); index++)
         {
@@ -644,21 +634,18 @@ internal partial class Module1
 
     internal static unsafe void ReadEllipse(IER_ELLIPSE ellipse, EllipseRecord* source, Dictionary<int, IER_EDGE_STYLE> edgeStyleDict)
     {
-        ((IER_BASE)ellipse).m_nIdent = *(int*)((byte*)source + 4);
-        ((IER_ENTITYBASE)ellipse).m_nIdLayer = *(int*)((byte*)source + 8);
-        ((IER_GROUPBASE)ellipse).m_nIdGroup = *(int*)((byte*)source + 12);
-        ((IER_ENTITYBASE)ellipse).m_nIdFill = *(int*)((byte*)source + 16);
-        ((IER_ENTITYBASE)ellipse).m_szName = ToManagedString((TextField*)((byte*)source + 20));
+        ellipse.m_nIdent = *(int*)((byte*)source + 4);
+        ellipse.m_nIdLayer = *(int*)((byte*)source + 8);
+        ellipse.m_nIdGroup = *(int*)((byte*)source + 12);
+        ellipse.m_nIdFill = *(int*)((byte*)source + 16);
+        ellipse.m_szName = ToManagedString((TextField*)((byte*)source + 20));
         ReadEdge(ellipse.m_Edge, (EdgeRecord*)((byte*)source + 280), edgeStyleDict);
-        IER_POINT center = ellipse.m_ptC;
-        center.x = *(double*)((byte*)source + 304);
-        center.y = *(double*)((byte*)source + 312);
-        IER_POINT start = ellipse.m_ptStart;
-        start.x = *(double*)((byte*)source + 320);
-        start.y = *(double*)((byte*)source + 328);
-        IER_POINT end = ellipse.m_ptEnd;
-        end.x = *(double*)((byte*)source + 336);
-        end.y = *(double*)((byte*)source + 344);
+        ellipse.m_ptC.x = *(double*)((byte*)source + 304);
+        ellipse.m_ptC.y = *(double*)((byte*)source + 312);
+        ellipse.m_ptStart.x = *(double*)((byte*)source + 320);
+        ellipse.m_ptStart.y = *(double*)((byte*)source + 328);
+        ellipse.m_ptEnd.x = *(double*)((byte*)source + 336);
+        ellipse.m_ptEnd.y = *(double*)((byte*)source + 344);
         ellipse.m_dHeight = *(double*)((byte*)source + 352);
         // The angles exist only from version 2 and the axis pointer only from version 3.
         if (*(int*)source >= 2)
@@ -674,8 +661,8 @@ internal partial class Module1
 
     internal static unsafe void ReadGroup(IER_GROUP group, GroupRecord* source)
     {
-        ((IER_BASE)group).m_nIdent = *(int*)((byte*)source + 4);
-        ((IER_GROUPBASE)group).m_nIdGroup = *(int*)((byte*)source + 12);
+        group.m_nIdent = *(int*)((byte*)source + 4);
+        group.m_nIdGroup = *(int*)((byte*)source + 12);
         group.m_nIdLayer = *(int*)((byte*)source + 8);
         group.m_szName = ToManagedString((TextField*)((byte*)source + 16));
     }
@@ -1004,7 +991,7 @@ internal partial class Module1
     internal static unsafe WideBuffer* CreateWideCharBuffer(WideBuffer* buffer, uint count)
     {
         uint size;
-        if (count <= 2147483647u)
+        if (count <= int.MaxValue)
         {
             size = count << 1;
         }
@@ -1097,7 +1084,7 @@ internal partial class Module1
             {
                 FreeReferences(ReferenceList);
                 next = (ReferenceBlock*)(*(int*)((byte*)ReferenceList + 72));
-                FreeSized((void*)ReferenceList, 76u);
+                FreeSized(ReferenceList, 76u);
                 ReferenceList = next;
             }
             while (next != null);
@@ -1119,7 +1106,7 @@ internal partial class Module1
         catch (Exception ex)
         {
             MessageBox.Show(ex.Message, "Błąd", MessageBoxButtons.OK, MessageBoxIcon.Hand);
-            return (ConvertResult)ConversionFailedResult;
+            return ConvertResult.ConversionFailed;
         }
     }
 

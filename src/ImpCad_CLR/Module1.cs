@@ -100,7 +100,7 @@ internal partial class Module1
 
     internal unsafe static void DeleteItem(NativeObject* item)
     {
-        Delete((void*)item);
+        Delete(item);
     }
 
     internal unsafe static NativeObject* Assign(NativeObject* target, NativeObject* source)
@@ -141,7 +141,7 @@ internal partial class Module1
 
     internal unsafe static void ConvertToWide(char* target, uint targetLength, sbyte* text, uint length)
     {
-        if (targetLength <= 2147483647u && length <= 2147483647u)
+        if (targetLength <= int.MaxValue && length <= int.MaxValue)
         {
             uint num = (uint)MultiByteToWide(3u, 0u, text, (int)length, target, (int)targetLength);
             // The terminator must fit inside the buffer, so the count must be strictly below
@@ -191,13 +191,9 @@ internal partial class Module1
     /// </summary>
     internal static void ReleaseReceiver()
     {
-        if ((object)ReceiverHolder.Receiver != null)
+        if (ReceiverHolder.Receiver != null)
         {
-            ImpCadCs.OdbiorcaTokenow receiver = ReceiverHolder.Receiver;
-            if ((object)receiver != null)
-            {
-                ((IDisposable)receiver).Dispose();
-            }
+            ((IDisposable)ReceiverHolder.Receiver).Dispose();
         }
         ReceiverHolder.Receiver = null;
         GC.Collect();
@@ -248,7 +244,7 @@ internal partial class Module1
     internal unsafe static WideBuffer* Allocate(WideBuffer* buffer, uint length)
     {
         uint num;
-        if (length <= 2147483647u)
+        if (length <= int.MaxValue)
         {
             num = length << 1;
         }
@@ -334,17 +330,17 @@ internal partial class Module1
     /// </summary>
     internal unsafe static double GetMiterLimit(EdgeRecord* edge)
     {
-        double num;
-        ushort num2 = (ushort)((uint)(*(ushort*)edge) >> 10);
-        if (num2 != 0)
+        double limit;
+        ushort code = (ushort)(*(ushort*)edge >> 10);
+        if (code != 0)
         {
-            num = (uint)(num2 - 1) * 20.0 / 65.0 + 1.0;
+            limit = (code - 1) * 20.0 / 65.0 + 1.0;
         }
         else
         {
-            num = 10.0;
+            limit = 10.0;
         }
-        return num;
+        return limit;
     }
 
     /// <summary>
@@ -474,7 +470,7 @@ internal partial class Module1
     /// </summary>
     internal unsafe static Point3DRecord* CreateAxis(IE_TYPES.IER_POINT3D axis)
     {
-        if ((object)axis != null)
+        if (axis != null)
         {
             if (axis.x != 0.0 || axis.y != 0.0 || axis.z != 1.0)
             {
@@ -540,7 +536,7 @@ internal partial class Module1
         edge.m_miterLimit = GetMiterLimit(source);
         // The extended style is looked up by the id at offset 2; a missing table or unknown id
         // leaves null.
-        if (edgeStyles == null || !edgeStyles.TryGetValue((int)(*(ushort*)((byte*)source + 2)), out edge.m_edgeStyleEx))
+        if (edgeStyles == null || !edgeStyles.TryGetValue(*(ushort*)((byte*)source + 2), out edge.m_edgeStyleEx))
         {
             edge.m_edgeStyleEx = null;
         }
@@ -550,10 +546,10 @@ internal partial class Module1
     {
         style.m_identStylu = (ushort)(*(int*)((byte*)source + 4));
         // A count of zero or below gives a null segment array, not an empty one.
-        int num = *(int*)((byte*)source + 12);
-        if (num > 0)
+        int count = *(int*)((byte*)source + 12);
+        if (count > 0)
         {
-            style.m_lSegment = new double[num];
+            style.m_lSegment = new double[count];
             Marshal.Copy((IntPtr)(*(void**)((byte*)source + 16)), style.m_lSegment, 0, *(int*)((byte*)source + 12));
         }
         else
@@ -596,7 +592,7 @@ internal partial class Module1
 
     internal unsafe static void ToManaged(IE_TYPES.IER_LAYER layer, LayerRecord* source)
     {
-        ((IE_TYPES.IER_BASE)layer).m_nIdent = *(int*)((byte*)source + 4);
+        layer.m_nIdent = *(int*)((byte*)source + 4);
         layer.m_szName = ToManagedString((TextField*)((byte*)source + 8));
         layer.flags = *(int*)((byte*)source + 264);
         layer.colorNumber = *(int*)((byte*)source + 268);
@@ -607,18 +603,17 @@ internal partial class Module1
         }
         if (*(int*)source >= 4)
         {
-            bool flag2 = *(int*)((byte*)source + 276) == 1;
-            layer.m_bNieprzezroczysta = flag2;
+            layer.m_bNieprzezroczysta = *(int*)((byte*)source + 276) == 1;
         }
     }
 
     internal unsafe static void ToManaged(IE_TYPES.IER_LINE line, InlineLineRecord* source, Dictionary<int, IE_TYPES.IER_EDGE_STYLE> edgeStyles)
     {
-        ((IE_TYPES.IER_BASE)line).m_nIdent = *(int*)((byte*)source + 4);
-        ((IE_TYPES.IER_ENTITYBASE)line).m_nIdLayer = *(int*)((byte*)source + 8);
-        ((IE_TYPES.IER_ENTITYBASE)line).m_nIdFill = *(int*)((byte*)source + 16);
-        ((IE_TYPES.IER_GROUPBASE)line).m_nIdGroup = *(int*)((byte*)source + 12);
-        ((IE_TYPES.IER_ENTITYBASE)line).m_szName = ToManagedString((TextField*)((byte*)source + 20));
+        line.m_nIdent = *(int*)((byte*)source + 4);
+        line.m_nIdLayer = *(int*)((byte*)source + 8);
+        line.m_nIdFill = *(int*)((byte*)source + 16);
+        line.m_nIdGroup = *(int*)((byte*)source + 12);
+        line.m_szName = ToManagedString((TextField*)((byte*)source + 20));
         ToManaged(line.m_Edge, (EdgeRecord*)((byte*)source + 280), edgeStyles);
         line.m_ptBeg.x = *(double*)((byte*)source + 304);
         line.m_ptBeg.y = *(double*)((byte*)source + 312);
@@ -645,12 +640,12 @@ internal partial class Module1
 
     internal unsafe static void ToManaged(IE_TYPES.IER_TEXT text, TextRecord* source)
     {
-        ((IE_TYPES.IER_BASE)text).m_nIdent = *(int*)((byte*)source + 4);
-        ((IE_TYPES.IER_ENTITYBASE)text).m_nIdLayer = *(int*)((byte*)source + 8);
-        ((IE_TYPES.IER_GROUPBASE)text).m_nIdGroup = *(int*)((byte*)source + 12);
-        ((IE_TYPES.IER_ENTITYBASE)text).m_nIdFill = *(int*)((byte*)source + 272);
+        text.m_nIdent = *(int*)((byte*)source + 4);
+        text.m_nIdLayer = *(int*)((byte*)source + 8);
+        text.m_nIdGroup = *(int*)((byte*)source + 12);
+        text.m_nIdFill = *(int*)((byte*)source + 272);
         text.m_nMultiline = (IE_TYPES.IER_TEXT.MultiLine)(*(int*)((byte*)source + 296));
-        ((IE_TYPES.IER_ENTITYBASE)text).m_szName = ToManagedString((TextField*)((byte*)source + 16));
+        text.m_szName = ToManagedString((TextField*)((byte*)source + 16));
         // The text line count is read again inside the loop; both reads must agree with the array
         // size.
         int symbolCount = *(int*)((byte*)source + 280);
@@ -669,12 +664,12 @@ internal partial class Module1
 
     internal unsafe static void ToManaged(IE_TYPES.IER_ARC arc, ArcRecord* source, Dictionary<int, IE_TYPES.IER_EDGE_STYLE> edgeStyles)
     {
-        ((IE_TYPES.IER_BASE)arc).m_nIdent = *(int*)((byte*)source + 4);
-        ((IE_TYPES.IER_ENTITYBASE)arc).m_nIdLayer = *(int*)((byte*)source + 8);
-        ((IE_TYPES.IER_ENTITYBASE)arc).m_nIdFill = *(int*)((byte*)source + 16);
-        ((IE_TYPES.IER_GROUPBASE)arc).m_nIdGroup = *(int*)((byte*)source + 12);
+        arc.m_nIdent = *(int*)((byte*)source + 4);
+        arc.m_nIdLayer = *(int*)((byte*)source + 8);
+        arc.m_nIdFill = *(int*)((byte*)source + 16);
+        arc.m_nIdGroup = *(int*)((byte*)source + 12);
         ToManaged(arc.m_Edge, (EdgeRecord*)((byte*)source + 280), edgeStyles);
-        ((IE_TYPES.IER_ENTITYBASE)arc).m_szName = ToManagedString((TextField*)((byte*)source + 20));
+        arc.m_szName = ToManagedString((TextField*)((byte*)source + 20));
         arc.m_ptC.x = *(double*)((byte*)source + 304);
         arc.m_ptC.y = *(double*)((byte*)source + 312);
         arc.m_ptBeg.x = *(double*)((byte*)source + 320);
@@ -695,12 +690,10 @@ internal partial class Module1
     {
         *(double*)((byte*)target + 32) = fillLine.m_dAngle;
         ToNative((EdgeRecord*)((byte*)target + 40), fillLine.m_Edge);
-        IE_TYPES.IER_POINT pE = fillLine.m_ptBeg;
-        *(double*)target = pE.x;
-        *(double*)((byte*)target + 8) = pE.y;
-        IE_TYPES.IER_POINT pE2 = fillLine.m_ptEnd;
-        *(double*)((byte*)target + 16) = pE2.x;
-        *(double*)((byte*)target + 16 + 8) = pE2.y;
+        *(double*)target = fillLine.m_ptBeg.x;
+        *(double*)((byte*)target + 8) = fillLine.m_ptBeg.y;
+        *(double*)((byte*)target + 16) = fillLine.m_ptEnd.x;
+        *(double*)((byte*)target + 24) = fillLine.m_ptEnd.y;
     }
 
     internal unsafe static void ToManaged(IE_TYPES.IER_FILL_L fillLine, FillLineRecord* source, Dictionary<int, IE_TYPES.IER_EDGE_STYLE> edgeStyles)
@@ -710,7 +703,7 @@ internal partial class Module1
         fillLine.m_ptBeg.x = *(double*)source;
         fillLine.m_ptBeg.y = *(double*)((byte*)source + 8);
         fillLine.m_ptEnd.x = *(double*)((byte*)source + 16);
-        fillLine.m_ptEnd.y = *(double*)((byte*)source + 16 + 8);
+        fillLine.m_ptEnd.y = *(double*)((byte*)source + 24);
     }
 
     internal unsafe static void ToManaged(IE_TYPES.IER_FILL_O fillObject, FillObjectRecord* source)
@@ -724,17 +717,17 @@ internal partial class Module1
 
     internal unsafe static void ToManaged(IE_TYPES.IER_FILL fill, FillRecord* source, Dictionary<int, IE_TYPES.IER_EDGE_STYLE> edgeStyles)
     {
-        ((IE_TYPES.IER_BASE)fill).m_nIdent = *(int*)((byte*)source + 4);
+        fill.m_nIdent = *(int*)((byte*)source + 4);
         fill.m_nIdLayer = *(int*)((byte*)source + 8);
-        ((IE_TYPES.IER_GROUPBASE)fill).m_nIdGroup = *(int*)((byte*)source + 12);
+        fill.m_nIdGroup = *(int*)((byte*)source + 12);
         fill.m_szName = ToManagedString((TextField*)((byte*)source + 16));
         fill.m_szStyle = ToManagedString((TextField*)((byte*)source + 272));
         // Line records are 64 bytes each; a non-positive count gives null and the loop does not
         // run.
-        int num = *(int*)((byte*)source + 532);
-        if (num > 0)
+        int count = *(int*)((byte*)source + 532);
+        if (count > 0)
         {
-            fill.m_pLines = new IE_TYPES.IER_FILL_L[num];
+            fill.m_pLines = new IE_TYPES.IER_FILL_L[count];
         }
         else
         {
@@ -792,11 +785,11 @@ internal partial class Module1
 
     internal unsafe static void ToManaged(IE_TYPES.IER_ELLIPSE ellipse, EllipseRecord* source, Dictionary<int, IE_TYPES.IER_EDGE_STYLE> edgeStyles)
     {
-        ((IE_TYPES.IER_BASE)ellipse).m_nIdent = *(int*)((byte*)source + 4);
-        ((IE_TYPES.IER_ENTITYBASE)ellipse).m_nIdLayer = *(int*)((byte*)source + 8);
-        ((IE_TYPES.IER_GROUPBASE)ellipse).m_nIdGroup = *(int*)((byte*)source + 12);
-        ((IE_TYPES.IER_ENTITYBASE)ellipse).m_nIdFill = *(int*)((byte*)source + 16);
-        ((IE_TYPES.IER_ENTITYBASE)ellipse).m_szName = ToManagedString((TextField*)((byte*)source + 20));
+        ellipse.m_nIdent = *(int*)((byte*)source + 4);
+        ellipse.m_nIdLayer = *(int*)((byte*)source + 8);
+        ellipse.m_nIdGroup = *(int*)((byte*)source + 12);
+        ellipse.m_nIdFill = *(int*)((byte*)source + 16);
+        ellipse.m_szName = ToManagedString((TextField*)((byte*)source + 20));
         ToManaged(ellipse.m_Edge, (EdgeRecord*)((byte*)source + 280), edgeStyles);
         ellipse.m_ptC.x = *(double*)((byte*)source + 304);
         ellipse.m_ptC.y = *(double*)((byte*)source + 312);
@@ -819,8 +812,8 @@ internal partial class Module1
 
     internal unsafe static void ToManaged(IE_TYPES.IER_GROUP group, GroupRecord* source)
     {
-        ((IE_TYPES.IER_BASE)group).m_nIdent = *(int*)((byte*)source + 4);
-        ((IE_TYPES.IER_GROUPBASE)group).m_nIdGroup = *(int*)((byte*)source + 12);
+        group.m_nIdent = *(int*)((byte*)source + 4);
+        group.m_nIdGroup = *(int*)((byte*)source + 12);
         group.m_nIdLayer = *(int*)((byte*)source + 8);
         group.m_szName = ToManagedString((TextField*)((byte*)source + 16));
     }
