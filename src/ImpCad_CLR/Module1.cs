@@ -129,27 +129,27 @@ internal partial class Module1
         {
             throw new ArgumentOutOfRangeException("Size of string exceeds INT_MAX.");
         }
-        uint num = (uint)MultiByteToWide(3u, 0u, text, (int)length, null, 0);
+        uint count = (uint)MultiByteToWide(3u, 0u, text, (int)length, null, 0);
         // A zero result is a failure only when input was non-empty; an empty string legitimately
         // converts to zero characters.
-        if (num == 0 && length != 0)
+        if (count == 0 && length != 0)
         {
             throw new ArgumentException("Conversion from MultiByte to WideChar failed.  Please check the content of the string and/or locale settings.");
         }
-        return num + 1;
+        return count + 1;
     }
 
     internal unsafe static void ConvertToWide(char* target, uint targetLength, sbyte* text, uint length)
     {
         if (targetLength <= int.MaxValue && length <= int.MaxValue)
         {
-            uint num = (uint)MultiByteToWide(3u, 0u, text, (int)length, target, (int)targetLength);
+            uint written = (uint)MultiByteToWide(3u, 0u, text, (int)length, target, (int)targetLength);
             // The terminator must fit inside the buffer, so the count must be strictly below
             // targetLength. Zero is accepted only for a one-slot buffer, which then holds just the
             // terminator.
-            if (num < targetLength && (num != 0 || targetLength == 1))
+            if (written < targetLength && (written != 0 || targetLength == 1))
             {
-                target[num] = '\0';
+                target[written] = '\0';
                 return;
             }
             throw new ArgumentException("Conversion from MultiByte to WideChar failed.  Please check the content of the string and/or locale settings.");
@@ -243,16 +243,16 @@ internal partial class Module1
     /// </summary>
     internal unsafe static WideBuffer* Allocate(WideBuffer* buffer, uint length)
     {
-        uint num;
+        uint size;
         if (length <= int.MaxValue)
         {
-            num = length << 1;
+            size = length << 1;
         }
         else
         {
-            num = uint.MaxValue;
+            size = uint.MaxValue;
         }
-        *(void**)buffer = AllocateArray(num);
+        *(void**)buffer = AllocateArray(size);
         return buffer;
     }
 
